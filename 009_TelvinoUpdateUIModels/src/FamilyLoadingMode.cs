@@ -1,0 +1,12 @@
+namespace Telvino.Update.UI.Models
+{
+    /// <summary>
+    /// Invalid is set to -1 so it sits outside the default zero-based values.
+    /// </summary>
+    public enum FamilyLoadingMode
+    {
+        Synchronize,
+        LazyFamilyLoading,
+        Invalid = -1
+    }
+}
