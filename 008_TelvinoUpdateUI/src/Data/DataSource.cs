@@ -402,7 +402,7 @@ namespace Telvino.Update.UI.Data
                     // A pipe family with exactly one type becomes a single entry with no
                     // DiameterType. Every other loaded item gets one entry per type. For example,
                     // three types give three entries that share the same links.
-                    if (li.Types.Length == 1 && li.FamilyType == FamilyType.Pipe)
+                    if (li.Types.Length == 1 && li.FamilyType == FamilyType.System)
                     {
                         // Adding Loaded Library Items
                         loadedFamilyItems.Add(new FamilyItem(

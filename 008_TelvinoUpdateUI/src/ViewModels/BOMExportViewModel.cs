@@ -709,13 +709,13 @@ namespace Telvino.Update.UI.ViewModels
                 if (sampleBillMaterial is RevitFamilyInstance)
                 {
                     newBillMaterial.Quantity = billMaterialGroup.Count();
-                    newBillMaterial.Unit = Unit.EA;
+                    newBillMaterial.Unit = Unit.Integer;
                 }
                 else if (sampleBillMaterial is RevitConduit)
                 {
                     var sampleBillMaterialAsConduit = sampleBillMaterial as RevitConduit;
                     newBillMaterial.Quantity = billMaterialGroup.Select(re => re as RevitConduit).Sum(rc => rc.Length);
-                    newBillMaterial.Unit = Unit.LF;
+                    newBillMaterial.Unit = Unit.Feet;
                     newBillMaterial.PartNumber = sampleBillMaterialAsConduit.PartNumber;
                     newBillMaterial.TradeSize = sampleBillMaterialAsConduit.TradeSize;
                 }

@@ -51,7 +51,7 @@ namespace Telvino.Update.UI.ViewModels
 
         public FamilyLoadingMode CurrentFamilyLoadingMode { get; private set; }
 
-        public FamilyLoadingViewModel(LibraryItem[] libraryItemsToDownload, FamilyLoadingMode mode = FamilyLoadingMode.Default)
+        public FamilyLoadingViewModel(LibraryItem[] libraryItemsToDownload, FamilyLoadingMode mode = FamilyLoadingMode.Synchronize)
         {
             // The local library items JSON is refreshed only when the region's storage config file
             // already exists.
@@ -61,8 +61,8 @@ namespace Telvino.Update.UI.ViewModels
             }
 
             CurrentFamilyLoadingMode = mode;
-            Title = mode == FamilyLoadingMode.Download ? "Loading Progress..." : "Syncing Progress...";
-            _progressStatus = mode == FamilyLoadingMode.Download ? "Loading, please wait!" : "Syncing, please wait!";
+            Title = mode == FamilyLoadingMode.LazyFamilyLoading ? "Loading Progress..." : "Syncing Progress...";
+            _progressStatus = mode == FamilyLoadingMode.LazyFamilyLoading ? "Loading, please wait!" : "Syncing, please wait!";
             // IsLoading and CancellationTokenSource are static, so each new instance replaces the
             // values seen by all instances.
             IsLoading = true;
@@ -119,7 +119,7 @@ namespace Telvino.Update.UI.ViewModels
                         }
                     }
 
-                    ProgressStatus = mode == FamilyLoadingMode.Download ? "Family Loading Completed!" : "Family Syncing Completed!";
+                    ProgressStatus = mode == FamilyLoadingMode.LazyFamilyLoading ? "Family Loading Completed!" : "Family Syncing Completed!";
                     IsFamilyLoadingCompleted = true;
                     // Keeps the completed status on screen for one second before the items are
                     // adjusted and the completed event fires.
@@ -192,7 +192,7 @@ namespace Telvino.Update.UI.ViewModels
             bool writeFileFailure = false;
             // Only Download mode skips items already loaded. Any other mode downloads every item
             // again.
-            if (mode == FamilyLoadingMode.Download && libraryItem.IsLoaded == true)
+            if (mode == FamilyLoadingMode.LazyFamilyLoading && libraryItem.IsLoaded == true)
             {
                 // Skipped items are reported one at a time with an 80 ms pause each. For example,
                 // 100 skipped items take at least about 8 seconds in total.

@@ -87,7 +87,7 @@ namespace Telvino.Update.UI.ViewModels
         {
             LibraryItem[] selectedLibraryItems = obj as LibraryItem[];
             Directory.CreateDirectory(ResourcesManager.FamilyStorageFolderPath(Authorization.CurrentRegion));
-            FamilyLoadingViewModel familyLoadingViewModel = new FamilyLoadingViewModel(selectedLibraryItems, FamilyLoadingMode.DownloadOnly);
+            FamilyLoadingViewModel familyLoadingViewModel = new FamilyLoadingViewModel(selectedLibraryItems, FamilyLoadingMode.LazyFamilyLoading);
             familyLoadingViewModel.FamilyLoadingCompleted += FamilyLoadingViewModel_FamilyLoadingCompleted;
             _familyLoadingView = new FamilyLoadingView();
             _familyLoadingView.DataContext = familyLoadingViewModel;

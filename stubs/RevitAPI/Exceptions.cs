@@ -1,0 +1,26 @@
+// Stand-in for the Revit API (the host program): the exceptions the host throws into add-in code.
+using System;
+
+namespace Autodesk.Revit.Exceptions
+{
+    public class ApplicationException : Exception
+    {
+        public ApplicationException(string message) : base(message) { }
+    }
+
+    /// <summary>Thrown when the user cancels an interactive operation (Esc during a pick).</summary>
+    public class OperationCanceledException : ApplicationException
+    {
+        public OperationCanceledException(string message = "The user aborted the pick operation.") : base(message) { }
+    }
+
+    public class ArgumentException : ApplicationException
+    {
+        public ArgumentException(string message) : base(message) { }
+    }
+
+    public class InvalidOperationException : ApplicationException
+    {
+        public InvalidOperationException(string message) : base(message) { }
+    }
+}
