@@ -274,7 +274,7 @@ namespace Telvino.Update.Activation
                                 }
                                 else
                                 {
-                                    Logger.LogMessage(ActivationRecources.CanNotWriteActivationFileLog);
+                                    Logger.LogMessage(string.Format(ActivationRecources.CanNotWriteActivationFileLog, _activationFilePath));
                                     IsActivated = false;
                                     // The user was found but the token could not be stored, so
                                     // verification is reported as incomplete.
@@ -299,7 +299,7 @@ namespace Telvino.Update.Activation
                 {
                     // An existing file that cannot be read or decrypted falls back to the same
                     // online lookup as a missing file. It is not deleted.
-                    Logger.LogMessage(ActivationRecources.CanNotReadActivationFileTryRequestUserDetailsLog);
+                    Logger.LogMessage(string.Format(ActivationRecources.CanNotReadActivationFileTryRequestUserDetailsLog, _activationFilePath));
 
                     var (isUserRequestSuccess, user) = await GetActivatedUser().ConfigureAwait(continueOnCapturedContext: false);
                     if (user != null)
@@ -333,7 +333,7 @@ namespace Telvino.Update.Activation
                             }
                             else
                             {
-                                Logger.LogMessage(ActivationRecources.CanNotWriteActivationFileLog);
+                                Logger.LogMessage(string.Format(ActivationRecources.CanNotWriteActivationFileLog, _activationFilePath));
                                 IsActivated = false;
                                 return (IsActivated, false);
                             }
@@ -386,7 +386,7 @@ namespace Telvino.Update.Activation
                         }
                         else
                         {
-                            Logger.LogMessage(ActivationRecources.CanNotWriteActivationFileLog);
+                            Logger.LogMessage(string.Format(ActivationRecources.CanNotWriteActivationFileLog, _activationFilePath));
                             IsActivated = false;
                             return (IsActivated, false);
                         }

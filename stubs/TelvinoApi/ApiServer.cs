@@ -86,21 +86,32 @@ namespace TelvinoApi
 			var request = context.Request;
 			var response = context.Response;
 			string path = Uri.UnescapeDataString(request.Url.AbsolutePath).TrimEnd('/');
-			int status;
+			Reply reply;
 			try
 			{
-				status = Route(request, response, path);
+				reply = Route(request, path);
 			}
 			catch (Exception ex)
 			{
-				status = 500;
-				Write(response, 500, "text/plain", Encoding.UTF8.GetBytes(ex.Message));
+				reply = Text(500, ex.Message);
 			}
-			Log?.Invoke($"{request.HttpMethod} {request.Url.PathAndQuery} -> {status}");
-			try { response.Close(); } catch (Exception) { }
+			// Told before answering, so a client that has its answer finds the request logged.
+			Log?.Invoke($"{request.HttpMethod} {request.Url.PathAndQuery} -> {reply.Status}");
+			try
+			{
+				response.StatusCode = reply.Status;
+				if (reply.Content != null)
+				{
+					response.ContentType = reply.ContentType;
+					response.ContentLength64 = reply.Content.Length;
+					response.OutputStream.Write(reply.Content, 0, reply.Content.Length);
+				}
+				response.Close();
+			}
+			catch (Exception) { }
 		}
 
-		private int Route(HttpListenerRequest request, HttpListenerResponse response, string path)
+		private Reply Route(HttpListenerRequest request, string path)
 		{
 			string baseUrl = request.Url.GetLeftPart(UriPartial.Authority);
 			string[] segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
@@ -108,9 +119,9 @@ namespace TelvinoApi
 			bool post = request.HttpMethod == "POST";
 
 			if (get && segments.Length > 1 && segments[0] == "storage")
-				return ServeFile(response, Path.Combine(_storageFolder, string.Join('/', segments.Skip(1))), baseUrl);
+				return ServeFile(Path.Combine(_storageFolder, string.Join('/', segments.Skip(1))), baseUrl);
 			if (segments.Length < 2 || segments[0] != "api")
-				return Write(response, 404);
+				return new Reply(404);
 
 			string route = string.Join('/', segments.Skip(1));
 			switch (route)
@@ -120,33 +131,32 @@ namespace TelvinoApi
 				case "GetCountries" when get:
 				case "GetRoles" when get:
 				case "GetContacts" when get:
-					return ServeFile(response, Path.Combine(_dataFolder, route.Substring(3).ToLowerInvariant() + ".json"), baseUrl);
+					return ServeFile(Path.Combine(_dataFolder, route.Substring(3).ToLowerInvariant() + ".json"), baseUrl);
 				case "update.xml" when get:
-					return ServeFile(response, Path.Combine(_dataFolder, "update.xml"), baseUrl);
+					return ServeFile(Path.Combine(_dataFolder, "update.xml"), baseUrl);
 				case "GetTemplates" when get:
-					return WriteJson(response, GetTemplates(request.QueryString["region"], request.QueryString["version"], baseUrl));
+					return Json(GetTemplates(request.QueryString["region"], request.QueryString["version"], baseUrl));
 				case "GetReferenceDocuments" when get:
-					return WriteJson(response, GetReferenceDocuments(request.QueryString["path"], baseUrl));
+					return Json(GetReferenceDocuments(request.QueryString["path"], baseUrl));
 				case "GetCouplings" when get:
-					return WriteJson(response, GetCouplings(baseUrl));
+					return Json(GetCouplings(baseUrl));
 				case "UpdateUserTermsAndConditions" when post:
 					Store(route, ReadBody(request), ".json");
-					return Write(response, 404, "text/plain", Encoding.UTF8.GetBytes("User not found."));
+					return Text(404, "User not found.");
 				case "AddFeedback" when post:
 					Store(route, ReadBody(request), ".json");
-					return Write(response, 204);
+					return new Reply(204);
 				case "PostGetAQuote" when post:
 					Store(route, ReadBody(request), ".json");
-					return Write(response, 200);
+					return new Reply(200);
 				case "SendUserThumbnail" when post:
-					return Write(response, 200, "text/plain", Encoding.UTF8.GetBytes(
-						SaveThumbnail(request.QueryString["name"], ReadBody(request), baseUrl)));
+					return Text(200, SaveThumbnail(request.QueryString["name"], ReadBody(request), baseUrl));
 				case "project-events/record-many" when post:
 					string id = Store("project-events", ReadBody(request), ".json");
-					return Write(response, 200, "text/plain", Encoding.UTF8.GetBytes(id));
+					return Text(200, id);
 			}
 			// GetUser/{id} and GetCompany/{name}: nobody is ever found.
-			return Write(response, 404);
+			return new Reply(404);
 		}
 
 		private List<object> GetTemplates(string region, string version, string baseUrl)
@@ -247,10 +257,10 @@ namespace TelvinoApi
 			return Path.GetFullPath(path).StartsWith(_dataFolder + Path.DirectorySeparatorChar, StringComparison.Ordinal);
 		}
 
-		private int ServeFile(HttpListenerResponse response, string file, string baseUrl)
+		private Reply ServeFile(string file, string baseUrl)
 		{
 			if (!Inside(file) || !File.Exists(file))
-				return Write(response, 404);
+				return new Reply(404);
 
 			string extension = Path.GetExtension(file).ToLowerInvariant();
 			byte[] content = File.ReadAllBytes(file);
@@ -264,7 +274,7 @@ namespace TelvinoApi
 			};
 			if (extension == ".json" || extension == ".xml")
 				content = Encoding.UTF8.GetBytes(File.ReadAllText(file).Replace("{base}", baseUrl));
-			return Write(response, 200, contentType, content);
+			return new Reply(200, contentType, content);
 		}
 
 		private static byte[] ReadBody(HttpListenerRequest request)
@@ -274,22 +284,16 @@ namespace TelvinoApi
 			return memory.ToArray();
 		}
 
-		private static int WriteJson(HttpListenerResponse response, object value)
+		private static Reply Json(object value)
 		{
-			return Write(response, 200, "application/json", JsonSerializer.SerializeToUtf8Bytes(value));
+			return new Reply(200, "application/json", JsonSerializer.SerializeToUtf8Bytes(value));
 		}
 
-		private static int Write(HttpListenerResponse response, int status, string contentType = null, byte[] content = null)
+		private static Reply Text(int status, string text)
 		{
-			response.StatusCode = status;
-			if (contentType != null)
-				response.ContentType = contentType;
-			if (content != null)
-			{
-				response.ContentLength64 = content.Length;
-				response.OutputStream.Write(content, 0, content.Length);
-			}
-			return status;
+			return new Reply(status, "text/plain", Encoding.UTF8.GetBytes(text));
 		}
+
+		private record Reply(int Status, string ContentType = null, byte[] Content = null);
 	}
 }
