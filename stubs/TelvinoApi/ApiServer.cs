@@ -141,18 +141,18 @@ namespace TelvinoApi
 				case "GetCouplings" when get:
 					return Json(GetCouplings(baseUrl));
 				case "UpdateUserTermsAndConditions" when post:
-					Store(route, ReadBody(request), ".json");
+					Store(route, ReadBody(request));
 					return Text(404, "User not found.");
 				case "AddFeedback" when post:
-					Store(route, ReadBody(request), ".json");
+					Store(route, ReadBody(request));
 					return new Reply(204);
 				case "PostGetAQuote" when post:
-					Store(route, ReadBody(request), ".json");
+					Store(route, ReadBody(request));
 					return new Reply(200);
 				case "SendUserThumbnail" when post:
 					return Text(200, SaveThumbnail(request.QueryString["name"], ReadBody(request), baseUrl));
 				case "project-events/record-many" when post:
-					string id = Store("project-events", ReadBody(request), ".json");
+					string id = Store("project-events", ReadBody(request));
 					return Text(200, id);
 			}
 			// GetUser/{id} and GetCompany/{name}: nobody is ever found.
@@ -236,13 +236,13 @@ namespace TelvinoApi
 		/// <summary>
 		/// Keeps what was posted under posted/&lt;route&gt;/&lt;id&gt;; returns the id.
 		/// </summary>
-		private string Store(string route, byte[] content, string extension)
+		private string Store(string route, byte[] content)
 		{
 			string id = $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}";
 			string folder = Path.Combine(_dataFolder, "posted", route);
 			Directory.CreateDirectory(folder);
 			lock (_writeLock)
-				File.WriteAllBytes(Path.Combine(folder, id + extension), content);
+				File.WriteAllBytes(Path.Combine(folder, id + ".json"), content);
 			return id;
 		}
 
