@@ -517,7 +517,7 @@ namespace Telvino.Update.SharedResources.Resources.Variables {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to ={F4F986CB-90D2-4721-B30E-AE9DC3909A40}.
+        ///   Looks up a localized string similar to {C14658C2-DA9E-4C2D-9EA5-BAA9636DD498}.
         /// </summary>
         internal static string PaneId {
             get {
