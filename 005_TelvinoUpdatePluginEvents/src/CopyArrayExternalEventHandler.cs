@@ -101,7 +101,7 @@ namespace Telvino.Update.Plugin.Events
                         {
                             var count = 0;
 
-                            Conduit[] sections = conduitPart.BuidConduitSections();
+                            Conduit[] sections = conduitPart.BuildConduitSections();
                             FamilyInstance[] familyInstances = conduitPart.FamilyInstances;
                             Parallel.ForEach(sections, options, section =>
                             {

@@ -1,6 +1,7 @@
 using Telvino.Update.MessageAndLoggingServices.Logging;
 using Telvino.Update.MessageAndLoggingServices.Messages;
 using Telvino.Update.MessageAndLoggingServices.Utility;
+using Telvino.Update.Plugin.Misc;
 using Telvino.Update.Plugin.Models;
 using Telvino.Update.UI.Models;
 
