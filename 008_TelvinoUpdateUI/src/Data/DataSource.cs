@@ -3,7 +3,6 @@ using Telvino.Update.MessageAndLoggingServices.Logging;
 using Telvino.Update.MessageAndLoggingServices.Messages;
 using Telvino.Update.UI.Handlers;
 using Telvino.Update.UI.Models;
-using Telvino.Update.UI.Structs;
 using Telvino.Update.UI.ViewModels;
 using Telvino.Update.Plugin.Events;
 using Telvino.Update.SharedResources;
@@ -20,6 +19,7 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
+using Authorization = Telvino.Update.Activation.Authorization;
 
 namespace Telvino.Update.UI.Data
 {

@@ -673,9 +673,9 @@ namespace Telvino.Update.UI.ViewModels
                     // diameter, length and the shared part number and trade size.
                     if (e is FamilyInstance)
                     {
-                        return new RevitFamilyInstance(elementType.FamilyName, elementType.Name, manufacturer, model, description, assemblyCode, url) as BaseRevitElement;
+                        return new RevitFamilyInstance(elementType.FamilyName, elementType.Name, model, description, assemblyCode, manufacturer, url) as BaseRevitElement;
                     }
-                    return new RevitConduit(elementType.FamilyName, elementType.Name, manufacturer, model, description, assemblyCode, url,
+                    return new RevitConduit(elementType.FamilyName, elementType.Name, model, description, assemblyCode, manufacturer, url,
                         e.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).AsString(),
                         e.get_Parameter(BuiltInParameter.RBS_CURVE_LENGTH_PARAM).AsDouble(),
                         e.get_Parameter(SharedParameters.PartNumberGuid)?.AsString(),

@@ -17,6 +17,7 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Telvino.Update.MessageAndLoggingServices.Messages;
 using Telvino.Update.Activation;
+using Authorization = Telvino.Update.Activation.Authorization;
 
 namespace Telvino.Update.UI.ViewModels
 {

@@ -2,7 +2,6 @@ using Telvino.Update.Activation;
 using Telvino.Update.MessageAndLoggingServices.Logging;
 using Telvino.Update.UI.Data;
 using Telvino.Update.UI.Events;
-using Telvino.Update.UI.Helpers;
 using Telvino.Update.UI.Models.RevitModels;
 using System;
 using System.Collections.Generic;
@@ -19,10 +18,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using Prism.Commands;
-using Prism.Modularity;
 using Prism.Mvvm;
-using Prism.Regions;
 using Telvino.Update.SharedResources;
+using Authorization = Telvino.Update.Activation.Authorization;
 
 namespace Telvino.Update.UI.ViewModels
 {

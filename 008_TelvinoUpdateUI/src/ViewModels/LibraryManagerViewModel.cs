@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Prism.Commands;
-using Prism.Events;
 using Prism.Mvvm;
 using Telvino.Update.Plugin.Events;
 using Telvino.Update.SharedResources;

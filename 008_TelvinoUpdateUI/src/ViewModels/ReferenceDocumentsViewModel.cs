@@ -11,6 +11,9 @@ using System.Diagnostics;
 using Telvino.Update.SharedResources;
 using System.Threading.Tasks;
 using System;
+using System.Net;
+using Telvino.Update.MessageAndLoggingServices.Logging;
+using Telvino.Update.UI.Data;
 
 namespace Telvino.Update.UI.ViewModels
 {
@@ -113,6 +116,48 @@ namespace Telvino.Update.UI.ViewModels
                     DownloadButtonEnabled = false;
                 }
             }
+        }
+
+        /// <summary>
+        /// Shows the spinner while the family's document list is fetched; the list stays disabled
+        /// for download until something is selected.
+        /// </summary>
+        public ReferenceDocumentsViewModel(FamilyItem family)
+        {
+            FamilyName = family.Name;
+            PanelImage = ResourcesManager.Icons.PanelImage;
+            LoadingSpinner = ResourcesManager.Icons.LoadingSpinner;
+            DownloadDocumentsCommand = new DelegateCommand<IClosable>(SelectSaveFolder);
+            ReferenceDocuments = new List<ReferenceDocumentItem>();
+            SelectedDocuments = new List<ReferenceDocumentItem>();
+            NoDocumentsAvailable = Visibility.Hidden;
+            ProgressCircleVisibility = Visibility.Hidden;
+            LoadingSpinnerVisibility = Visibility.Visible;
+            IsListBoxEnabled = true;
+
+            LoadReferenceDocuments(family);
+        }
+
+        /// <summary>
+        /// A family without a library entry or a failed request gives an empty list, shown as "no
+        /// documents".
+        /// </summary>
+        private async void LoadReferenceDocuments(FamilyItem family)
+        {
+            try
+            {
+                using (WebResponse response = await DataSource.GetReferenceDocuments(family))
+                {
+                    ReferenceDocuments = DataSource.ReadReferenceDocumentStream(response.GetResponseStream()).ToList();
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.LogException(e);
+            }
+
+            NoDocumentsAvailable = ReferenceDocuments.Count == 0 ? Visibility.Visible : Visibility.Hidden;
+            LoadingSpinnerVisibility = Visibility.Hidden;
         }
 
         #region "Commands"
