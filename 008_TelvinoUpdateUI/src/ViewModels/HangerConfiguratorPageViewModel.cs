@@ -30,7 +30,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using static Telvino.Update.SharedResources.ResourcesManager.Icons;
+using static Telvino.Update.SharedResources.Icons;
 using DuctCategory = Autodesk.Revit.DB.Category;
 using Parameter = Autodesk.Revit.DB.Parameter;
 using ConduitRun = Telvino.Update.UI.ViewModels.Utility.ConduitRun;
@@ -1810,7 +1810,7 @@ namespace Telvino.Update.UI.ViewModels
 			var channelSpan = GetMultiTierElementsSpan(heightGroups, out Curve middleCurve);
 
 			var parameters = new Dictionary<string, string>();
-			parameters.Add("channelSpan", UnitConversion.DoubleRoundToString(channelSpan));
+			parameters.Add("channelSpan", UnitConversion.FeetToInchString(channelSpan));
 			parameters.Add("rowsCount", rowsCount.ToString());
 
 			// Index 0 holds the leading 0, so channelPosition numbering starts from the first real
@@ -2036,6 +2036,7 @@ namespace Telvino.Update.UI.ViewModels
 		public void OpenHangerOptions(HangerItem hangerItem)
 		{
 			_hangerOptionsViewModel = new HangerSeriesOptionsViewModel();
+			SetDefaultHangerOptions();
 			optionsWindow = new HangerSeriesOptions();
 			optionsWindow.DataContext = _hangerOptionsViewModel;
 
