@@ -19,8 +19,24 @@ namespace Autodesk.Revit.Exceptions
         public ArgumentException(string message) : base(message) { }
     }
 
+    public class ArgumentsInconsistentException : ArgumentException
+    {
+        public ArgumentsInconsistentException(string message) : base(message) { }
+    }
+
+    public class FileArgumentException : ArgumentException
+    {
+        public FileArgumentException(string message) : base(message) { }
+    }
+
     public class InvalidOperationException : ApplicationException
     {
         public InvalidOperationException(string message) : base(message) { }
+    }
+
+    public class ModificationOutsideTransactionException : InvalidOperationException
+    {
+        public ModificationOutsideTransactionException()
+            : base("Attempt to modify the model outside of transaction.") { }
     }
 }
