@@ -30,20 +30,21 @@ namespace Autodesk.Revit.DB
         private FamilyManager _familyManager;
         private Family _ownerFamily;
 
-        [NonSerialized] private Application _application;
-        [NonSerialized] private Creation.Document _create;
-        [NonSerialized] private Transaction _transaction;
-        [NonSerialized] private TransactionGroup _group;
-        [NonSerialized] private List<Action> _undo;
-        [NonSerialized] private HashSet<long> _added;
-        [NonSerialized] private HashSet<long> _deleted;
-        [NonSerialized] private Dictionary<long, HashSet<long>> _modified;
-        [NonSerialized] private bool _isModified;
-        [NonSerialized] private bool _closed;
+        [Transient] private Application _application;
+        [Transient] private Creation.Document _create;
+        [Transient] private Transaction _transaction;
+        [Transient] private TransactionGroup _group;
+        [Transient] private List<Action> _undo;
+        [Transient] private HashSet<long> _added;
+        [Transient] private HashSet<long> _deleted;
+        [Transient] private Dictionary<long, HashSet<long>> _modified;
+        [Transient] private bool _isModified;
+        [Transient] private bool _closed;
 
         /// <summary>
-        /// Host side: a new, empty project or family document. A family document gets a family
-        /// manager with one type named after the document and an owner family of the category.
+        /// Host side: a new, empty project or family document, with one view. A family document
+        /// gets a family manager with one type named after the document and an owner family of the
+        /// category; a project document gets its project information.
         /// </summary>
         public Document(Application application, string title, bool isFamilyDocument = false,
                         BuiltInCategory familyCategory = BuiltInCategory.OST_GenericModel, DisplayUnit units = DisplayUnit.IMPERIAL)
@@ -57,6 +58,11 @@ namespace Autodesk.Revit.DB
                 _familyManager = new FamilyManager(this, title);
                 _ownerFamily = new Family(this, title, familyCategory);
             }
+            else
+            {
+                new ProjectInfo(this);
+            }
+            new View(this, "{3D}");
             Attach(application);
         }
 
@@ -81,6 +87,7 @@ namespace Autodesk.Revit.DB
         public FamilyManager FamilyManager => _familyManager;
         public Family OwnerFamily => _ownerFamily;
         public DisplayUnit DisplayUnitSystem => _displayUnitSystem;
+        public ProjectInfo ProjectInformation => _elements.Values.OfType<ProjectInfo>().FirstOrDefault();
         public View ActiveView => _elements.Values.OfType<View>().FirstOrDefault();
 
         internal string UniqueKey => _uniqueKey;
@@ -591,8 +598,13 @@ namespace Autodesk.Revit.DB
 
     /// <summary>
     /// The stand-in's document file: every field of the document's objects as JSON, references
-    /// kept. Fields marked [NonSerialized] (session state) are left out.
+    /// kept. Fields marked [Transient] (session state) are left out.
     /// </summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    internal sealed class TransientAttribute : Attribute
+    {
+    }
+
     internal static class DocumentFile
     {
         private static readonly JsonSerializerSettings Settings = new()
@@ -647,7 +659,7 @@ namespace Autodesk.Revit.DB
                 {
                     foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (field.Attributes.HasFlag(FieldAttributes.NotSerialized) || typeof(Delegate).IsAssignableFrom(field.FieldType))
+                        if (field.IsDefined(typeof(TransientAttribute)) || typeof(Delegate).IsAssignableFrom(field.FieldType))
                             continue;
                         JsonProperty property = CreateProperty(field, memberSerialization);
                         property.PropertyName = $"{t.Name}.{field.Name}";

@@ -53,6 +53,7 @@ namespace Autodesk.Revit.DB
         OST_CLines = -2000414,
         OST_Materials = -2000700,
         OST_Views = -2000279,
+        OST_ProjectInformation = -2003101,
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
@@ -81,6 +82,7 @@ namespace Autodesk.Revit.DB
             [BuiltInCategory.OST_CLines] = "Reference Planes",
             [BuiltInCategory.OST_Materials] = "Materials",
             [BuiltInCategory.OST_Views] = "Views",
+            [BuiltInCategory.OST_ProjectInformation] = "Project Information",
         };
 
         private BuiltInCategory _builtInCategory;
@@ -377,6 +379,25 @@ namespace Autodesk.Revit.DB
         }
 
         public Plane GetPlane() => Plane.CreateByNormalAndOrigin(_normal, _origin);
+    }
+
+    /// <summary>The project's information element; a project document has exactly one.</summary>
+    public class ProjectInfo : Element
+    {
+        private string _number = "Project Number";
+
+        internal ProjectInfo(Document document) : base(document, "Project Name", BuiltInCategory.OST_ProjectInformation) { }
+
+        public string Number
+        {
+            get => _number;
+            set
+            {
+                string old = _number;
+                Document.Change(this, null, () => _number = old);
+                _number = value;
+            }
+        }
     }
 
     public class Material : Element

@@ -53,7 +53,7 @@ namespace Telvino.Update.UI.Handlers
             {
                 Id = null,
                 Name = name,
-                FamilyType = FamilyType.UserDefined,
+                FamilyType = Models.FamilyType.UserDefined,
                 SystemType = _libraryName,
                 RfaFilePath = familyFileDestinationPath,
                 PreviewImagePath = previewImagePath,
@@ -82,7 +82,7 @@ namespace Telvino.Update.UI.Handlers
             {
                 Id = null,
                 Name = name,
-                FamilyType = FamilyType.UserDefined,
+                FamilyType = Models.FamilyType.UserDefined,
                 SystemType = _libraryName,
                 RfaFilePath = familyFileDestinationPath,
                 PreviewImagePath = previewImagePath,
