@@ -57,8 +57,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string Username => _loginUserId;
         public string VersionNumber => "2026";
         public string VersionName => "Autodesk Revit 2026";
-        public string VersionBuild => "26.0.0.0";
-        public string SubVersionNumber => "2026.0";
         public Creation.Application Create { get; }
         public string SharedParametersFilename { get; set; } = "";
 
@@ -190,22 +188,20 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _document;
         private readonly List<(ElementId Id, ChangeType Change)> _triggers;
-        private readonly ICollection<ElementId> _added, _modified, _deleted;
+        private readonly ICollection<ElementId> _added, _modified;
 
         internal UpdaterData(Document document, List<(ElementId, ChangeType)> triggers,
-                             ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted)
+                             ICollection<ElementId> added, ICollection<ElementId> modified)
         {
             _document = document;
             _triggers = triggers;
             _added = added;
             _modified = modified;
-            _deleted = deleted;
         }
 
         public Document GetDocument() => _document;
         public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
         public ICollection<ElementId> GetModifiedElementIds() => _modified.ToList();
-        public ICollection<ElementId> GetDeletedElementIds() => _deleted.ToList();
 
         public bool IsChangeTriggered(ElementId id, ChangeType type)
             => _triggers.Any(t => t.Id == id && t.Change.ChangeKind == type.ChangeKind && t.Change.ParameterId == type.ParameterId);
@@ -213,7 +209,7 @@ namespace Autodesk.Revit.DB
 
     /// <summary>
     /// The session's updaters and their triggers. When a transaction commits, each updater whose
-    /// triggers match an added, changed or deleted element runs once, inside that transaction.
+    /// triggers match an added or changed element runs once, inside that transaction.
     /// </summary>
     public static class UpdaterRegistry
     {
@@ -268,7 +264,7 @@ namespace Autodesk.Revit.DB
 
         private static Registration Find(UpdaterId id) => Registrations.FirstOrDefault(r => r.Updater.GetUpdaterId().Equals(id));
 
-        internal static void Run(Document document, HashSet<long> added, Dictionary<long, HashSet<long>> modified, HashSet<long> deleted)
+        internal static void Run(Document document, HashSet<long> added, Dictionary<long, HashSet<long>> modified)
         {
             List<Registration> registrations;
             lock (Registrations)
@@ -276,36 +272,27 @@ namespace Autodesk.Revit.DB
             // What the transaction changed before any updater ran decides which updaters run.
             var addedIds = added.ToList();
             var modifiedIds = modified.ToDictionary(m => m.Key, m => m.Value.ToList());
-            var deletedIds = deleted.ToList();
             foreach (Registration registration in registrations)
             {
                 var triggers = new List<(ElementId, ChangeType)>();
                 foreach (var (filter, change) in registration.Triggers)
                 {
-                    IEnumerable<long> candidates = change.ChangeKind switch
-                    {
-                        ChangeType.Kind.Addition => addedIds,
-                        ChangeType.Kind.Deletion => Enumerable.Empty<long>(),
-                        ChangeType.Kind.Geometry => modifiedIds.Where(m => m.Value.Contains(Document.GeometryChange)).Select(m => m.Key),
-                        ChangeType.Kind.Parameter => modifiedIds.Where(m => m.Value.Contains(change.ParameterId.Value)).Select(m => m.Key),
-                        _ => addedIds.Concat(modifiedIds.Keys)
-                    };
+                    IEnumerable<long> candidates = change.ChangeKind == ChangeType.Kind.Addition
+                        ? addedIds
+                        : modifiedIds.Where(m => m.Value.Contains(change.ParameterId.Value)).Select(m => m.Key);
                     foreach (long id in candidates)
                     {
                         Element element = document.GetElement(new ElementId(id));
                         if (element != null && filter.PassesFilter(element))
                             triggers.Add((element.Id, change));
                     }
-                    if (change.ChangeKind is ChangeType.Kind.Deletion or ChangeType.Kind.Any)
-                        triggers.AddRange(deletedIds.Select(id => (new ElementId(id), change)));
                 }
                 if (triggers.Count == 0)
                     continue;
                 var ids = triggers.Select(t => t.Item1).ToHashSet();
                 registration.Updater.Execute(new UpdaterData(document, triggers,
                     addedIds.Select(i => new ElementId(i)).Where(ids.Contains).ToList(),
-                    modifiedIds.Keys.Select(i => new ElementId(i)).Where(ids.Contains).ToList(),
-                    deletedIds.Select(i => new ElementId(i)).Where(ids.Contains).ToList()));
+                    modifiedIds.Keys.Select(i => new ElementId(i)).Where(ids.Contains).ToList()));
             }
         }
     }

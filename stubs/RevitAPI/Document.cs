@@ -18,7 +18,6 @@ namespace Autodesk.Revit.DB
 
     public class Document
     {
-        private string _uniqueKey = Guid.NewGuid().ToString("N").Substring(0, 8);
         private string _title;
         private string _pathName = "";
         private bool _isFamilyDocument;
@@ -36,7 +35,6 @@ namespace Autodesk.Revit.DB
         [Transient] private TransactionGroup _group;
         [Transient] private List<Action> _undo;
         [Transient] private HashSet<long> _added;
-        [Transient] private HashSet<long> _deleted;
         [Transient] private Dictionary<long, HashSet<long>> _modified;
         [Transient] private bool _isModified;
         [Transient] private bool _closed;
@@ -79,7 +77,6 @@ namespace Autodesk.Revit.DB
         public string PathName => _pathName;
         public bool IsFamilyDocument => _isFamilyDocument;
         public bool IsModifiable => _transaction != null;
-        public bool IsReadOnly => _closed;
         public bool IsModified => _isModified;
         public bool IsValidObject => !_closed;
         public Settings Settings => _settings;
@@ -90,13 +87,11 @@ namespace Autodesk.Revit.DB
         public ProjectInfo ProjectInformation => _elements.Values.OfType<ProjectInfo>().FirstOrDefault();
         public View ActiveView => _elements.Values.OfType<View>().FirstOrDefault();
 
-        internal string UniqueKey => _uniqueKey;
         internal IEnumerable<Element> Elements => _elements.Values;
 
         #region Elements
 
         public Element GetElement(ElementId id) => id is not null && _elements.TryGetValue(id.Value, out Element e) ? e : null;
-        public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
         public Element GetElement(Reference reference) => GetElement(reference?.ElementId);
 
         internal void AddElement(Element element)
@@ -125,8 +120,7 @@ namespace Autodesk.Revit.DB
                 _elements.Remove(id);
                 e.MarkDeleted(true);
                 _undo.Add(() => { _elements[id] = e; e.MarkDeleted(false); });
-                if (!_added.Remove(id))
-                    _deleted.Add(id);
+                _added.Remove(id);
                 _modified.Remove(id);
             }
             return deleted.Select(e => e.Id).ToList();
@@ -154,7 +148,7 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>Records a change of the element (or of the document when element is null).</summary>
-        internal void Change(Element element, ElementId parameterId, Action undo, bool geometry = false)
+        internal void Change(Element element, ElementId parameterId, Action undo)
         {
             RequireTransaction();
             _undo.Add(undo);
@@ -164,11 +158,7 @@ namespace Autodesk.Revit.DB
                 _modified[element.Id.Value] = parameters = new HashSet<long>();
             if (parameterId is not null)
                 parameters.Add(parameterId.Value);
-            if (geometry)
-                parameters.Add(GeometryChange);
         }
-
-        internal const long GeometryChange = long.MinValue;
 
         internal void BeginTransaction(Transaction transaction)
         {
@@ -179,13 +169,12 @@ namespace Autodesk.Revit.DB
             _transaction = transaction;
             _undo = new List<Action>();
             _added = new HashSet<long>();
-            _deleted = new HashSet<long>();
             _modified = new Dictionary<long, HashSet<long>>();
         }
 
         internal void CommitTransaction()
         {
-            UpdaterRegistry.Run(this, _added, _modified, _deleted);
+            UpdaterRegistry.Run(this, _added, _modified);
             _group?.Keep(_undo);
             _isModified = true;
             _transaction = null;
@@ -245,8 +234,6 @@ namespace Autodesk.Revit.DB
             _isModified = false;
         }
 
-        public bool Close() => Close(true);
-
         public bool Close(bool saveModified)
         {
             if (saveModified && _isModified && !string.IsNullOrEmpty(_pathName))
@@ -268,7 +255,6 @@ namespace Autodesk.Revit.DB
         internal Document Copy(Application application)
         {
             Document copy = DocumentFile.FromJson(DocumentFile.ToJson(this));
-            copy._uniqueKey = Guid.NewGuid().ToString("N").Substring(0, 8);
             copy.Attach(application);
             return copy;
         }
@@ -342,9 +328,7 @@ namespace Autodesk.Revit.DB
             _name = name;
         }
 
-        public bool IsValidObject => true;
         public string GetName() => _name;
-        public void SetName(string name) => _name = name;
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status != TransactionStatus.Uninitialized;
         public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
@@ -477,8 +461,6 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public FailureHandlingOptions SetClearAfterRollback(bool clear) => this;
-        public FailureHandlingOptions SetForcedModalHandling(bool forced) => this;
     }
 
     public class FailureMessageAccessor

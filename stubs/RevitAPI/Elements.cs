@@ -56,8 +56,6 @@ namespace Autodesk.Revit.DB
         OST_ProjectInformation = -2003101,
     }
 
-    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
-
     public class Category
     {
         private static readonly Dictionary<BuiltInCategory, string> Names = new()
@@ -99,8 +97,6 @@ namespace Autodesk.Revit.DB
         public string Name => _name;
         public ElementId Id => new(_builtInCategory);
         public BuiltInCategory BuiltInCategory => _builtInCategory;
-        public CategoryType CategoryType => _builtInCategory is BuiltInCategory.OST_Views or BuiltInCategory.OST_Materials
-            ? CategoryType.Internal : CategoryType.Model;
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
         public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories.get_Item((BuiltInCategory)categoryId.Value);
@@ -160,7 +156,6 @@ namespace Autodesk.Revit.DB
 
         public ElementId Id => _id;
         public Document Document => _document;
-        public string UniqueId => $"{_document.UniqueKey}-{_id.Value:x8}";
         public bool IsValidObject => !_deleted;
         public virtual Category Category => _category;
         public Location Location => _location;
@@ -250,9 +245,7 @@ namespace Autodesk.Revit.DB
         public IList<Parameter> GetOrderedParameters() => AllParameters().ToList();
         public Parameter get_Parameter(BuiltInParameter parameterId) => AllParameters().FirstOrDefault(p => p.BuiltIn == parameterId);
         public Parameter get_Parameter(Guid guid) => AllParameters().FirstOrDefault(p => p.IsShared && p.GUID == guid);
-        public Parameter get_Parameter(Definition definition) => AllParameters().FirstOrDefault(p => p.Definition.Matches(definition));
         public Parameter LookupParameter(string name) => AllParameters().FirstOrDefault(p => p.Definition.Name == name);
-        public IList<Parameter> GetParameters(string name) => AllParameters().Where(p => p.Definition.Name == name).ToList();
 
         #endregion
 
@@ -289,18 +282,14 @@ namespace Autodesk.Revit.DB
 
         internal virtual void OnDeleted() { }
 
-        public static ChangeType GetChangeTypeAny() => new(ChangeType.Kind.Any, null);
         public static ChangeType GetChangeTypeElementAddition() => new(ChangeType.Kind.Addition, null);
-        public static ChangeType GetChangeTypeElementDeletion() => new(ChangeType.Kind.Deletion, null);
-        public static ChangeType GetChangeTypeGeometry() => new(ChangeType.Kind.Geometry, null);
         public static ChangeType GetChangeTypeParameter(ElementId parameterId) => new(ChangeType.Kind.Parameter, parameterId);
-        public static ChangeType GetChangeTypeParameter(Parameter parameter) => new(ChangeType.Kind.Parameter, parameter.Id);
     }
 
-    /// <summary>What an updater trigger watches: any change, additions, deletions, geometry or one parameter.</summary>
+    /// <summary>What an updater trigger watches: added elements, or changes of one parameter.</summary>
     public class ChangeType
     {
-        internal enum Kind { Any, Addition, Deletion, Geometry, Parameter }
+        internal enum Kind { Addition, Parameter }
 
         internal ChangeType(Kind kind, ElementId parameterId)
         {
@@ -356,14 +345,7 @@ namespace Autodesk.Revit.DB
             _elevation = elevation;
         }
 
-        public static Level Create(Document document, double elevation)
-        {
-            document.RequireTransaction();
-            return new Level(document, $"Level {document.Elements.OfType<Level>().Count() + 1}", elevation);
-        }
-
         public double Elevation => _elevation;
-        public double ProjectElevation => _elevation;
     }
 
     public class ReferencePlane : Element
@@ -457,7 +439,7 @@ namespace Autodesk.Revit.DB
         {
             XYZ oldPoint = _point;
             double oldRotation = _rotation;
-            _owner.Document.Change(_owner, null, () => { _point = oldPoint; _rotation = oldRotation; }, geometry: true);
+            _owner.Document.Change(_owner, null, () => { _point = oldPoint; _rotation = oldRotation; });
             _point = transform.OfPoint(_point);
             XYZ x = transform.OfVector(XYZ.BasisX);
             _rotation = (_rotation + Math.Atan2(x.Y, x.X)) % (2 * Math.PI);
@@ -482,7 +464,7 @@ namespace Autodesk.Revit.DB
             set
             {
                 Curve old = _curve;
-                _owner.Document.Change(_owner, null, () => _curve = old, geometry: true);
+                _owner.Document.Change(_owner, null, () => _curve = old);
                 _curve = value;
             }
         }

@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
         public double X => _x;
         public double Y => _y;
         public double Z => _z;
-        public double this[int index] => index == 0 ? _x : index == 1 ? _y : _z;
 
         public double GetLength() => Math.Sqrt(_x * _x + _y * _y + _z * _z);
         public bool IsZeroLength() => GetLength() < 1e-9;
@@ -43,7 +42,6 @@ namespace Autodesk.Revit.DB
         public double DistanceTo(XYZ other) => (this - other).GetLength();
         public double DotProduct(XYZ other) => _x * other._x + _y * other._y + _z * other._z;
         public XYZ CrossProduct(XYZ o) => new(_y * o._z - _z * o._y, _z * o._x - _x * o._z, _x * o._y - _y * o._x);
-        public double TripleProduct(XYZ middle, XYZ right) => DotProduct(middle.CrossProduct(right));
 
         /// <summary>The angle between the vectors, from 0 to pi.</summary>
         public double AngleTo(XYZ other)
@@ -51,12 +49,6 @@ namespace Autodesk.Revit.DB
             double lengths = GetLength() * other.GetLength();
             if (lengths < 1e-12) return 0;
             return Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(other) / lengths)));
-        }
-
-        public double AngleOnPlaneTo(XYZ right, XYZ normal)
-        {
-            double angle = Math.Atan2(normal.DotProduct(CrossProduct(right)), DotProduct(right));
-            return angle < 0 ? angle + 2 * Math.PI : angle;
         }
 
         public bool IsAlmostEqualTo(XYZ other) => IsAlmostEqualTo(other, 1e-9);
@@ -79,20 +71,13 @@ namespace Autodesk.Revit.DB
     {
         private XYZ _origin = XYZ.Zero, _basisX = XYZ.BasisX, _basisY = XYZ.BasisY, _basisZ = XYZ.BasisZ;
 
-        public Transform(Transform source)
-        {
-            _origin = source._origin; _basisX = source._basisX; _basisY = source._basisY; _basisZ = source._basisZ;
-        }
-
         private Transform() { }
 
         public static Transform Identity => new();
-        public XYZ Origin { get => _origin; set => _origin = value; }
-        public XYZ BasisX { get => _basisX; set => _basisX = value; }
-        public XYZ BasisY { get => _basisY; set => _basisY = value; }
-        public XYZ BasisZ { get => _basisZ; set => _basisZ = value; }
-        public bool IsIdentity => OfPoint(XYZ.Zero).IsZeroLength() && OfVector(XYZ.BasisX).IsAlmostEqualTo(XYZ.BasisX)
-                                  && OfVector(XYZ.BasisY).IsAlmostEqualTo(XYZ.BasisY) && OfVector(XYZ.BasisZ).IsAlmostEqualTo(XYZ.BasisZ);
+        public XYZ Origin => _origin;
+        public XYZ BasisX => _basisX;
+        public XYZ BasisY => _basisY;
+        public XYZ BasisZ => _basisZ;
 
         public static Transform CreateTranslation(XYZ vector) => new() { _origin = vector };
 
@@ -111,32 +96,6 @@ namespace Autodesk.Revit.DB
         public XYZ OfVector(XYZ v) => _basisX * v.X + _basisY * v.Y + _basisZ * v.Z;
         public XYZ OfPoint(XYZ p) => _origin + OfVector(p);
 
-        public Transform Multiply(Transform right) => new()
-        {
-            _origin = OfPoint(right._origin),
-            _basisX = OfVector(right._basisX),
-            _basisY = OfVector(right._basisY),
-            _basisZ = OfVector(right._basisZ)
-        };
-
-        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
-
-        public Transform Inverse
-        {
-            get
-            {
-                // The bases are orthonormal for every transform the add-in builds, so the inverse
-                // is the transposed rotation.
-                var inverse = new Transform
-                {
-                    _basisX = new XYZ(_basisX.X, _basisY.X, _basisZ.X),
-                    _basisY = new XYZ(_basisX.Y, _basisY.Y, _basisZ.Y),
-                    _basisZ = new XYZ(_basisX.Z, _basisY.Z, _basisZ.Z)
-                };
-                inverse._origin = -inverse.OfVector(_origin);
-                return inverse;
-            }
-        }
     }
 
     public abstract class GeometryObject
@@ -175,8 +134,6 @@ namespace Autodesk.Revit.DB
             => GetEndParameter(0) + normalizedParameter * (GetEndParameter(1) - GetEndParameter(0));
 
         public double Distance(XYZ point) => Project(point).Distance;
-
-        public Curve Clone() => CreateTransformed(Transform.Identity);
     }
 
     /// <summary>
@@ -263,7 +220,6 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public class CurveLoop : IEnumerable<Curve>
@@ -277,8 +233,6 @@ namespace Autodesk.Revit.DB
             return loop;
         }
 
-        public void Append(Curve curve) => _curves.Add(curve);
-        public int NumberOfCurves() => _curves.Count;
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -290,8 +244,6 @@ namespace Autodesk.Revit.DB
     public class Solid : GeometryObject
     {
         internal List<XYZ> Points { get; } = new();
-
-        public double Volume { get; internal set; }
 
         public BoundingBoxXYZ GetBoundingBox() => new()
         {
@@ -311,8 +263,6 @@ namespace Autodesk.Revit.DB
                 solid.Points.Add(point);
                 solid.Points.Add(point + offset);
             }
-            BoundingBoxXYZ box = solid.GetBoundingBox();
-            solid.Volume = (box.Max.X - box.Min.X) * (box.Max.Y - box.Min.Y) * (box.Max.Z - box.Min.Z);
             return solid;
         }
     }
@@ -321,7 +271,7 @@ namespace Autodesk.Revit.DB
     {
         public static Solid CreateTransformed(Solid solid, Transform transform)
         {
-            var transformed = new Solid { Volume = solid.Volume };
+            var transformed = new Solid();
             transformed.Points.AddRange(solid.Points.Select(transform.OfPoint));
             return transformed;
         }

@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
     {
         XYZ Origin { get; }
         ConnectorSet AllRefs { get; }
-        Transform CoordinateSystem { get; }
     }
 
     /// <summary>
@@ -42,7 +41,6 @@ namespace Autodesk.Revit.DB
         public ConnectorType ConnectorType => ConnectorType.End;
         public bool IsConnected => _refs.Count > 0;
         public ConnectorSet AllRefs => new(_refs);
-        public ConnectorManager ConnectorManager => (_owner as MEPCurve)?.ConnectorManager ?? (_owner as FamilyInstance)?.MEPModel.ConnectorManager;
 
         public XYZ Origin
         {
@@ -51,24 +49,6 @@ namespace Autodesk.Revit.DB
                 if (_owner.Location is LocationCurve curve)
                     return curve.Curve.GetEndPoint(_id);
                 return ((LocationPoint)_owner.Location).Point + _offset;
-            }
-        }
-
-        /// <summary>Z points out of the element: backwards at a curve's start, forwards at its end.</summary>
-        public Transform CoordinateSystem
-        {
-            get
-            {
-                XYZ z = _owner.Location is LocationCurve { Curve: Line line } ? (_id == 0 ? -line.Direction : line.Direction) : _offset.Normalize();
-                Transform t = Transform.CreateTranslation(Origin);
-                if (!z.IsZeroLength() && !z.IsAlmostEqualTo(XYZ.BasisZ))
-                {
-                    XYZ x = Math.Abs(z.Z) > 0.9 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(z).Normalize();
-                    t.BasisZ = z;
-                    t.BasisX = x;
-                    t.BasisY = z.CrossProduct(x);
-                }
-                return t;
             }
         }
 
@@ -209,7 +189,7 @@ namespace Autodesk.Revit.DB
             set
             {
                 double old = Resize(_round, _diameter);
-                Document.Change(this, null, () => _diameter = old, geometry: true);
+                Document.Change(this, null, () => _diameter = old);
                 _diameter = value;
             }
         }
@@ -220,7 +200,7 @@ namespace Autodesk.Revit.DB
             set
             {
                 double old = Resize(!_round, _width);
-                Document.Change(this, null, () => _width = old, geometry: true);
+                Document.Change(this, null, () => _width = old);
                 _width = value;
             }
         }
@@ -231,7 +211,7 @@ namespace Autodesk.Revit.DB
             set
             {
                 double old = Resize(!_round, _height);
-                Document.Change(this, null, () => _height = old, geometry: true);
+                Document.Change(this, null, () => _height = old);
                 _height = value;
             }
         }

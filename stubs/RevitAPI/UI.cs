@@ -118,7 +118,6 @@ namespace Autodesk.Revit.UI
         internal ExternalCommandData(UIApplication application) => Application = application;
 
         public UIApplication Application { get; }
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
         public View View => Application.ActiveUIDocument?.ActiveView;
     }
 
@@ -463,7 +462,6 @@ namespace Autodesk.Revit.UI
         public static class BuiltInDockablePanes
         {
             public static DockablePaneId PropertiesPalette { get; } = new(new Guid("B50F9A33-3F4C-4A3D-9C1B-1F2D3E4A5B60"));
-            public static DockablePaneId ProjectBrowser { get; } = new(new Guid("B50F9A33-3F4C-4A3D-9C1B-1F2D3E4A5B61"));
         }
     }
 
