@@ -4,7 +4,6 @@ using Telvino.Update.Activation;
 using Telvino.Update.Activation.Utility.Encryption;
 using Telvino.Update.MessageAndLoggingServices.Logging;
 using Xunit;
-using RevitApplication = Autodesk.Revit.ApplicationServices.Application;
 
 namespace Telvino.Tests.Activation;
 
@@ -38,7 +37,7 @@ public class AuthorizationTests : IDisposable
 
     private Task<(bool IsActive, bool IsFileVerificationComplete)> Verify(string loginUserId, bool cleanStart = false)
     {
-        _authorization.AuthorizationSetUp(new RevitApplication { LoginUserId = loginUserId });
+        _authorization.AuthorizationSetUp(new Autodesk.Revit.StandIn.Host(loginUserId).Application);
         return _authorization.VerifyActivation(cleanStart);
     }
 
