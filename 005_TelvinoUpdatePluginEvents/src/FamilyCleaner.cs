@@ -119,7 +119,7 @@ namespace Telvino.Update.Plugin.Events
 
         private static bool IsKept(FamilyParameter parameter)
         {
-            return parameter.Id.Value < 0
+            return (parameter.Definition as InternalDefinition)?.BuiltInParameter is not (null or BuiltInParameter.INVALID)
                 || parameter.IsShared
                 || parameter.AssociatedParameters.Size > 0
                 || GroupTypeId.Data.Equals(parameter.Definition.GetGroupTypeId());

@@ -114,9 +114,12 @@ namespace Autodesk.Revit.DB
             _dataType = dataType;
         }
 
+        private ForgeTypeId _groupTypeId;
+
         public string Name => _name;
         public ForgeTypeId GetDataType() => _dataType;
-        public virtual ForgeTypeId GetGroupTypeId() => GroupTypeId.Data;
+        public virtual ForgeTypeId GetGroupTypeId() => _groupTypeId ?? GroupTypeId.Data;
+        internal void SetGroupTypeId(ForgeTypeId groupTypeId) => _groupTypeId = groupTypeId;
 
         internal abstract bool Matches(Definition other);
     }

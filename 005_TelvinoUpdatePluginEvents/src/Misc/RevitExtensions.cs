@@ -4,7 +4,6 @@ using Autodesk.Revit.UI;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Telvino.Update.Activation;
 using Telvino.Update.Plugin.Events;
 using Telvino.Update.SharedResources;
 using Telvino.Update.UI.Models;
@@ -26,7 +25,7 @@ namespace Telvino.Update.Plugin.Misc
         /// Returns the type to place or swap to: the item's type of its family (the type named
         /// after the family, else the first, when the item names none). When the project lacks
         /// it, the family file is loaded first: the item's own file for a user family, else the
-        /// downloaded copy in the family storage of the current region. Null if it still lacks it.
+        /// downloaded copy in the family storage of the current region.
         /// </summary>
         public static ElementType GetElementType(this UIApplication app, FamilyItem familyItem)
         {
@@ -39,24 +38,12 @@ namespace Telvino.Update.Plugin.Misc
 
             var path = File.Exists(familyItem.RfaFilePath)
                 ? familyItem.RfaFilePath
-                : Path.Combine(ResourcesManager.FamilyStorageFolderPath(Authorization.CurrentRegion), Path.GetFileName(familyItem.RfaFilePath));
-            if (!File.Exists(path))
-            {
-                return null;
-            }
+                : Path.Combine(ResourcesManager.FamilyStorageFolderPath(/*TEMP*/"US"), Path.GetFileName(familyItem.RfaFilePath));
 
             using (var t = new Transaction(document, "Load Family"))
             {
                 t.Start();
-                // A type catalog entry loads only its own type.
-                if (familyItem.DiameterType is null)
-                {
-                    document.LoadFamily(path, new OverwriteFamilyLoadOptions(), out _);
-                }
-                else
-                {
-                    document.LoadFamilySymbol(path, familyItem.DiameterType, new OverwriteFamilyLoadOptions(), out _);
-                }
+                document.LoadFamily(path, new OverwriteFamilyLoadOptions(), out _);
                 t.Commit();
             }
             return FindElementType(document, familyItem);

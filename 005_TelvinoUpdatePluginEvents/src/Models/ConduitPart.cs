@@ -55,8 +55,8 @@ namespace Telvino.Update.Plugin.Events.Models
         public bool IsCuttable() => _breaks.Count > 0;
 
         /// <summary>
-        /// Copies the conduit once per section, each copy cut down to its stretch, in order from
-        /// the start. The conduit itself is left for the caller to delete.
+        /// Makes one conduit of the same type, level and diameter per section, in order from the
+        /// start. The conduit itself is left for the caller to delete.
         /// </summary>
         public Conduit[] BuildConduitSections()
         {
@@ -71,9 +71,8 @@ namespace Telvino.Update.Plugin.Events.Models
             var sections = new List<Conduit>();
             for (int i = 0; i < bounds.Count - 1; i++)
             {
-                var copyId = ElementTransformUtils.CopyElement(document, _conduit.Id, XYZ.Zero).First();
-                var section = (Conduit)document.GetElement(copyId);
-                ((LocationCurve)section.Location).Curve = Line.CreateBound(start + bounds[i] * direction, start + bounds[i + 1] * direction);
+                var section = Conduit.Create(document, _conduit.GetTypeId(), start + bounds[i] * direction, start + bounds[i + 1] * direction, _conduit.LevelId);
+                section.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).Set(_conduit.Diameter);
                 sections.Add(section);
             }
             return sections.ToArray();
