@@ -199,7 +199,7 @@ namespace Telvino.Update.UI.ViewModels
         /// </summary>
         private void PlaceOrSwapFamily(FamilyItem family)
         {
-            UIDocument uidoc = AddinDataProperties.GetAddinDataProperties().uiapp?.ActiveUIDocument;
+            UIDocument uidoc = AddinDataProperties.GetAddinDataProperties()?.uiapp?.ActiveUIDocument;
             if (family == null || uidoc == null)
                 return;
 
