@@ -2,6 +2,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.Exceptions;
 using Telvino.Update.UI.Models;
+using Telvino.Update.Plugin.Events.Models;
+using Telvino.Update.Plugin.Misc;
 using System;
 using System.Collections.Generic;
 using System.Linq;
