@@ -43,7 +43,7 @@ namespace Autodesk.Revit.ApplicationServices
         private static string _loginUserId = "";
         private readonly List<Document> _documents = new();
 
-        internal Application()
+        public Application()
         {
             Create = new Creation.Application();
         }
@@ -53,7 +53,11 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal static void SetLogin(string userId) => _loginUserId = userId ?? "";
 
-        public string LoginUserId => _loginUserId;
+        public string LoginUserId
+        {
+            get => _loginUserId;
+            set => SetLogin(value);
+        }
         public string Username => _loginUserId;
         public string VersionNumber => "2026";
         public string VersionName => "Autodesk Revit 2026";
