@@ -235,7 +235,7 @@ namespace Telvino.Update.UI.ViewModels
             ProgressCircleVisibility = Visibility.Visible;
             LoadingSpinnerVisibility = Visibility.Visible;
             DownloadProgress = 0;
-            Progress<int> downloadProgress;
+            IProgress<int> downloadProgress;
 
             // Created on the UI thread, so the callback posts back to that thread and can update
             // bound properties.
