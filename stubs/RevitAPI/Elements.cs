@@ -53,9 +53,8 @@ namespace Autodesk.Revit.DB
         OST_CLines = -2000414,
         OST_Materials = -2000700,
         OST_Views = -2000279,
+        OST_ProjectInformation = -2003101,
     }
-
-    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
     public class Category
     {
@@ -81,6 +80,7 @@ namespace Autodesk.Revit.DB
             [BuiltInCategory.OST_CLines] = "Reference Planes",
             [BuiltInCategory.OST_Materials] = "Materials",
             [BuiltInCategory.OST_Views] = "Views",
+            [BuiltInCategory.OST_ProjectInformation] = "Project Information",
         };
 
         private BuiltInCategory _builtInCategory;
@@ -97,8 +97,6 @@ namespace Autodesk.Revit.DB
         public string Name => _name;
         public ElementId Id => new(_builtInCategory);
         public BuiltInCategory BuiltInCategory => _builtInCategory;
-        public CategoryType CategoryType => _builtInCategory is BuiltInCategory.OST_Views or BuiltInCategory.OST_Materials
-            ? CategoryType.Internal : CategoryType.Model;
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
         public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories.get_Item((BuiltInCategory)categoryId.Value);
@@ -158,7 +156,6 @@ namespace Autodesk.Revit.DB
 
         public ElementId Id => _id;
         public Document Document => _document;
-        public string UniqueId => $"{_document.UniqueKey}-{_id.Value:x8}";
         public bool IsValidObject => !_deleted;
         public virtual Category Category => _category;
         public Location Location => _location;
@@ -248,9 +245,7 @@ namespace Autodesk.Revit.DB
         public IList<Parameter> GetOrderedParameters() => AllParameters().ToList();
         public Parameter get_Parameter(BuiltInParameter parameterId) => AllParameters().FirstOrDefault(p => p.BuiltIn == parameterId);
         public Parameter get_Parameter(Guid guid) => AllParameters().FirstOrDefault(p => p.IsShared && p.GUID == guid);
-        public Parameter get_Parameter(Definition definition) => AllParameters().FirstOrDefault(p => p.Definition.Matches(definition));
         public Parameter LookupParameter(string name) => AllParameters().FirstOrDefault(p => p.Definition.Name == name);
-        public IList<Parameter> GetParameters(string name) => AllParameters().Where(p => p.Definition.Name == name).ToList();
 
         #endregion
 
@@ -287,18 +282,14 @@ namespace Autodesk.Revit.DB
 
         internal virtual void OnDeleted() { }
 
-        public static ChangeType GetChangeTypeAny() => new(ChangeType.Kind.Any, null);
         public static ChangeType GetChangeTypeElementAddition() => new(ChangeType.Kind.Addition, null);
-        public static ChangeType GetChangeTypeElementDeletion() => new(ChangeType.Kind.Deletion, null);
-        public static ChangeType GetChangeTypeGeometry() => new(ChangeType.Kind.Geometry, null);
         public static ChangeType GetChangeTypeParameter(ElementId parameterId) => new(ChangeType.Kind.Parameter, parameterId);
-        public static ChangeType GetChangeTypeParameter(Parameter parameter) => new(ChangeType.Kind.Parameter, parameter.Id);
     }
 
-    /// <summary>What an updater trigger watches: any change, additions, deletions, geometry or one parameter.</summary>
+    /// <summary>What an updater trigger watches: added elements, or changes of one parameter.</summary>
     public class ChangeType
     {
-        internal enum Kind { Any, Addition, Deletion, Geometry, Parameter }
+        internal enum Kind { Addition, Parameter }
 
         internal ChangeType(Kind kind, ElementId parameterId)
         {
@@ -354,14 +345,7 @@ namespace Autodesk.Revit.DB
             _elevation = elevation;
         }
 
-        public static Level Create(Document document, double elevation)
-        {
-            document.RequireTransaction();
-            return new Level(document, $"Level {document.Elements.OfType<Level>().Count() + 1}", elevation);
-        }
-
         public double Elevation => _elevation;
-        public double ProjectElevation => _elevation;
     }
 
     public class ReferencePlane : Element
@@ -377,6 +361,25 @@ namespace Autodesk.Revit.DB
         }
 
         public Plane GetPlane() => Plane.CreateByNormalAndOrigin(_normal, _origin);
+    }
+
+    /// <summary>The project's information element; a project document has exactly one.</summary>
+    public class ProjectInfo : Element
+    {
+        private string _number = "Project Number";
+
+        internal ProjectInfo(Document document) : base(document, "Project Name", BuiltInCategory.OST_ProjectInformation) { }
+
+        public string Number
+        {
+            get => _number;
+            set
+            {
+                string old = _number;
+                Document.Change(this, null, () => _number = old);
+                _number = value;
+            }
+        }
     }
 
     public class Material : Element
@@ -436,7 +439,7 @@ namespace Autodesk.Revit.DB
         {
             XYZ oldPoint = _point;
             double oldRotation = _rotation;
-            _owner.Document.Change(_owner, null, () => { _point = oldPoint; _rotation = oldRotation; }, geometry: true);
+            _owner.Document.Change(_owner, null, () => { _point = oldPoint; _rotation = oldRotation; });
             _point = transform.OfPoint(_point);
             XYZ x = transform.OfVector(XYZ.BasisX);
             _rotation = (_rotation + Math.Atan2(x.Y, x.X)) % (2 * Math.PI);
@@ -461,7 +464,7 @@ namespace Autodesk.Revit.DB
             set
             {
                 Curve old = _curve;
-                _owner.Document.Change(_owner, null, () => _curve = old, geometry: true);
+                _owner.Document.Change(_owner, null, () => _curve = old);
                 _curve = value;
             }
         }
