@@ -12,7 +12,7 @@ namespace GemBox.Spreadsheet
         /// <summary>
         /// The key is kept as given. The stand-in has no row limit for any key.
         /// </summary>
-        public static string LicenseKey { get; private set; }
+        internal static string LicenseKey { get; private set; }
 
         public static void SetLicense(string serialKey)
         {
