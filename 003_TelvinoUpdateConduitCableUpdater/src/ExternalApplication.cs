@@ -11,6 +11,7 @@ using Telvino.Update.MessageAndLoggingServices.Utility;
 using Telvino.Update.Plugin.Models;
 using Telvino.Update.SharedResource;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Linq;
 using Telvino.Update.SharedResources;
@@ -210,6 +211,71 @@ namespace Telvino.Update.ConduitCableUpdater
         public string GetUpdaterName()
         {
             return "Conduit Updater";
+        }
+
+        //Sets Part Number and Trade Size on added and changed conduit from the trade data of its type
+        public void Execute(UpdaterData data)
+        {
+            try
+            {
+                var document = data.GetDocument();
+                var schema = Schema.Lookup(new Guid(ExtensibleStorage.SchemaGuid));
+
+                foreach (var id in data.GetAddedElementIds().Concat(data.GetModifiedElementIds()))
+                {
+                    if (document.GetElement(id) is not Conduit conduit)
+                        continue;
+
+                    // The size whose trade size matches the conduit diameter (feet, as inches)
+                    // gives both values; a conduit without a matching size gets the undefined value.
+                    var size = GetTrade(document, conduit, schema)?.Sizes?.FirstOrDefault(s => Math.Abs(s.Size - conduit.Diameter * 12) < 1e-6);
+
+                    conduit.get_Parameter(SharedParameters.PartNumberGuid)?.Set(size?.Code ?? SharedParameters.UndefinedValue);
+                    conduit.get_Parameter(SharedParameters.TradeSizeGuid)?.Set(size?.ToString() ?? SharedParameters.UndefinedValue);
+                }
+            }
+            catch (Exception exception)
+            {
+                Logger.LogException(exception);
+            }
+        }
+
+        //Reads the trade stored on the conduit type in the trade data field of the schema
+        private static ElectricalTradeBase GetTrade(Document document, Conduit conduit, Schema schema)
+        {
+            if (schema is null || document.GetElement(conduit.GetTypeId()) is not ElementType type)
+                return null;
+
+            var entity = type.GetEntity(schema);
+            if (entity is null || !entity.IsValid())
+                return null;
+
+            var tradeData = entity.Get<string>(ExtensibleStorage.TradeDataFieldName);
+            if (string.IsNullOrEmpty(tradeData))
+                return null;
+
+            return JsonConvert.DeserializeObject<ElectricalTradeBase>(tradeData, new TradeSizeConverter());
+        }
+    }
+
+    //Reads a trade size as a cable size when it carries a trade size label, else as a conduit size
+    internal class TradeSizeConverter : JsonConverter<TradeSizeBase>
+    {
+        public override bool CanWrite => false;
+
+        public override TradeSizeBase ReadJson(JsonReader reader, Type objectType, TradeSizeBase existingValue, bool hasExistingValue, JsonSerializer serializer)
+        {
+            var size = JObject.Load(reader);
+            var tradeSize = size.Value<string>("TradeSize");
+
+            return tradeSize is null
+                ? new ConduitSize(size.Value<string>("Code"), size.Value<double>("Size"))
+                : new CableSize(size.Value<string>("Code"), size.Value<double>("Size"), tradeSize);
+        }
+
+        public override void WriteJson(JsonWriter writer, TradeSizeBase value, JsonSerializer serializer)
+        {
+            throw new NotSupportedException();
         }
     }
 
