@@ -66,8 +66,14 @@ namespace Telvino.Update.Plugin
             RibbonData ribbonData = ResourcesManager.RibbonData;
 
             application.CreateRibbonTab(ribbonData.RibbonTabName);
-            RibbonPanel panel = application.CreateRibbonPanel(ribbonData.RibbonTabName, ribbonData.RibbonPanelName);
+            AddPushButtons(application.CreateRibbonPanel(ribbonData.RibbonTabName, ribbonData.RibbonPanelName), ribbonData);
+        }
 
+        /// <summary>
+        /// The images are WPF bitmaps made from System.Drawing ones, which need Windows.
+        /// </summary>
+        private static void AddPushButtons(RibbonPanel panel, RibbonData ribbonData)
+        {
             AddPushButton<HangerPanelCommand>(panel, ribbonData.PushButtonDataNamePanel, ribbonData.PushButtonDataTextPanel,
                 ribbonData.PushButtonToolTipPanel, ResourcesManager.Icons.PanelImage);
             AddPushButton<ActivateCommand>(panel, ribbonData.PushButtonDataNameActivate, ribbonData.PushButtonDataTextActivate,

@@ -39,6 +39,7 @@ namespace RevitHost
                 }
             }
             host.Initialized();
+            PrintRibbon(host);
 
             var project = JObject.Parse(File.ReadAllText(input));
             var document = BuildDocument(host, project);
@@ -138,6 +139,17 @@ namespace RevitHost
         }
 
         private static XYZ Point(JToken point) => new((double)point[0], (double)point[1], (double)point[2]);
+
+        /// <summary>What the add-ins' starts put on the ribbon and among the dockable panes.</summary>
+        private static void PrintRibbon(Host host)
+        {
+            Console.WriteLine($"Ribbon tabs: {string.Join(", ", host.RibbonTabs)}");
+            foreach (var panel in host.RibbonPanels)
+            {
+                Console.WriteLine($"  Panel {panel.Name}: {string.Join(", ", panel.GetItems().Select(i => i.ItemText))}");
+            }
+            Console.WriteLine($"Dockable panes: {string.Join(", ", host.DockablePanes.Select(p => p.GetTitle()))}");
+        }
 
         private static void PrintSharedParameterFile(Host host)
         {

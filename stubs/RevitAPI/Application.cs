@@ -59,6 +59,7 @@ namespace Autodesk.Revit.ApplicationServices
             set => SetLogin(value);
         }
         public string Username => _loginUserId;
+        internal UI.UIApplication Session { get; set; }
         public string VersionNumber => "2026";
         public string VersionName => "Autodesk Revit 2026";
         public Creation.Application Create { get; }

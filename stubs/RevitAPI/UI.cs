@@ -151,17 +151,27 @@ namespace Autodesk.Revit.UI
     {
         private readonly Dictionary<Document, UIDocument> _uiDocuments = new();
         private Document _active;
+        private readonly UIApplication _session;
 
         internal UIApplication(Application application, UIControlledApplication ui)
         {
             Application = application;
             ControlledUI = ui;
+            application.Session = this;
+        }
+
+        /// <summary>Another handle on the running session (its active document and panes).</summary>
+        public UIApplication(Application application)
+        {
+            _session = application.Session;
+            Application = application;
+            ControlledUI = _session.ControlledUI;
         }
 
         public Application Application { get; }
         internal UIControlledApplication ControlledUI { get; }
 
-        public UIDocument ActiveUIDocument => _active is null || !_active.IsValidObject ? null : UIDocumentOf(_active);
+        public UIDocument ActiveUIDocument => _session is not null ? _session.ActiveUIDocument : _active is null || !_active.IsValidObject ? null : UIDocumentOf(_active);
 
         public event EventHandler<IdlingEventArgs> Idling;
 
