@@ -8,7 +8,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Telvino.Update.Activation;
