@@ -11,6 +11,9 @@ using System.Diagnostics;
 using Telvino.Update.SharedResources;
 using System.Threading.Tasks;
 using System;
+using System.Net;
+using Telvino.Update.MessageAndLoggingServices.Logging;
+using Telvino.Update.UI.Data;
 
 namespace Telvino.Update.UI.ViewModels
 {
@@ -115,6 +118,48 @@ namespace Telvino.Update.UI.ViewModels
             }
         }
 
+        /// <summary>
+        /// Shows the spinner while the family's document list is fetched; the list stays disabled
+        /// for download until something is selected.
+        /// </summary>
+        public ReferenceDocumentsViewModel(FamilyItem family)
+        {
+            FamilyName = family.Name;
+            PanelImage = ResourcesManager.Icons.PanelImage;
+            LoadingSpinner = ResourcesManager.Icons.LoadingSpinner;
+            DownloadDocumentsCommand = new DelegateCommand<IClosable>(SelectSaveFolder);
+            ReferenceDocuments = new List<ReferenceDocumentItem>();
+            SelectedDocuments = new List<ReferenceDocumentItem>();
+            NoDocumentsAvailable = Visibility.Hidden;
+            ProgressCircleVisibility = Visibility.Hidden;
+            LoadingSpinnerVisibility = Visibility.Visible;
+            IsListBoxEnabled = true;
+
+            LoadReferenceDocuments(family);
+        }
+
+        /// <summary>
+        /// A family without a library entry or a failed request gives an empty list, shown as "no
+        /// documents".
+        /// </summary>
+        private async void LoadReferenceDocuments(FamilyItem family)
+        {
+            try
+            {
+                using (WebResponse response = await DataSource.GetReferenceDocuments(family))
+                {
+                    ReferenceDocuments = DataSource.ReadReferenceDocumentStream(response.GetResponseStream()).ToList();
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.LogException(e);
+            }
+
+            NoDocumentsAvailable = ReferenceDocuments.Count == 0 ? Visibility.Visible : Visibility.Hidden;
+            LoadingSpinnerVisibility = Visibility.Hidden;
+        }
+
         #region "Commands"
         /// <summary>
         /// Lets the user pick a folder and downloads the selected documents into it.
@@ -190,7 +235,7 @@ namespace Telvino.Update.UI.ViewModels
             ProgressCircleVisibility = Visibility.Visible;
             LoadingSpinnerVisibility = Visibility.Visible;
             DownloadProgress = 0;
-            Progress<int> downloadProgress;
+            IProgress<int> downloadProgress;
 
             // Created on the UI thread, so the callback posts back to that thread and can update
             // bound properties.
