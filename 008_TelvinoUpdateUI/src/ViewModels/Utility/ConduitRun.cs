@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 
@@ -40,6 +41,23 @@ public class ConduitRun
         OrderedConduits = conduits;
         // Index matches each element's position in OrderedConduits, starting at 0.
         SetIndices();
+    }
+
+    /// <summary>
+    /// Runs holding the same conduits are the same run, whichever end they were walked from.
+    /// </summary>
+    public override bool Equals(object obj)
+    {
+        if (obj is not ConduitRun other || OrderedConduits == null || other.OrderedConduits == null)
+            return ReferenceEquals(this, obj);
+
+        return OrderedConduits.Select(c => c.Conduit.Id.Value).ToHashSet()
+            .SetEquals(other.OrderedConduits.Select(c => c.Conduit.Id.Value));
+    }
+
+    public override int GetHashCode()
+    {
+        return OrderedConduits?.Aggregate(0L, (hash, c) => hash ^ c.Conduit.Id.Value).GetHashCode() ?? 0;
     }
 
     private void SetIndices()
