@@ -107,14 +107,13 @@ namespace Autodesk.Revit.DB
     {
         private string _name;
         private ForgeTypeId _dataType;
+        private ForgeTypeId _groupTypeId;
 
         protected Definition(string name, ForgeTypeId dataType)
         {
             _name = name;
             _dataType = dataType;
         }
-
-        private ForgeTypeId _groupTypeId;
 
         public string Name => _name;
         public ForgeTypeId GetDataType() => _dataType;
