@@ -107,6 +107,7 @@ namespace Autodesk.Revit.DB
     {
         private string _name;
         private ForgeTypeId _dataType;
+        private ForgeTypeId _groupTypeId;
 
         protected Definition(string name, ForgeTypeId dataType)
         {
@@ -116,7 +117,8 @@ namespace Autodesk.Revit.DB
 
         public string Name => _name;
         public ForgeTypeId GetDataType() => _dataType;
-        public virtual ForgeTypeId GetGroupTypeId() => GroupTypeId.Data;
+        public virtual ForgeTypeId GetGroupTypeId() => _groupTypeId ?? GroupTypeId.Data;
+        internal void SetGroupTypeId(ForgeTypeId groupTypeId) => _groupTypeId = groupTypeId;
 
         internal abstract bool Matches(Definition other);
     }
