@@ -15,7 +15,7 @@ using System.Xml.Linq;
 namespace RevitHost
 {
     /// <summary>
-    /// The start: plays Revit's part for the add-ins and no more. It starts every application
+    /// The start: plays Revit's part for the add-ins and no more. It starts the web API stand-in and every application
     /// named by the .addin manifests beside it, opens a project document built from the input
     /// file (default: sample-project.json), changes conduit diameters in a transaction, idles,
     /// prints what the add-ins did and shuts down.
@@ -28,6 +28,9 @@ namespace RevitHost
             // The user's application data folder, where add-ins keep their files, exists wherever
             // Revit runs; on a fresh Linux account it may not.
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+            // The maker's web API, which the toolbar's activation check asks, is stood in for on this machine.
+            using var api = new TelvinoApi.ApiServer(Path.Combine(AppContext.BaseDirectory, "TelvinoApiData"));
+            api.Start();
             var host = new Host();
 
             Console.WriteLine("Add-ins");
