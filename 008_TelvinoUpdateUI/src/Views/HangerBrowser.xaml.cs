@@ -64,8 +64,9 @@ public partial class HangerBrowser : Window
             var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(UIResources.TelvinoPath, "WebView2"));
             await Browser.EnsureCoreWebView2Async(environment);
 
-            Browser.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
-            if (!string.IsNullOrEmpty(_pdfFilePath))
+            if (string.IsNullOrEmpty(_pdfFilePath))
+                Browser.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
+            else
                 Browser.CoreWebView2.DownloadStarting += CoreWebView2_DownloadStarting;
 
             Browser.CoreWebView2.Navigate(_url);
