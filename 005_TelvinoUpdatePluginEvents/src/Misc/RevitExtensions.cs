@@ -4,6 +4,7 @@ using Autodesk.Revit.UI;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Telvino.Update.Activation;
 using Telvino.Update.Plugin.Events;
 using Telvino.Update.SharedResources;
 using Telvino.Update.UI.Models;
@@ -38,7 +39,7 @@ namespace Telvino.Update.Plugin.Misc
 
             var path = File.Exists(familyItem.RfaFilePath)
                 ? familyItem.RfaFilePath
-                : Path.Combine(ResourcesManager.FamilyStorageFolderPath(/*TEMP*/"US"), Path.GetFileName(familyItem.RfaFilePath));
+                : Path.Combine(ResourcesManager.FamilyStorageFolderPath(Authorization.CurrentRegion), Path.GetFileName(familyItem.RfaFilePath));
 
             using (var t = new Transaction(document, "Load Family"))
             {

@@ -2,9 +2,11 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.StandIn;
+using Telvino.Update.Activation;
 using Telvino.Update.Plugin.Events;
 using Telvino.Update.Plugin.Events.Models;
 using Telvino.Update.Plugin.Models;
+using Telvino.Update.SharedResources;
 using Telvino.Update.UI.Models;
 using Xunit;
 using ItemKind = Telvino.Update.UI.Models.FamilyType;
@@ -14,8 +16,9 @@ namespace Telvino.Tests.Handlers;
 /// <summary>
 /// The handlers as Revit runs them: the add-in raises the external event, the host idles.
 /// Other-category swaps and failures end in a WinForms message box and are followed in code.
+/// The family storage folder is shared with the DataSource tests, so these run apart from them.
 /// </summary>
-[Collection("RevitHost")]
+[Collection("DataSource")]
 public class HandlerTests : IDisposable
 {
     private readonly Host _host = new();
@@ -143,11 +146,14 @@ public class HandlerTests : IDisposable
         Assert.All(instances, i => Assert.Equal("T2", i.Symbol.Name));
         Assert.Empty(_host.ActiveUIDocument.PlacementRequests);
 
-        // Nothing selected, and the project lacks the family: its file is loaded, placement asked for.
-        var hangerB = SaveFamily("Hanger B", BuiltInCategory.OST_GenericModel);
+        // Nothing selected, and the project lacks the library family: the downloaded copy in the
+        // family storage is loaded, placement asked for.
+        var stored = Path.Combine(Directory.CreateDirectory(ResourcesManager.FamilyStorageFolderPath(Authorization.CurrentRegion)).FullName, "Hanger B.rfa");
+        File.Move(SaveFamily("Hanger B", BuiltInCategory.OST_GenericModel), stored);
         handler.selectedElementIDs = null;
-        handler.Raise(Item("Hanger B", null, hangerB));
+        handler.Raise(Item("Hanger B", null, "http://localhost:5858/storage/Product/Hangers/Hanger B.rfa"));
         _host.Idle();
+        File.Delete(stored);
         var requested = Assert.IsType<FamilySymbol>(Assert.Single(_host.ActiveUIDocument.PlacementRequests));
         Assert.Equal(("Hanger B", "Hanger B"), (requested.FamilyName, requested.Name));
     }
