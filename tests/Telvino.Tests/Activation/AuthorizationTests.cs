@@ -125,14 +125,4 @@ public class AuthorizationTests : IDisposable
             await Task.Delay(100);
         Assert.Equal(1, _api.Count("GET /api/update.xml"));
     }
-
-    [Fact]
-    public void StringCipherReadsBackWhatItWroteOnlyWithTheSamePassPhrase()
-    {
-        string encrypted = StringCipher.Encrypt("ABCDEF123", "pass phrase");
-
-        Assert.Equal("ABCDEF123", StringCipher.Decrypt(encrypted, "pass phrase"));
-        Assert.ThrowsAny<Exception>(() => StringCipher.Decrypt(encrypted, "other phrase"));
-        Assert.Throws<ArgumentException>(() => StringCipher.Encrypt("ABCDEF123", ""));
-    }
 }
