@@ -61,7 +61,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string Username => _loginUserId;
         internal UI.UIApplication Session { get; set; }
         public string VersionNumber => "2026";
-        public string VersionName => "Autodesk Revit 2026";
         public Creation.Application Create { get; }
         public string SharedParametersFilename { get; set; } = "";
 
@@ -96,7 +95,6 @@ namespace Autodesk.Revit.ApplicationServices
         internal ControlledApplication(Application application) => _application = application;
 
         public string VersionNumber => _application.VersionNumber;
-        public string VersionName => _application.VersionName;
         public string SharedParametersFilename
         {
             get => _application.SharedParametersFilename;
@@ -131,8 +129,6 @@ namespace Autodesk.Revit.Creation
 
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new(categorySet);
         public InstanceBinding NewInstanceBinding() => new();
-        public TypeBinding NewTypeBinding(CategorySet categorySet) => new(categorySet);
-        public CategorySet NewCategorySet() => new();
     }
 }
 
@@ -160,7 +156,6 @@ namespace Autodesk.Revit.DB
             _guid = guid;
         }
 
-        public AddInId GetAddInId() => _addInId;
         public Guid GetGUID() => _guid;
         public override bool Equals(object obj) => obj is UpdaterId o && Equals(o._addInId, _addInId) && o._guid == _guid;
         public override int GetHashCode() => HashCode.Combine(_addInId, _guid);
@@ -208,8 +203,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
         public ICollection<ElementId> GetModifiedElementIds() => _modified.ToList();
 
-        public bool IsChangeTriggered(ElementId id, ChangeType type)
-            => _triggers.Any(t => t.Id == id && t.Change.ChangeKind == type.ChangeKind && t.Change.ParameterId == type.ParameterId);
     }
 
     /// <summary>
@@ -260,11 +253,6 @@ namespace Autodesk.Revit.DB
                 Registration registration = Find(id) ?? throw new Exceptions.ArgumentException("The updater is not registered.");
                 registration.Triggers.Add((filter, change));
             }
-        }
-
-        public static void RemoveAllTriggers(UpdaterId id)
-        {
-            lock (Registrations) Find(id)?.Triggers.Clear();
         }
 
         private static Registration Find(UpdaterId id) => Registrations.FirstOrDefault(r => r.Updater.GetUpdaterId().Equals(id));

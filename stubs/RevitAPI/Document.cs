@@ -74,10 +74,8 @@ namespace Autodesk.Revit.DB
         public Application Application => _application;
         public Creation.Document Create => _create;
         public string Title => _title;
-        public string PathName => _pathName;
         public bool IsFamilyDocument => _isFamilyDocument;
         public bool IsModifiable => _transaction != null;
-        public bool IsModified => _isModified;
         public bool IsValidObject => !_closed;
         public Settings Settings => _settings;
         public BindingMap ParameterBindings => _parameterBindings;
@@ -331,7 +329,6 @@ namespace Autodesk.Revit.DB
         public string GetName() => _name;
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
 
         public TransactionStatus Start(string name)
         {
@@ -453,8 +450,6 @@ namespace Autodesk.Revit.DB
     {
         private IFailuresPreprocessor _preprocessor;
 
-        public IFailuresPreprocessor GetFailuresPreprocessor() => _preprocessor;
-
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor)
         {
             _preprocessor = preprocessor;
@@ -466,7 +461,6 @@ namespace Autodesk.Revit.DB
     public class FailureMessageAccessor
     {
         public FailureSeverity GetSeverity() => FailureSeverity.Warning;
-        public string GetDescriptionText() => "";
     }
 
     public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
@@ -477,8 +471,6 @@ namespace Autodesk.Revit.DB
 
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages;
         public void DeleteWarning(FailureMessageAccessor failure) => _messages.Remove(failure);
-        public void DeleteAllWarnings() => _messages.Clear();
-        public Document GetDocument() => null;
     }
 
     #region Collectors and filters
@@ -560,18 +552,11 @@ namespace Autodesk.Revit.DB
         }
 
         public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
-        public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => WherePasses(new ElementCategoryFilter(categoryId));
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
-        public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
-        public FilteredElementCollector Excluding(ICollection<ElementId> elementIds) => Where(e => !elementIds.Contains(e.Id));
 
         public IList<Element> ToElements() => _elements.ToList();
-        public ICollection<ElementId> ToElementIds() => _elements.Select(e => e.Id).ToList();
         public Element FirstElement() => _elements.FirstOrDefault();
-        public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
-        public int GetElementCount() => _elements.Count();
         public IEnumerator<Element> GetEnumerator() => _elements.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

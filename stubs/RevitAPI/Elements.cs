@@ -261,14 +261,6 @@ namespace Autodesk.Revit.DB
             _entities[key] = entity.Copy();
         }
 
-        public bool DeleteEntity(Schema schema)
-        {
-            if (!_entities.TryGetValue(schema.GUID, out Entity old))
-                return false;
-            _document.Change(this, null, () => _entities[schema.GUID] = old);
-            return _entities.Remove(schema.GUID);
-        }
-
         #endregion
 
         public virtual BoundingBoxXYZ get_BoundingBox(View view)

@@ -28,13 +28,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal FieldBuilder(Field field) => Field = field;
 
         internal Field Field { get; }
-        public string Documentation { get; private set; }
-
-        public FieldBuilder SetDocumentation(string documentation)
-        {
-            Documentation = documentation;
-            return this;
-        }
     }
 
     public class Schema
@@ -62,8 +55,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public string SchemaName => _schemaName;
         public string VendorId => _vendorId;
         public AccessLevel ReadAccessLevel => _readAccessLevel;
-        public AccessLevel WriteAccessLevel => _writeAccessLevel;
-        public IList<Field> ListFields() => _fields.ToList();
         public Field GetField(string fieldName) => _fields.FirstOrDefault(f => f.FieldName == fieldName);
 
         public static Schema Lookup(Guid guid)
@@ -136,7 +127,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Entity(Guid guid) => _schema = Schema.Lookup(guid) ?? throw new Exceptions.ArgumentException("No schema has that GUID.");
 
         public Schema Schema => _schema;
-        public Guid SchemaGUID => _schema?.GUID ?? Guid.Empty;
         public bool IsValid() => _schema != null;
 
         public void Set<FieldType>(string fieldName, FieldType value) => Set(Require(fieldName), value);

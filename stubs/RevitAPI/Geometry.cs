@@ -25,8 +25,6 @@ namespace Autodesk.Revit.DB
         public double Z => _z;
 
         public double GetLength() => Math.Sqrt(_x * _x + _y * _y + _z * _z);
-        public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
 
         public XYZ Normalize()
         {
@@ -35,9 +33,7 @@ namespace Autodesk.Revit.DB
         }
 
         public XYZ Add(XYZ other) => this + other;
-        public XYZ Subtract(XYZ other) => this - other;
         public XYZ Multiply(double value) => this * value;
-        public XYZ Divide(double value) => this / value;
         public XYZ Negate() => -this;
         public double DistanceTo(XYZ other) => (this - other).GetLength();
         public double DotProduct(XYZ other) => _x * other._x + _y * other._y + _z * other._z;
@@ -80,8 +76,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisZ => _basisZ;
 
         public static Transform CreateTranslation(XYZ vector) => new() { _origin = vector };
-
-        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
 
         /// <summary>Rotation about the axis through the point, counter-clockwise seen from the axis tip.</summary>
         public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ point)
@@ -211,8 +205,6 @@ namespace Autodesk.Revit.DB
 
         public XYZ Origin => _origin;
         public XYZ Normal => _normal;
-        public XYZ XVec => _xVec;
-        public XYZ YVec => _yVec;
     }
 
     public class BoundingBoxXYZ

@@ -181,7 +181,6 @@ namespace Autodesk.Revit.DB
 
         public ConnectorManager ConnectorManager => _connectorManager;
         public ElementId LevelId => _levelId;
-        public Level ReferenceLevel => Document.GetElement(_levelId) as Level;
 
         public virtual double Diameter
         {

@@ -64,23 +64,6 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Meters { get; } = new("autodesk.unit.unit:meters-1.0.1");
     }
 
-    /// <summary>Converts lengths between feet (Revit's internal unit) and other units.</summary>
-    public static class UnitUtils
-    {
-        private static double FeetPer(ForgeTypeId unit)
-        {
-            if (unit == UnitTypeId.Feet) return 1;
-            if (unit == UnitTypeId.Inches) return 1 / 12d;
-            if (unit == UnitTypeId.Millimeters) return 1 / 304.8;
-            if (unit == UnitTypeId.Centimeters) return 1 / 30.48;
-            if (unit == UnitTypeId.Meters) return 1 / 0.3048;
-            throw new Exceptions.ArgumentException($"Unknown unit {unit}.");
-        }
-
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value * FeetPer(unitTypeId);
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / FeetPer(unitTypeId);
-    }
-
     public enum StorageType { None, Integer, Double, String, ElementId }
 
     public enum BuiltInParameter : long

@@ -144,7 +144,6 @@ namespace Autodesk.Revit.UI
         /// <summary>Starts interactive placement of the symbol; the stand-in's user places nothing.</summary>
         public void PromptForFamilyInstancePlacement(FamilySymbol familySymbol) => _placementRequests.Add(familySymbol);
 
-        public void RefreshActiveView() { }
     }
 
     public class UIApplication
@@ -232,8 +231,6 @@ namespace Autodesk.Revit.UI
             return panel;
         }
 
-        public List<RibbonPanel> GetRibbonPanels(string tabName) => _panels.Where(p => p.Tab == tabName).ToList();
-
         /// <summary>Registers the pane and lets its provider set it up at once.</summary>
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
         {
@@ -286,8 +283,6 @@ namespace Autodesk.Revit.UI
         private ExternalEvent(IExternalEventHandler handler) => _handler = handler;
 
         public static ExternalEvent Create(IExternalEventHandler handler) => new(handler);
-
-        public bool IsPending => _pending == 1;
 
         public ExternalEventRequest Raise()
         {
@@ -374,10 +369,8 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
         public string Text { get; set; }
         public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
         public System.Windows.Media.ImageSource Image { get; set; }
         public System.Windows.Media.ImageSource LargeImage { get; set; }
-        public System.Windows.Media.ImageSource ToolTipImage { get; set; }
     }
 
     public class PushButtonData : RibbonItemData
@@ -391,7 +384,6 @@ namespace Autodesk.Revit.UI
 
         public string AssemblyName { get; set; }
         public string ClassName { get; set; }
-        public string AvailabilityClassName { get; set; }
     }
 
     public abstract class RibbonItem
@@ -450,7 +442,6 @@ namespace Autodesk.Revit.UI
             return button;
         }
 
-        public void AddSeparator() { }
         public IList<RibbonItem> GetItems() => _items.ToList();
     }
 
