@@ -378,9 +378,6 @@ namespace Telvino.Update.ConduitCableUpdater
 
         private static DefinitionFile CreateSharedParameterFile(this Autodesk.Revit.ApplicationServices.Application application, string file)
         {
-            // The plugin folder may not exist yet, as on a machine where no other Telvino part has run.
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-
             using (var fs = File.Create(file))
             {
                 application.SharedParametersFilename = fs.Name;

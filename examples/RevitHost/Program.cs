@@ -28,6 +28,8 @@ namespace RevitHost
             // The user's application data folder, where add-ins keep their files, exists wherever
             // Revit runs; on a fresh Linux account it may not.
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+            // So does the add-ins' own folder, which their installation makes.
+            Directory.CreateDirectory(Telvino.Update.SharedResources.UIResources.TelvinoPath);
             // The maker's web API, which the toolbar's activation check asks, is stood in for on this machine.
             using var api = new TelvinoApi.ApiServer(Path.Combine(AppContext.BaseDirectory, "TelvinoApiData"));
             api.Start();

@@ -1,6 +1,5 @@
 // Stand-in for WindowsAPICodePack's CommonOpenFileDialog (not served by the package registry): only
-// the members the add-in calls. A folder picker is the WinForms folder dialog; otherwise the WinForms
-// file dialog.
+// the members the add-in calls. The folder picker is the WinForms folder dialog.
 using System.Collections.Generic;
 using System.Windows.Forms;
 
@@ -8,7 +7,6 @@ namespace WindowsAPICodePack.Dialogs
 {
     public enum CommonFileDialogResult
     {
-        None,
         Ok,
         Cancel
     }
@@ -18,27 +16,17 @@ namespace WindowsAPICodePack.Dialogs
         public bool IsFolderPicker { get; set; }
 
         /// <summary>
-        /// The chosen folder, or the chosen files; empty until a dialog was confirmed.
+        /// The chosen folder; empty until the dialog was confirmed.
         /// </summary>
         public IEnumerable<string> FileNames { get; private set; } = new List<string>();
 
         public CommonFileDialogResult ShowDialog()
         {
-            if (IsFolderPicker)
-            {
-                using FolderBrowserDialog folderDialog = new FolderBrowserDialog();
-                if (folderDialog.ShowDialog() != DialogResult.OK)
-                    return CommonFileDialogResult.Cancel;
-
-                FileNames = new List<string> { folderDialog.SelectedPath };
-                return CommonFileDialogResult.Ok;
-            }
-
-            using OpenFileDialog fileDialog = new OpenFileDialog { Multiselect = true };
-            if (fileDialog.ShowDialog() != DialogResult.OK)
+            using FolderBrowserDialog folderDialog = new FolderBrowserDialog();
+            if (folderDialog.ShowDialog() != DialogResult.OK)
                 return CommonFileDialogResult.Cancel;
 
-            FileNames = fileDialog.FileNames;
+            FileNames = new List<string> { folderDialog.SelectedPath };
             return CommonFileDialogResult.Ok;
         }
     }

@@ -191,8 +191,8 @@ namespace Telvino.Update.UI.ViewModels
         {
             bool getResonseFailure = false;
             bool writeFileFailure = false;
-            // Only Download mode skips items already loaded. Any other mode downloads every item
-            // again.
+            // Only LazyFamilyLoading mode skips items already loaded. Any other mode downloads every
+            // item again.
             if (mode == FamilyLoadingMode.LazyFamilyLoading && libraryItem.IsLoaded == true)
             {
                 // Skipped items are reported one at a time with an 80 ms pause each. For example,

@@ -24,7 +24,6 @@ namespace Telvino.Update.UI.Views;
 /// </summary>
 public partial class HangerBrowser : Window
 {
-    private readonly ConfigureAndLoadExternalEvent _externalEvent;
     private readonly string _pdfFilePath;
     private readonly string _url;
     private readonly string _hangersFolderPath = UIResources.FamilyStoragePath + "\\" + Authorization.CurrentUnitSystem + "\\ConfiguredHangers";
@@ -38,7 +37,6 @@ public partial class HangerBrowser : Window
     {
         InitializeComponent();
 
-        _externalEvent = externalEvent;
         _pdfFilePath = pdfFilePath;
 
         var parameters = new Dictionary<string, string>

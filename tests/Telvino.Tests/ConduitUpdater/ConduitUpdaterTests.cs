@@ -31,6 +31,8 @@ public class ConduitUpdaterTests : IDisposable
     {
         Environment.SetEnvironmentVariable("HOME", _home);
         Directory.CreateDirectory(Path.Combine(_home, ".config"));
+        // The add-in's folder, which its installation makes.
+        Directory.CreateDirectory(UIResources.TelvinoPath);
         _host = new Host();
         Assert.Equal(Result.Succeeded, _host.StartAddIn(new ExternalApplication(), AddInGuid));
     }
