@@ -9,6 +9,7 @@ using Telvino.Update.Activation;
 using Telvino.Update.MessageAndLoggingServices.Logging;
 using Telvino.Update.Plugin.Events;
 using Telvino.Update.SharedResources;
+using Telvino.Update.UI.Data;
 using Telvino.Update.UI.Events;
 using Telvino.Update.UI.Handlers;
 using Telvino.Update.UI.ViewModels;
@@ -128,6 +129,11 @@ namespace Telvino.Update.Plugin
 
                 Authorization.GetInstance().AuthorizationSetUp(application);
                 Authorization.GetInstance().VerifyActivation(cleanStart: true).Wait();
+                // The panes read their families and hangers at OnStartup, before the check told
+                // the user's region (and unit system): they read them again, as after a change in
+                // Settings.
+                DataSource.FullApplicationStateReset();
+                DataSource.HangerConfiguratorStateReset();
                 Logger.InitializeLoggingInIsolatedContext(Authorization.LoginUserId, Authorization.User?.Name);
                 AddinDataProperties.SetUp(new UIApplication(application));
                 new SynchronizeOnNewInstalHandler().HandleInitialization();
