@@ -53,9 +53,9 @@ public class Resource
 
 	public static bool IsProductionEnvironment()
 	{
-		// Case-sensitive ordinal match, so only exactly "Production" counts; a missing Environment
+		// Case-sensitive ordinal match, so only exactly "PROD" counts; a missing Environment
 		// entry makes this throw.
 		return 
-			Environment.Equals("Production");
+			Environment.Equals("PROD");
 	}
 }

@@ -14,7 +14,7 @@ public class ResourceTests
         Assert.Equal(new Guid("db45466c-72fb-4570-a630-e893d56180d7"), SharedParameters.TradeSizeGuid);
         Assert.Equal("http://localhost:5858/api", ActivationRecources.AzureAPIBaseURL);
         Assert.Equal("Trade_Data", ExtensibleStorage.TradeDataFieldName);
-        Assert.False(Resource.IsProductionEnvironment());
+        Assert.True(Resource.IsProductionEnvironment());
         Assert.Null(Resource.GetVariable("NoSuchKey"));
     }
 
