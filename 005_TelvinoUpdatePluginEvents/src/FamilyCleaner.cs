@@ -31,9 +31,11 @@ namespace Telvino.Update.Plugin.Events
         }
 
         /// <summary>
-        /// Removes the family's own input parameters nothing uses: no formula names them, no
-        /// element parameter is associated with them and they hold no formula. Built-in and
-        /// shared parameters and those of the Data group (the hanger's information) stay.
+        /// Removes the family's own input parameters nothing uses: they hold no value in the
+        /// configured type, no formula names them, no element parameter is associated with them
+        /// and they hold no formula. Built-in, shared and instance parameters (each placed hanger
+        /// holds its own, such as its TELVINO ID) and those of the Data group (the hanger's
+        /// information) stay.
         /// </summary>
         public static void PurgeParameters(Document familyDoc, string hangerType)
         {
@@ -45,7 +47,7 @@ namespace Telvino.Update.Plugin.Events
                 var formulas = parameters.Where(p => !string.IsNullOrEmpty(p.Formula)).Select(p => p.Formula).ToList();
                 foreach (var parameter in parameters)
                 {
-                    if (IsKept(parameter) || !string.IsNullOrEmpty(parameter.Formula) || formulas.Any(f => f.Contains(parameter.Definition.Name)))
+                    if (IsKept(parameter) || manager.CurrentType.HasValue(parameter) || !string.IsNullOrEmpty(parameter.Formula) || formulas.Any(f => f.Contains(parameter.Definition.Name)))
                     {
                         continue;
                     }
@@ -121,6 +123,7 @@ namespace Telvino.Update.Plugin.Events
         {
             return (parameter.Definition as InternalDefinition)?.BuiltInParameter is not (null or BuiltInParameter.INVALID)
                 || parameter.IsShared
+                || parameter.IsInstance
                 || parameter.AssociatedParameters.Size > 0
                 || GroupTypeId.Data.Equals(parameter.Definition.GetGroupTypeId());
         }

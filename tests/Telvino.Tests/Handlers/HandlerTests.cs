@@ -62,6 +62,11 @@ public class HandlerTests : IDisposable
             manager.SetFormula(manager.AddParameter("Overall Width", GroupTypeId.Geometry, SpecTypeId.Length, false), "Width + 0.5");
             manager.SetFormula(manager.AddParameter("Clearance", GroupTypeId.Geometry, SpecTypeId.Length, false), "0.25");
             manager.AddParameter("Legacy Offset", GroupTypeId.Geometry, SpecTypeId.Length, false);
+            // Set by the configuration, or read by the Hanger Manager from a placed hanger.
+            foreach (var name in new[] { "Channel Length", "Channel Ext_1", "Upper Rod Extension" })
+                manager.AddParameter(name, GroupTypeId.Geometry, SpecTypeId.Length, false);
+            manager.Set(manager.AddParameter("Channel Height", GroupTypeId.Geometry, SpecTypeId.Length, false), 0.125);
+            manager.AddParameter("TELVINO ID", GroupTypeId.IdentityData, SpecTypeId.String.Text, true);
             manager.NewType("LD-18");
             manager.CurrentType = manager.Types.First();
             t.Commit();
@@ -77,7 +82,8 @@ public class HandlerTests : IDisposable
             {
                 TypeName = "LD-24",
                 hanger_type = "LADDER",
-                Parameters = new() { new() { Name = "Channel Type", Value = "LD-18" }, new() { Name = "Width", Value = width } },
+                Parameters = new() { new() { Name = "Channel Type", Value = "LD-18" }, new() { Name = "Width", Value = width },
+                    new() { Name = "Channel Length", Value = "3'" }, new() { Name = "Channel Ext_1", Value = "2\"" }, new() { Name = "Upper Rod Extension", Value = "1'" } },
                 InfoParameters = new() { new() { Name = "Hanger Type", Value = "Ladder" } }
             }
         };
@@ -95,6 +101,8 @@ public class HandlerTests : IDisposable
         Assert.Equal("LD-24", Assert.Single(savedManager.Types).Name);
         Assert.Equal(2.0, savedManager.CurrentType.AsDouble(savedManager.get_Parameter("Width")));
         Assert.Null(savedManager.get_Parameter("Legacy Offset"));
+        Assert.Equal(3.0, savedManager.CurrentType.AsDouble(savedManager.get_Parameter("Channel Length")));
+        Assert.All(new[] { "Channel Ext_1", "Upper Rod Extension", "Channel Height", "TELVINO ID" }, n => Assert.NotNull(savedManager.get_Parameter(n)));
         Assert.Null(savedManager.get_Parameter("Clearance").Formula);
         Assert.Equal("Width + 0.5", savedManager.get_Parameter("Overall Width").Formula);
         Assert.Equal("Ladder", savedManager.CurrentType.AsString(savedManager.get_Parameter("Hanger Type")));
