@@ -338,7 +338,7 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus Start()
         {
-            if (_status != TransactionStatus.Uninitialized)
+            if (_status == TransactionStatus.Started)
                 throw new Exceptions.InvalidOperationException("The transaction has already been started.");
             _document.BeginTransaction(this);
             return _status = TransactionStatus.Started;

@@ -1543,7 +1543,7 @@ namespace Telvino.Update.UI.ViewModels
 						if (heightStringToParse == "Custom Trapeze")
 						{
 							heightOffset += (addedHeight);
-							locationMoveMembers = new XYZ(distFromFirstMem, distFromSecondMem, -(heightOffset));
+							locationMoveMembers = new XYZ(0, 0, -addedHeight);
 							ElementTransformUtils.MoveElement(doc, famInst.Id, locationMoveMembers);
 						}
 					
