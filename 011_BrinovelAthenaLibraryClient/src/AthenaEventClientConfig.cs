@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Brinovel.Athena.Library.Client;
 
 /// <summary>
@@ -9,7 +11,7 @@ public sealed class AthenaEventClientConfig
     public string ProjectName { get; set; } = string.Empty;
     public int ProjectId { get; set; }
     /// <summary>
-    /// Validate expects a TimeSpan string such as "00:00:30", and the value must be positive.
+    /// Validate expects a number of seconds such as "30" (invariant culture), and the value must be positive.
     /// </summary>
     public string TimeoutInSeconds { get; set; } = string.Empty;
 
@@ -32,10 +34,10 @@ public sealed class AthenaEventClientConfig
         if (string.IsNullOrWhiteSpace(TimeoutInSeconds))
             throw new InvalidOperationException("TimeoutInSeconds is required.");
 
-        if (!TimeSpan.TryParse(TimeoutInSeconds, out var parsedTimeout))
-            throw new InvalidOperationException("TimeoutInSeconds must be in the format '00:00:00'.");
+        if (!double.TryParse(TimeoutInSeconds, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsedTimeout))
+            throw new InvalidOperationException("TimeoutInSeconds must be a number of seconds.");
 
-        if (parsedTimeout <= TimeSpan.Zero)
+        if (parsedTimeout <= 0)
             throw new InvalidOperationException("Timeout must be greater than zero.");
     }
 }

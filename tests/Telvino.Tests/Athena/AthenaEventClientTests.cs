@@ -87,8 +87,8 @@ public class AthenaEventClientTests
     [InlineData("k", " ", 7, "30", "ProjectName is required.")]
     [InlineData("k", "Telvino", 0, "30", "ProjectId is required.")]
     [InlineData("k", "Telvino", 7, "", "TimeoutInSeconds is required.")]
-    [InlineData("k", "Telvino", 7, "soon", "TimeoutInSeconds must be in the format '00:00:00'.")]
-    [InlineData("k", "Telvino", 7, "-00:00:05", "Timeout must be greater than zero.")]
+    [InlineData("k", "Telvino", 7, "00:00:30", "TimeoutInSeconds must be a number of seconds.")]
+    [InlineData("k", "Telvino", 7, "-5", "Timeout must be greater than zero.")]
     public void Factory_refuses_an_invalid_config_and_leaves_the_client_untouched(string apiKey, string project, int id, string timeout, string expected)
     {
         var httpClient = new HttpClient();
@@ -99,6 +99,8 @@ public class AthenaEventClientTests
         Assert.Equal(expected, error.Message);
         Assert.Null(httpClient.BaseAddress);
         Assert.Throws<ArgumentNullException>(() => AthenaEventClientFactory.Create(Config(), null));
+        AthenaEventClientFactory.Create(Config("30"), httpClient);
+        Assert.Equal(TimeSpan.FromSeconds(30), httpClient.Timeout);
     }
 
     private static ServiceProvider Services(AthenaEventClientConfig config, Handler handler)
