@@ -97,9 +97,9 @@ namespace Telvino.Update.Activation
         {
             get
             {
-                // Derived from the region only, and any other or null region gives "IMPERIAL". The
-                // setter stores into _currentUnitSystem, which this getter does not read.
-                return CurrentRegion switch
+                // An explicitly set unit system overrides the one derived from the region, where
+                // any other or null region gives "IMPERIAL".
+                return _currentUnitSystem ?? CurrentRegion switch
                 {
                     "NORTH AMERICA" => "IMPERIAL",
                     "APAC" => "METRIC",
@@ -715,6 +715,8 @@ namespace Telvino.Update.Activation
 
             UpdateView updateView = new UpdateView();
             updateView.DataContext = viewModel;
+            // Closing the window shuts the dispatcher down, which ends this thread.
+            updateView.Closed += (sender, args) => Dispatcher.CurrentDispatcher.BeginInvokeShutdown(DispatcherPriority.Background);
             updateView.Show();
             // Runs a message loop on this thread so the window stays responsive. The thread stays
             // inside this call until its dispatcher is shut down.
@@ -766,7 +768,7 @@ namespace Telvino.Update.Activation
         {
             try
             {
-                var httpClient = new System.Net.Http.HttpClient();
+                using var httpClient = new System.Net.Http.HttpClient();
                 var requestUri = new Uri(UIResources.AzureAPIBaseURL + "/UpdateUserTermsAndConditions?code=" +
                     UIResources.UpdateUserFunctionKey);
 
@@ -778,7 +780,7 @@ namespace Telvino.Update.Activation
 
                 var json = Newtonsoft.Json.JsonConvert.SerializeObject(body, Formatting.Indented);
                 // StringContent without a media type is sent as text/plain in UTF-8.
-                var resUpdateUserFunction = await httpClient.PostAsync(requestUri, new System.Net.Http.StringContent(json));
+                using var resUpdateUserFunction = await httpClient.PostAsync(requestUri, new System.Net.Http.StringContent(json));
 
                 if (resUpdateUserFunction.StatusCode == System.Net.HttpStatusCode.OK)
                 {

@@ -68,9 +68,9 @@ namespace Telvino.Update.ConduitCableUpdater
 
                 //Conduit Updater added to trigger when parameter changes are made to conduit and when conduit is added
                 UpdaterRegistry.AddTrigger(updater.GetUpdaterId(), filter, Element.GetChangeTypeParameter(new ElementId(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)));
-                // Editing the type comments on a conduit also triggers the updater, besides
-                // changes to diameter and newly added conduit.
-                UpdaterRegistry.AddTrigger(updater.GetUpdaterId(), filter, Element.GetChangeTypeParameter(new ElementId(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS)));
+                // Editing the type comments of a conduit type also triggers the updater, besides
+                // changes to diameter and newly added conduit. The type comments live on the type.
+                UpdaterRegistry.AddTrigger(updater.GetUpdaterId(), new ElementClassFilter(typeof(ConduitType)), Element.GetChangeTypeParameter(new ElementId(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS)));
                 UpdaterRegistry.AddTrigger(updater.GetUpdaterId(), filter, Element.GetChangeTypeElementAddition());
 
                 // A schema with a given GUID exists only once per session, so it is built only
@@ -198,9 +198,9 @@ namespace Telvino.Update.ConduitCableUpdater
 
         public ChangePriority GetChangePriority()
         {
-            // This priority places the updater with the electrical circuit, wire and box updaters
-            // in the execution order.
-            return ChangePriority.ElectricalCircuitWireBoxes;
+            // This priority places the updater with the MEP accessory, fitting, segment and wire
+            // updaters in the execution order.
+            return ChangePriority.MEPAccessoriesFittingsSegmentsWires;
         }
 
         public UpdaterId GetUpdaterId()
@@ -213,15 +213,19 @@ namespace Telvino.Update.ConduitCableUpdater
             return "Conduit Updater";
         }
 
-        //Sets Part Number and Trade Size on added and changed conduit from the trade data of its type
+        //Sets Part Number and Trade Size on added and changed conduit, and on the conduit of a changed type, from the trade data of its type
         public void Execute(UpdaterData data)
         {
             try
             {
                 var document = data.GetDocument();
                 var schema = Schema.Lookup(new Guid(ExtensibleStorage.SchemaGuid));
+                var changedIds = data.GetAddedElementIds().Concat(data.GetModifiedElementIds()).ToList();
+                // A changed conduit type stands for the conduits of that type.
+                var conduitsOfChangedTypes = new FilteredElementCollector(document).OfClass(typeof(Conduit))
+                    .Where(c => changedIds.Contains(c.GetTypeId())).Select(c => c.Id);
 
-                foreach (var id in data.GetAddedElementIds().Concat(data.GetModifiedElementIds()))
+                foreach (var id in changedIds.Concat(conduitsOfChangedTypes))
                 {
                     if (document.GetElement(id) is not Conduit conduit)
                         continue;
@@ -461,9 +465,8 @@ namespace Telvino.Update.ConduitCableUpdater
         //Methods for creating group
         private static ExternalDefinition CreateSharedParameter(this DefinitionGroup group, ExternalDefinitionCreationOptions options)
         {
+            // The new definition's owner group is the group it is created in.
             var definition = group.Definitions.Create(options) as ExternalDefinition;
-            // Sets the owner group explicitly on the new definition.
-            definition.OwnerGroup = group;
 
             return definition;
         }

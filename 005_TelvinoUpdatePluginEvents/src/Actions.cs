@@ -91,10 +91,12 @@ namespace Telvino.Update.Plugin.Events
                             catch (Exception)
                             {
                                 Console.WriteLine("Failed setting value string parameter, setting INT instead");
-                                // Fallback for parameters that reject a display string. int.Parse
-                                // throws on non-integer text, and that exception is not caught
-                                // here.
-                                familyDoc.FamilyManager.Set(familyParam, int.Parse(param.Value));
+                                // Fallback for parameters that reject a display string. Text that
+                                // is not an integer leaves the parameter unchanged.
+                                if (int.TryParse(param.Value, out int intValue))
+                                {
+                                    familyDoc.FamilyManager.Set(familyParam, intValue);
+                                }
                             }
                         }
                     }
@@ -451,9 +453,9 @@ namespace Telvino.Update.Plugin.Events
             fittingParams.Add("HRCN");
             fittingParams.Add("P2894");
             fittingParams.Add("P2899");
-            // The first family parameter whose name appears inside the selected value is switched
+            // The first fitting parameter whose name appears inside the selected value is switched
             // on. Only one fitting is set, even if the value names several.
-            var fittingParam = familyDoc.FamilyManager.GetParameters().ToList().Where(x => param.Value.Contains(x.Definition.Name)).FirstOrDefault();
+            var fittingParam = familyDoc.FamilyManager.GetParameters().ToList().Where(x => fittingParams.Contains(x.Definition.Name) && param.Value.Contains(x.Definition.Name)).FirstOrDefault();
             if (fittingParam is not null)
             {
                 familyDoc.FamilyManager.Set(fittingParam, 1);
@@ -565,24 +567,25 @@ namespace Telvino.Update.Plugin.Events
             try
             {
                 // Values that are zero, meaning missing or unparsed, are skipped so the family
-                // defaults stay. The rod count is written only when it is above 1.
-                if (nominalLength > 0)
+                // defaults stay. The rod count is written only when it is above 1. A parameter the
+                // family lacks is skipped, so the others are still set.
+                if (nominalLength > 0 && nominalLengthParam is not null)
                 {
                     familyDoc.FamilyManager.Set(nominalLengthParam, nominalLength);
                 }
-                if (rodDiameter > 0)
+                if (rodDiameter > 0 && rodSizeParam is not null)
                 {
                     familyDoc.FamilyManager.Set(rodSizeParam, rodDiameter);
                 }
-                if (rodCount > 1)
+                if (rodCount > 1 && rodCountParam is not null)
                 {
                     familyDoc.FamilyManager.Set(rodCountParam, rodCount);
                 }
-                if (supportTypeId != null)
+                if (supportTypeId != null && supportParam is not null)
                 {
                     familyDoc.FamilyManager.Set(supportParam, supportTypeId);
                 }
-                if (fittingTypeId != null)
+                if (fittingTypeId != null && fittingParam is not null)
                 {
                     familyDoc.FamilyManager.Set(fittingParam, fittingTypeId);
                 }
@@ -621,9 +624,9 @@ namespace Telvino.Update.Plugin.Events
                 return null;
             }
             // The support type name is the nominal length as text followed by an inch mark, so 12
-            // must match a type named 12". The conversion depends on the current culture's number
-            // format.
-            var supportTypeId = family.GetFamilySymbolIds().Select((id) => familyDoc.GetElement(id)).FirstOrDefault((t) => t.Name.Equals(nominalLength.ToString()+"\""))?.Id;
+            // must match a type named 12". The number is written in the invariant culture, as it
+            // was read.
+            var supportTypeId = family.GetFamilySymbolIds().Select((id) => familyDoc.GetElement(id)).FirstOrDefault((t) => t.Name.Equals(nominalLength.ToString(CultureInfo.InvariantCulture)+"\""))?.Id;
             return supportTypeId;
         }
 

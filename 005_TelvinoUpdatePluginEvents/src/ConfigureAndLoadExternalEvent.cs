@@ -14,23 +14,26 @@ namespace Telvino.Update.Plugin.Events
         {
             try
             {
-                // Any failure opening, saving or deleting is caught below; if SaveAs throws, the
-                // document is left open.
+                // Any failure opening or deleting is caught below; the document is closed whether
+                // or not the save runs.
                 var d = app.Application.OpenDocumentFile(args.FilePath);
                 try
                 {
                     Actions.ChangeParameters(d, args.InputData.Parameters, args.InputData.InfoParameters, "IMPERIAL");
                     Actions.RenameCurrentType(d, args.InputData.TypeName);
                     Actions.CleanFamily(d, args.InputData);
+                    // The save runs only when all three family actions above succeeded, so
+                    // partial changes are not written to disk.
+                    d.SaveAs(args.FilePath, new SaveAsOptions { OverwriteExistingFile = true, MaximumBackups = 1, Compact = true });
                 }
                 catch (System.Exception e)
                 {
                     TaskDialog.Show("Error", e.Message);
                 }
-                // The save runs even if one of the three family actions above threw, so partial
-                // changes are still written to disk.
-                d.SaveAs(args.FilePath, new SaveAsOptions { OverwriteExistingFile = true, MaximumBackups = 1, Compact = true });
-                d.Close(false);
+                finally
+                {
+                    d.Close(false);
+                }
                 // SaveAs with one backup leaves a copy named like "Name.0001.rfa" beside
                 // "Name.rfa"; that copy is removed here.
                 var path2 = Path.GetDirectoryName(args.FilePath) + "\\" + Path.GetFileNameWithoutExtension(args.FilePath) + ".0001.rfa";

@@ -83,10 +83,11 @@ namespace Telvino.Update.Plugin.Events
                     {
                         if (elementTypeId != ElementId.InvalidElementId)
                         {
+                            // The chosen fitting becomes the union of each conduit's type.
                             Parallel.ForEach(conduits, options, conduit =>
                             {
                                 (document.GetElement(conduit.GetTypeId()) as ConduitType)
-                                .get_Parameter(BuiltInParameter.CONDUIT_SIZE_PARAM)
+                                .get_Parameter(BuiltInParameter.RBS_CURVETYPE_DEFAULT_UNION_PARAM)
                                 .Set(elementTypeId);
                             });
                         }
@@ -99,39 +100,33 @@ namespace Telvino.Update.Plugin.Events
 
                         Parallel.ForEach(conduitParts, options, conduitPart =>
                         {
-                            var count = 0;
-
                             Conduit[] sections = conduitPart.BuildConduitSections();
                             FamilyInstance[] familyInstances = conduitPart.FamilyInstances;
-                            Parallel.ForEach(sections, options, section =>
+                            // A failed union or reconnection ends the whole operation, so the
+                            // transaction is not committed and the source conduit stays.
+                            Parallel.ForEach(sections, options, (section, state, index) =>
                             {
-                                try
+                                var firstConnector = section.GetEndConnector(1);
+                                // Each section's end is joined to the next section's start.
+                                // The last section has no successor, so it gets no union.
+                                var secondConnector = sections.ElementAtOrDefault((int)index + 1)?.GetEndConnector(0);
+                                if (firstConnector is not null && secondConnector is not null)
                                 {
-                                    var firstConnector = section.GetEndConnector(1);
-                                    // Each section's end is joined to the next section's start.
-                                    // The last section has no successor, so it gets no union.
-                                    var secondConnector = sections.ElementAtOrDefault(count + 1)?.GetEndConnector(0);
-                                    if (firstConnector is not null && secondConnector is not null)
+                                    var unionFitting = document.Create.NewUnionFitting(firstConnector, secondConnector);
+                                    if (elementTypeId != ElementId.InvalidElementId)
                                     {
-                                        var unionFitting = document.Create.NewUnionFitting(firstConnector, secondConnector);
-                                        if (elementTypeId != ElementId.InvalidElementId)
-                                        {
-                                            unionFitting.ChangeTypeId(elementTypeId);
-                                        }
-                                    }
-                                    // Existing fittings that touch the section are connected to it
-                                    // again, because the original conduit is deleted below.
-                                    foreach (var fi in familyInstances)
-                                    {
-                                        if (fi.CanBeConnected(section, out Connector connector1, out Connector connector2))
-                                        {
-                                            connector1.ConnectTo(connector2);
-                                        }
+                                        unionFitting.ChangeTypeId(elementTypeId);
                                     }
                                 }
-                                catch { }
-
-                                count++;
+                                // Existing fittings that touch the section are connected to it
+                                // again, because the original conduit is deleted below.
+                                foreach (var fi in familyInstances)
+                                {
+                                    if (fi.CanBeConnected(section, out Connector connector1, out Connector connector2))
+                                    {
+                                        connector1.ConnectTo(connector2);
+                                    }
+                                }
                             });
                             // The source conduit is deleted only after its sections exist.
                             document.Delete(conduitPart.Id);
@@ -275,8 +270,9 @@ namespace Telvino.Update.Plugin.Events
             foreach (var group in parallelGroups)
             {
                 var normals = group.Value.Select(conduit => conduit.Normal()).ToList();
+                // Normals are grouped by direction, each under the first normal almost equal to it.
                 var mainNormal = normals
-                    .GroupBy(i => i)
+                    .GroupBy(i => normals.First(n => n.IsAlmostEqualTo(i)))
                     .OrderByDescending(grp => grp.Count())
                     .Select(grp => grp.Key).First();
                 var newConduits = new List<Conduit>();

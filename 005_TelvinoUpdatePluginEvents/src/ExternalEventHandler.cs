@@ -56,7 +56,7 @@ namespace Telvino.Update.Plugin.Events
                     }
                     if (elemNotRepl.Count > 0)
                     {
-                        Message.ShowMessage($"{elemNotRepl.Count} of the selected elements cannot be switched to {familySym.FamilyName}, because their Category is different than [{familySym.Category.Name}]", "Information");
+                        Message.ShowMessage($"{elemNotRepl.Count} of the selected elements cannot be switched to {symbol.FamilyName}, because their Category is different than [{symbol.Category.Name}]", "Information");
 
                         using Transaction tr = new(doc, "SelectInconsistentElems");
                         tr.Start();

@@ -169,7 +169,6 @@ namespace Autodesk.Revit.DB
         MEPAccessoriesFittingsSegmentsWires,
         MEPFixtures,
         MEPSystems,
-        ElectricalCircuitWireBoxes,
         Annotations,
         Views,
     }

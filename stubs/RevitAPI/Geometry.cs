@@ -57,9 +57,6 @@ namespace Autodesk.Revit.DB
         public static XYZ operator *(double value, XYZ a) => a * value;
         public static XYZ operator /(XYZ a, double value) => new(a._x / value, a._y / value, a._z / value);
 
-        // Equal coordinates make equal points (the add-in groups directions by value).
-        public override bool Equals(object obj) => obj is XYZ o && o._x == _x && o._y == _y && o._z == _z;
-        public override int GetHashCode() => HashCode.Combine(_x, _y, _z);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.000000000}, {1:0.000000000}, {2:0.000000000})", _x, _y, _z);
     }
 

@@ -125,27 +125,19 @@ namespace Autodesk.Revit.DB
         public ConnectorManager ConnectorManager => _connectorManager;
     }
 
-    /// <summary>A type of MEP curve; Union is the fitting placed between two of its segments.</summary>
+    /// <summary>A type of MEP curve; its Union parameter is the fitting placed between two of its segments.</summary>
     public class MEPCurveType : ElementType
     {
-        private ElementId _union = ElementId.InvalidElementId;
-
         public MEPCurveType(Document document, string name, BuiltInCategory category)
-            : base(document, name, Category.GetCategory(document, category).Name, category) { }
-
-        public FamilySymbol Union
+            : base(document, name, Category.GetCategory(document, category).Name, category)
         {
-            get => Document.GetElement(_union) as FamilySymbol;
-            set
-            {
-                ElementId old = _union;
-                Document.Change(this, null, () => _union = old);
-                _union = value?.Id ?? ElementId.InvalidElementId;
-            }
+            AddBuiltIn(BuiltInParameter.RBS_CURVETYPE_DEFAULT_UNION_PARAM);
         }
 
+        public FamilySymbol Union => Document.GetElement(get_Parameter(BuiltInParameter.RBS_CURVETYPE_DEFAULT_UNION_PARAM).AsElementId()) as FamilySymbol;
+
         /// <summary>Host side: sets the union fitting without a transaction.</summary>
-        public void SetUnion(FamilySymbol union) => _union = union.Id;
+        public void SetUnion(FamilySymbol union) => get_Parameter(BuiltInParameter.RBS_CURVETYPE_DEFAULT_UNION_PARAM).Store(union.Id);
     }
 
     /// <summary>
@@ -252,10 +244,7 @@ namespace Autodesk.Revit.DB.Electrical
 {
     public class ConduitType : MEPCurveType
     {
-        public ConduitType(Document document, string name) : base(document, name, BuiltInCategory.OST_Conduit)
-        {
-            AddBuiltIn(BuiltInParameter.CONDUIT_SIZE_PARAM);
-        }
+        public ConduitType(Document document, string name) : base(document, name, BuiltInCategory.OST_Conduit) { }
     }
 
     /// <summary>A conduit; its diameter is the stored "Diameter(Trade Size)" parameter.</summary>

@@ -83,7 +83,7 @@ namespace Autodesk.Revit.DB
         RBS_CONDUIT_DIAMETER_PARAM = -1140200,
         RBS_CURVE_LENGTH_PARAM = -1140201,
         RBS_REFERENCE_INSULATION_THICKNESS = -1140202,
-        CONDUIT_SIZE_PARAM = -1140203,
+        RBS_CURVETYPE_DEFAULT_UNION_PARAM = -1140203,
     }
 
     public abstract class Definition
@@ -150,7 +150,7 @@ namespace Autodesk.Revit.DB
             [BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM] = ("Diameter(Trade Size)", StorageType.Double, SpecTypeId.Length),
             [BuiltInParameter.RBS_CURVE_LENGTH_PARAM] = ("Length", StorageType.Double, SpecTypeId.Length),
             [BuiltInParameter.RBS_REFERENCE_INSULATION_THICKNESS] = ("Insulation Thickness", StorageType.Double, SpecTypeId.Length),
-            [BuiltInParameter.CONDUIT_SIZE_PARAM] = ("Size", StorageType.ElementId, SpecTypeId.Reference),
+            [BuiltInParameter.RBS_CURVETYPE_DEFAULT_UNION_PARAM] = ("Union", StorageType.ElementId, SpecTypeId.Reference),
         };
 
         private Element _element;
@@ -403,7 +403,7 @@ namespace Autodesk.Revit.DB
         }
 
         public Guid GUID { get; }
-        public DefinitionGroup OwnerGroup { get; set; }
+        public DefinitionGroup OwnerGroup { get; }
         public string Description { get; }
         public bool Visible { get; }
         public bool UserModifiable { get; }

@@ -214,5 +214,14 @@ public class ConduitUpdaterTests : IDisposable
         }
 
         Assert.Equal(["EMT-075 0.75", " ", "MC-12 12/2", "-- --", "EMT-050 0.5"], conduits.Append(added).Select(Values));
+
+        // Editing a conduit type's comments updates the conduits of that type.
+        using (var transaction = new Transaction(document, "Type comments"))
+        {
+            transaction.Start();
+            document.GetElement(conduits[1].GetTypeId()).get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS).Set("EMT");
+            transaction.Commit();
+        }
+        Assert.Equal("EMT-050 0.5", Values(conduits[1]));
     }
 }

@@ -126,8 +126,8 @@ public class ActionsTests
         Assert.Equal("IMPERIAL", Value(doc, "Creation Units"));
         Assert.Single(doc.FamilyManager.GetParameters(), p => p.Definition.Name == "Creation Units");
 
-        // Neither a value string nor an integer: the whole change is undone.
-        Assert.Throws<FormatException>(() => Actions.ChangeParameters(doc, Params(("Channel Type", "WB-12"), ("Show Rungs", "yes")), Info()));
-        Assert.Equal("WB-18", doc.FamilyManager.CurrentType.Name);
+        // Neither a value string nor an integer: that parameter stays, the rest of the change is kept.
+        Actions.ChangeParameters(doc, Params(("Channel Type", "WB-12"), ("Show Rungs", "yes")), Info());
+        Assert.Equal(("WB-12", (object)null), (doc.FamilyManager.CurrentType.Name, Value(doc, "Show Rungs")));
     }
 }

@@ -50,7 +50,7 @@ public class HandlerTests : IDisposable
         => new("1", name, ItemKind.Component, "Electrical", null, null, null, type, path, null, null, null, null, null, false);
 
     [Fact]
-    public void ConfigureAndLoad_configures_cleans_and_saves_the_family_file_and_a_bad_value_is_reported_before_the_save()
+    public void ConfigureAndLoad_configures_cleans_and_saves_the_family_file_and_a_failed_step_is_reported_without_a_save()
     {
         var path = Path.Combine(_folder, "Ladder.rfa");
         var family = new Document(_host.Application, "Ladder", true);
@@ -92,8 +92,31 @@ public class HandlerTests : IDisposable
         File.WriteAllText(backup, "");
 
         var handler = new ConfigureAndLoadExternalEvent();
-        handler.Raise(Args("2'"));
-        Assert.Equal(1, _host.Idle());
+        string Run(WebconfigData args)
+        {
+            File.SetLastWriteTimeUtc(path, new DateTime(2000, 1, 1));
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                handler.Raise(args);
+                Assert.Equal(1, _host.Idle());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        // A type name the family already has: reported, and the file is not saved.
+        var clash = Args("3'");
+        clash.InputData.TypeName = "Ladder";
+        Assert.Contains("[TaskDialog] Error", Run(clash));
+        Assert.Equal(new DateTime(2000, 1, 1), File.GetLastWriteTimeUtc(path));
+
+        Assert.DoesNotContain("[TaskDialog]", Run(Args("2'")));
 
         Assert.False(File.Exists(backup));
         var saved = _host.Application.OpenDocumentFile(path);
@@ -111,21 +134,8 @@ public class HandlerTests : IDisposable
         Assert.DoesNotContain(new FilteredElementCollector(saved).OfClass(typeof(Family)), f => f.Name == "Old Clamp");
         saved.Close(false);
 
-        // A width that is neither a length nor an integer: reported, nothing changed, saved all the same.
-        File.SetLastWriteTimeUtc(path, new DateTime(2000, 1, 1));
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            handler.Raise(Args("wide"));
-            _host.Idle();
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        Assert.Contains("[TaskDialog] Error", output.ToString());
+        // A width that is neither a length nor an integer: the width stays, the rest is saved.
+        Assert.DoesNotContain("[TaskDialog]", Run(Args("wide")));
         Assert.True(File.GetLastWriteTimeUtc(path) > new DateTime(2001, 1, 1));
         var unchanged = _host.Application.OpenDocumentFile(path);
         Assert.Equal(2.0, unchanged.FamilyManager.CurrentType.AsDouble(unchanged.FamilyManager.get_Parameter("Width")));
@@ -209,7 +219,48 @@ public class HandlerTests : IDisposable
         var unions = new FilteredElementCollector(project).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Where(i => i.Id != elbow.Id).ToList();
         Assert.Equal(6, unions.Count);
         Assert.All(unions, u => Assert.Equal("Union B", u.Symbol.FamilyName));
+        Assert.Equal("Union B", ((ConduitType)project.GetElement(c.GetTypeId())).Union.FamilyName);
         var joined = Assert.IsType<Conduit>(Assert.Single(elbow.MEPModel.ConnectorManager.Lookup(0).AllRefs).Owner);
         Assert.True(((LocationCurve)joined.Location).Curve.GetEndPoint(0).IsAlmostEqualTo(XYZ.Zero));
+    }
+
+    [Fact]
+    public void CopyArray_cuts_a_group_from_where_most_of_its_conduits_start_and_a_failed_union_cuts_nothing()
+    {
+        var project = _host.NewProject("Conduits");
+        Conduit a, b, c, bare;
+        using (var t = new Transaction(project, "Run"))
+        {
+            t.Start();
+            var type = new ConduitType(project, "Rigid");
+            type.SetUnion(new FamilySymbol(new Family(project, "Union", BuiltInCategory.OST_ConduitFitting), "Union"));
+            var none = ElementId.InvalidElementId;
+            // Three parallel conduits: the first runs from x = 0 to 10, the other two from 10 to 0.
+            a = new Conduit(project, type.Id, XYZ.Zero, new XYZ(10, 0, 0), none, 0.1);
+            b = new Conduit(project, type.Id, new XYZ(10, 1, 0), new XYZ(0, 1, 0), none, 0.1);
+            c = new Conduit(project, type.Id, new XYZ(10, 2, 0), new XYZ(0, 2, 0), none, 0.1);
+            // A conduit whose type has no union.
+            bare = new Conduit(project, new ConduitType(project, "Bare").Id, new XYZ(0, 5, 0), new XYZ(10, 5, 0), none, 0.1);
+            t.Commit();
+        }
+        List<Curve> Sections(double y) => new FilteredElementCollector(project).OfClass(typeof(Conduit))
+            .Select(s => ((LocationCurve)s.Location).Curve).Where(s => s.GetEndPoint(0).Y == y).ToList();
+        var handler = new CopyArrayExternalEventHandler();
+
+        _host.ActiveUIDocument.Selection.PresetPick(a.Id, b.Id, c.Id);
+        handler.Raise(new CopyArrayEntity { Distance = 3 });
+        _host.Idle();
+
+        Assert.False(a.IsValidObject || b.IsValidObject || c.IsValidObject);
+        // The breaks are measured from x = 10, where two of the three start.
+        Assert.Equal(new[] { 0, 1, 4, 7, 10.0 }, Sections(0).SelectMany(s => new[] { s.GetEndPoint(0).X, s.GetEndPoint(1).X })
+            .Select(x => Math.Round(x, 6)).Distinct().OrderBy(x => x).ToArray());
+
+        _host.ActiveUIDocument.Selection.PresetPick(bare.Id);
+        handler.Raise(new CopyArrayEntity { Distance = 3 });
+        // The error goes on to a WinForms message box, which cannot open here.
+        Assert.ThrowsAny<Exception>(() => _host.Idle());
+        Assert.True(bare.IsValidObject);
+        Assert.Single(Sections(5));
     }
 }
