@@ -302,11 +302,15 @@ namespace Autodesk.Revit.UI
         obj.LargeImage = splitButtonData.LargeImage;
       }
 
-      // Unlike pulldown creation, this sets only ToolTip and skips setupTooltip and contextual
-      // help.
-      if (splitButtonData.ToolTip != null)
+      // As for a pulldown: tooltip, long description, tooltip image and contextual help.
       {
-        obj.ToolTip = splitButtonData.ToolTip;
+        obj.setupTooltip(splitButtonData.ToolTip, splitButtonData.LongDescription, splitButtonData.ToolTipImage);
+      }
+
+      ContextualHelp h = splitButtonData.GetContextualHelp();
+      if (h != null)
+      {
+        obj.SetContextualHelp(h);
       }
 
       // Setup panel's diplay mode, Standard mode or Dropdown mode.
