@@ -27,21 +27,21 @@ namespace Telvino.Update.UI.Models
         }
 
         /// <summary>
-        /// Saves the file into folderPath under its own name, replacing nothing else. Any failure
-        /// returns silently, so callers cannot tell whether the download succeeded.
+        /// Saves the file into folderPath under its own name, replacing nothing else. A failure is
+        /// shown to the user in a message box.
         /// </summary>
         public void Download(string folderPath)
         {
             try
             {
-                WebClient webClient = new WebClient();
+                using WebClient webClient = new WebClient();
                 webClient.Proxy = null;
 
                 webClient.DownloadFile(FileUrl, folderPath + @"\\" + Path.GetFileName(FileUrl));
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                return;
+                System.Windows.MessageBox.Show(e.Message);
             }
         }
     }

@@ -11,7 +11,7 @@ namespace WindowsAPICodePack.Dialogs
         Cancel
     }
 
-    public class CommonOpenFileDialog
+    public class CommonOpenFileDialog : System.IDisposable
     {
         public bool IsFolderPicker { get; set; }
 
@@ -28,6 +28,14 @@ namespace WindowsAPICodePack.Dialogs
 
             FileNames = new List<string> { folderDialog.SelectedPath };
             return CommonFileDialogResult.Ok;
+        }
+
+        /// <summary>
+        /// The real dialog frees its native dialog here; the stand-in's folder dialog is already
+        /// disposed when ShowDialog returns.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

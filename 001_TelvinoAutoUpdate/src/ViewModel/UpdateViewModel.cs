@@ -124,7 +124,9 @@ namespace Telvino.AutoUpdate.ViewModel
                 {
                     LoadingSpinnerVisibility = Visibility.Collapsed;
                     OkButtonVisibility = Visibility.Visible;
-                    if (File.Exists(downloadedInstallerPath))
+                    if (SetUI.IsFaulted)
+                        Logger.LogException(SetUI.Exception.InnerException);
+                    if (!SetUI.IsFaulted && File.Exists(downloadedInstallerPath))
                     {
                         AppDomain.CurrentDomain.ProcessExit += new EventHandler((sender, eventArgs) =>
                         {

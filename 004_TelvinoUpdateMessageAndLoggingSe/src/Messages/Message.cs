@@ -6,16 +6,25 @@ public class Message
 {
     /// <summary>
     /// Each dialog gets a fresh TopMost owner form so it appears above the host application's
-    /// windows.
+    /// windows; the form is disposed when the dialog closes.
     /// </summary>
     public static void ShowError( string message, string? extra = null, string title = "Error" )
-        => MessageBox.Show( owner: new Form { TopMost = true }, CreateMessage( message, extra ), title, MessageBoxButtons.OK, MessageBoxIcon.Error );
+    {
+        using var owner = new Form { TopMost = true };
+        MessageBox.Show( owner: owner, CreateMessage( message, extra ), title, MessageBoxButtons.OK, MessageBoxIcon.Error );
+    }
 
     public static void ShowExclamation( string message, string? extra = null, string title = "Exclamation" )
-        => MessageBox.Show( owner: new Form { TopMost = true }, CreateMessage( message, extra ), title, MessageBoxButtons.OK, MessageBoxIcon.Exclamation );
+    {
+        using var owner = new Form { TopMost = true };
+        MessageBox.Show( owner: owner, CreateMessage( message, extra ), title, MessageBoxButtons.OK, MessageBoxIcon.Exclamation );
+    }
 
     public static void ShowMessage( string message, string title = "Information" )
-        => MessageBox.Show( owner: new Form { TopMost = true }, message, title, MessageBoxButtons.OK, MessageBoxIcon.Information );
+    {
+        using var owner = new Form { TopMost = true };
+        MessageBox.Show( owner: owner, message, title, MessageBoxButtons.OK, MessageBoxIcon.Information );
+    }
 
     /// <summary>
     /// With extra "retry later", "Save failed..." becomes "Save failed. retry later."; a null or

@@ -232,7 +232,7 @@ namespace Telvino.Update.UI.Handlers
                 {
                     // Any write or encode error is reported as false, so the item is still
                     // created, just without a preview path.
-                    using (var fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                    using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite))
                     {
                         pngEncoder.Save(fs);
                         fs.Close();

@@ -130,7 +130,14 @@ namespace Telvino.Update.UI.ViewModels
                     FamilyLoadingCompleted?.Invoke(this, new EventArgs());
                     // Cleared only after the completed event's handlers have returned.
                     IsLoading = false;
-                });
+                }).ContinueWith(task =>
+                {
+                    // A failure inside the task is reported here; the loading ends as if completed.
+                    Logger.LogException(task.Exception.InnerException);
+                    Message.ShowError(task.Exception.InnerException.Message);
+                    IsLoading = false;
+                    FamilyLoadingCompleted?.Invoke(this, new EventArgs());
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -228,9 +235,8 @@ namespace Telvino.Update.UI.ViewModels
                             var fileContent = ReadAllBytes(reader);
                             try
                             {
-                                // A write failure is only flagged. The remaining files are still
-                                // fetched, and the item is still marked loaded if no request
-                                // fails.
+                                // A write failure is flagged. The remaining files are still
+                                // fetched, but the item is not marked loaded.
                                 File.WriteAllBytes(filePath, fileContent);
                             }
                             catch
@@ -244,7 +250,7 @@ namespace Telvino.Update.UI.ViewModels
                     
                 // Progress is reported once per item, after all its files.
                 FamilyLoadingProgressChanged?.Invoke(this, new FamilyLoadingProgressChangedEventArgs { Name = libraryItem.Name });
-                libraryItem.IsLoaded = true;
+                libraryItem.IsLoaded = !writeFileFailure;
             }
             catch (Exception) //set libraryItem as error/false if there is an error while getting any kind of response (whether txt, rfa, png) from the url)
             {

@@ -53,10 +53,10 @@ namespace Telvino.Update.UI.ViewModels
                 _projectNumber = projectNumber;
                 _currentStateLibraryNames = DataSource.CurrentStateLibraryItems.Select(i => i.Name).ToList();
                 // Only items whose text before the first ':' names an item in the current library
-                // are kept; a description with no ':' is compared whole. A null PartDescription
-                // throws here, and the catch below leaves the list null.
+                // are kept; a description with no ':' is compared whole. An item with a null
+                // PartDescription names no library item, so it is left out.
                 _billOfMaterials = billOfMaterials.Where(b =>
-                    _currentStateLibraryNames.Contains(b.PartDescription.Split(':')[0])).ToList();
+                    _currentStateLibraryNames.Contains(b.PartDescription?.Split(':')[0])).ToList();
                 _fileData = fileBase64;
                 _projectTitle = projectTitle;
             }

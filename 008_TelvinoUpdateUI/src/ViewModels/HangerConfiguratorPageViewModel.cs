@@ -264,7 +264,7 @@ namespace Telvino.Update.UI.ViewModels
 			if (hanger == null)
 				return;
 
-			var newFileName = hanger.FileName.Replace(oldName, newName);
+			var newFileName = Path.Combine(Path.GetDirectoryName(hanger.FileName), newName + Path.GetExtension(hanger.FileName));
 
             try
             {
@@ -305,12 +305,13 @@ namespace Telvino.Update.UI.ViewModels
 			try
 			{
 				// The old watcher's handlers are detached so a replaced watcher cannot add
-				// duplicate items.
+				// duplicate items, and the old watcher is disposed.
 				if (watcher != null)
 				{
 					watcher.Created -= Watcher_Created;
 					watcher.Deleted -= Watcher_Deleted;
 					watcher.Renamed -= Watcher_Renamed;
+					watcher.Dispose();
 				}
 
 				watcher = new System.IO.FileSystemWatcher(_baseFilePath, "*.rfa");
@@ -820,7 +821,9 @@ namespace Telvino.Update.UI.ViewModels
 						TaskDialog.Show("Error", ex.Message);
 						hangerEditing.Deactivate();
 						Logger.LogException(ex);
-
+						// The half-updated family is closed unsaved, and no item is created.
+						doc.Close(false);
+						return;
 					}
 					var options = new SaveAsOptions
 					{
@@ -829,8 +832,6 @@ namespace Telvino.Update.UI.ViewModels
 						Compact = true
 					};
 
-					// The family is saved even when applying parameters failed, because that inner
-					// error is only reported.
 					doc.SaveAs(args.FilePath, options);
 					doc.Close(false);
 

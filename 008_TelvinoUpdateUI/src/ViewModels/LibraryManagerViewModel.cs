@@ -106,6 +106,8 @@ namespace Telvino.Update.UI.ViewModels
             // only after a completed load.
             DataSource.FamilyStorageGarbageCollector();
             DataSource.FullApplicationStateReset();
+            // Ends the loader thread's message loop, so the thread finishes.
+            _familyLoadingView.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Background);
         }
 
         private void CloseWindowSafe(Window window)

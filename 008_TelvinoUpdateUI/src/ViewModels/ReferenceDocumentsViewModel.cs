@@ -166,7 +166,7 @@ namespace Telvino.Update.UI.ViewModels
         /// </summary>
         public void SelectSaveFolder(IClosable window)
         {
-            WindowsAPICodePack.Dialogs.CommonOpenFileDialog dialog = new WindowsAPICodePack.Dialogs.CommonOpenFileDialog();
+            using WindowsAPICodePack.Dialogs.CommonOpenFileDialog dialog = new WindowsAPICodePack.Dialogs.CommonOpenFileDialog();
             dialog.IsFolderPicker = true;
 
             if (dialog.ShowDialog() == WindowsAPICodePack.Dialogs.CommonFileDialogResult.Ok)

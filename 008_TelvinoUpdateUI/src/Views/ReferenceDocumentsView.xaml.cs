@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Linq;
 using System;
+using Telvino.Update.MessageAndLoggingServices.Logging;
 
 namespace Telvino.Update.UI.Views;
 
@@ -13,8 +14,8 @@ public partial class ReferenceDocumentsView : Window
 
     public ReferenceDocumentsView(FamilyItem family)
     {
-        // Any construction failure is swallowed, so the window may still open without content or a
-        // view model.
+        // A construction failure is logged and shown to the user; the window may still open without
+        // content or a view model.
         try
         {
             // HandyControl is being used to make sure it gets loaded for use in renaming a reference document
@@ -24,9 +25,10 @@ public partial class ReferenceDocumentsView : Window
             DataContext = new ReferenceDocumentsViewModel(family);
             InitializeComponent();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
+            Logger.LogException(ex);
+            MessageBox.Show(ex.Message, "Error");
         }
     }
     #endregion Constructors

@@ -30,13 +30,15 @@ namespace Telvino.Update.UI.ViewModels.Utility
         }
 
         /// <summary>
-        /// Files are written to a fresh temp folder that is never removed here, so each call leaves
-        /// that folder behind.
+        /// Files are written to a fresh temp folder, which is removed once the zip has been read
+        /// into the returned base64 text.
         /// </summary>
         public string CreateBOMArchiveFile()
         {
             string bomFilesDirectory = CreateBOMFiles(_families, _familyItems);
-            return BOMZipArchive.CreateArchiveBase64(bomFilesDirectory, _title);
+            string archiveBase64 = BOMZipArchive.CreateArchiveBase64(bomFilesDirectory, _title);
+            Directory.Delete(bomFilesDirectory, true);
+            return archiveBase64;
         }
 
         private string CreateBOMFiles(List<object> families, List<BOMExportFamilyItem> familyItems)
@@ -94,7 +96,7 @@ namespace Telvino.Update.UI.ViewModels.Utility
             // A missing "Hanger Type" counts as "Custom Trapeze", so only custom trapeze hangers
             // or untyped ones are ever excluded.
             string hangerType = (element as Autodesk.Revit.DB.FamilyInstance)?.Symbol.LookupParameter("Hanger Type")?.AsString() ?? "Custom Trapeze";
-            bool isVersionOutDated = versionParam != null ? 
+            bool isVersionOutDated = versionParam?.AsString()?.Length >= 3 ? 
                 versionParam.AsString().Substring(0, 3) != Assembly.GetExecutingAssembly().GetName().Version.ToString().Substring(0,3) : false;
             return hangerType == "Custom Trapeze" && isVersionOutDated;
         }
