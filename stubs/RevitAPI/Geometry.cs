@@ -48,7 +48,7 @@ namespace Autodesk.Revit.DB
         }
 
         public bool IsAlmostEqualTo(XYZ other) => IsAlmostEqualTo(other, 1e-9);
-        public bool IsAlmostEqualTo(XYZ other, double tolerance) => other is not null && DistanceTo(other) <= tolerance;
+        public bool IsAlmostEqualTo(XYZ other, double tolerance) => DistanceTo(other ?? throw new System.ArgumentNullException(nameof(other))) <= tolerance;
 
         public static XYZ operator +(XYZ a, XYZ b) => new(a._x + b._x, a._y + b._y, a._z + b._z);
         public static XYZ operator -(XYZ a, XYZ b) => new(a._x - b._x, a._y - b._y, a._z - b._z);

@@ -34,8 +34,10 @@ namespace Telvino.Update.UI.CustomControls
             var item = d as ReferenceDocumentItem;
             // Replaces the bound placeholder with the thumbnail, so the Image switches as soon as
             // a path is set. The string must be an absolute URI, since the Uri constructor rejects
-            // relative ones.
-            item?.SetValue(ReferenceDocumentItem.PlaceholderImageProperty, new BitmapImage(new System.Uri(e.NewValue.ToString())));
+            // relative ones. A cleared path shows the placeholder again.
+            var path = e.NewValue as string;
+            item?.SetValue(ReferenceDocumentItem.PlaceholderImageProperty, string.IsNullOrEmpty(path)
+                ? ResourcesManager.Icons.DocumentPlaceholderImage : new BitmapImage(new System.Uri(path)));
         }
 
         public static readonly DependencyProperty LabelTextProperty = DependencyProperty.Register(

@@ -30,7 +30,7 @@ namespace Telvino.Update.UI.CustomControls
             {
                 // Computed only when the line count changes. A later LineHeight change is not
                 // picked up.
-                tb.MaxHeight = tb.LineHeight * GetMaxLines(tb);
+                tb.MaxHeight = GetLineHeight(tb) * GetMaxLines(tb);
             }
         }
 
@@ -38,8 +38,11 @@ namespace Telvino.Update.UI.CustomControls
         {
             if (d is TextBlock tb)
             {
-                tb.MinHeight = tb.LineHeight * GetMinLines(tb);
+                tb.MinHeight = GetLineHeight(tb) * GetMinLines(tb);
             }
         }
+
+        // An unset (automatic) LineHeight is NaN; the font's line spacing gives the height then.
+        private static double GetLineHeight(TextBlock tb) => double.IsNaN(tb.LineHeight) ? tb.FontSize * tb.FontFamily.LineSpacing : tb.LineHeight;
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
@@ -121,13 +122,14 @@ namespace Telvino.Update.UI.Handlers
                                 Document projectDocument = uiapp.ActiveUIDocument.Document;
 
                                 // MaximumBackups = 1 caps Revit's numbered backup copies of the
-                                // saved .rfa at one.
-                                projectDocument.EditFamily(family).
-                                SaveAs(filepath, new SaveAsOptions()
+                                // saved .rfa at one. The family document is closed once saved.
+                                Document familyDocument = projectDocument.EditFamily(family);
+                                familyDocument.SaveAs(filepath, new SaveAsOptions()
                                 {
                                     OverwriteExistingFile = true,
                                     MaximumBackups = 1
                                 });
+                                familyDocument.Close(false);
                             });
         }
 
@@ -221,7 +223,7 @@ namespace Telvino.Update.UI.Handlers
         private bool SavePreviewImage(string filePath, ElementType elementType)
         {
             // A null bitmap means Revit supplied no preview, which counts as failure.
-            var bitmap = elementType.GetPreviewImage(new Size(128, 128));
+            using var bitmap = elementType.GetPreviewImage(new Size(128, 128));
 
             if (bitmap != null)
             {
@@ -252,12 +254,24 @@ namespace Telvino.Update.UI.Handlers
 
         private BitmapSource ConvertBitmapToBitmapSource(Bitmap bmp)
         {
-            // Converts the GDI bitmap through an HBITMAP so WPF's PNG encoder can take it.
-            return Imaging.CreateBitmapSourceFromHBitmap(
-                bmp.GetHbitmap(), 
-                IntPtr.Zero, 
-                System.Windows.Int32Rect.Empty, 
-                BitmapSizeOptions.FromEmptyOptions());
+            // Converts the GDI bitmap through an HBITMAP so WPF's PNG encoder can take it; the
+            // HBITMAP is deleted afterwards.
+            IntPtr hBitmap = bmp.GetHbitmap();
+            try
+            {
+                return Imaging.CreateBitmapSourceFromHBitmap(
+                    hBitmap, 
+                    IntPtr.Zero, 
+                    System.Windows.Int32Rect.Empty, 
+                    BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
         }
+
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
     }
 }

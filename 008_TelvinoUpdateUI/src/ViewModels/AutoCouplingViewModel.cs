@@ -421,7 +421,17 @@ public class AutoCouplingViewModel : BindableBase
 
         using (var client = new HttpClient())
         {
-            var response = await client.GetAsync(couplingsUri);
+            HttpResponseMessage response;
+            try
+            {
+                response = await client.GetAsync(couplingsUri);
+            }
+            catch (HttpRequestException)
+            {
+                // Without a connection the catalogue is not fetched, and the cached couplings are
+                // listed.
+                return (false, couplings);
+            }
 
             if (response.IsSuccessStatusCode)
             {
@@ -508,8 +518,7 @@ public class AutoCouplingViewModel : BindableBase
             using HttpClient client = new HttpClient();
             var response = await client.GetAsync(fileUri);
 
-            // A non-success response leaves success true with a null path, so the caller sees
-            // Success with no file; only an exception reports failure.
+            // A non-success response, like an exception, reports failure with a null path.
             if (response.IsSuccessStatusCode && response.Content != null)
             {
                 // The local file name is the last segment of the unescaped URI, so a name that
@@ -521,6 +530,10 @@ public class AutoCouplingViewModel : BindableBase
                 {
                     await response.Content.CopyToAsync(fileStream);
                 }
+            }
+            else
+            {
+                success = false;
             }
         }
 

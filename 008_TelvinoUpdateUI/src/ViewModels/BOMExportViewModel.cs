@@ -574,6 +574,8 @@ namespace Telvino.Update.UI.ViewModels
             catch (Exception e)
             {
                 Logger.LogException(e);
+                // The quote window did not open, so nothing else hides the loader.
+                ToggleLoaderVisibility(false);
             }
         }
 
@@ -676,7 +678,7 @@ namespace Telvino.Update.UI.ViewModels
                         return new RevitFamilyInstance(elementType.FamilyName, elementType.Name, model, description, assemblyCode, manufacturer, url) as BaseRevitElement;
                     }
                     return new RevitConduit(elementType.FamilyName, elementType.Name, model, description, assemblyCode, manufacturer, url,
-                        e.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).AsString(),
+                        e.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).AsValueString(),
                         e.get_Parameter(BuiltInParameter.RBS_CURVE_LENGTH_PARAM).AsDouble(),
                         e.get_Parameter(SharedParameters.PartNumberGuid)?.AsString(),
                         e.get_Parameter(SharedParameters.TradeSizeGuid)?.AsString()) as BaseRevitElement;

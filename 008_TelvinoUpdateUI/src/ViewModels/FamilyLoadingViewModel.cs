@@ -152,8 +152,12 @@ namespace Telvino.Update.UI.ViewModels
         /// </summary>
         private void FamilyLoadingViewModel_FamilyLoadingProgressChanged(object sender, FamilyLoadingProgressChangedEventArgs e)
         {
-            ProgressingFile = e.Name;
-            ProgressStatus = $"Completed {ProgressValue++} of {ProgressMaximum} library items.";
+            // Items finish on parallel threads, so the counter is read and raised under the lock.
+            lock (_lockerNewFamilyLoadMode)
+            {
+                ProgressingFile = e.Name;
+                ProgressStatus = $"Completed {ProgressValue++} of {ProgressMaximum} library items.";
+            }
         }
 
         public ICommand Cancel

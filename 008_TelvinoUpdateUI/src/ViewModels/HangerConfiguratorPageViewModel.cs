@@ -279,10 +279,8 @@ namespace Telvino.Update.UI.ViewModels
 				if (File.Exists(oldThumbnailName))
 					File.Copy(oldThumbnailName, newThumbnailName);
 
-				// BitmapImageFromFile opens the new thumbnail with FileMode.Open and throws when
-				// there is none, so renaming a hanger without a thumbnail ends in the catch block
-				// after the file has already moved.
-				var updatedHanger = new HangerItem(newName, newFileName, BitmapImageFromFile(newThumbnailName), DownloadHangerBOM, OpenHangerOptions, "CUSTOM_TRAPEZE");
+				// A hanger without a thumbnail shows the placeholder, as in the hanger list.
+				var updatedHanger = new HangerItem(newName, newFileName, File.Exists(newThumbnailName) ? BitmapImageFromFile(newThumbnailName) : HangerPlaceholderImage, DownloadHangerBOM, OpenHangerOptions, "CUSTOM_TRAPEZE");
 				Hangers.Remove(hanger);
 				GC.Collect();
 				// The old thumbnail is deleted after the item showing it has been dropped.
@@ -931,6 +929,9 @@ namespace Telvino.Update.UI.ViewModels
 					catch (Exception ex)
 					{
 						Logger.LogException(ex);
+						// A failed replacement is undone, so the old family keeps its name.
+						t.RollBack();
+						return;
 					}
 
 					t.Commit();

@@ -222,8 +222,8 @@ namespace Telvino.Update.UI.ViewModels
 
         private bool CanExecuteSingleDocCommand()
         {
-            // Always enabled. An empty selection is not checked here.
-            return true;
+            // Enabled only while a document is selected.
+            return SelectedDocuments?.Any() == true;
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ public static class AthenaEventClientFactory
     public static IAthenaEventClient Create(AthenaEventClientConfig config, HttpClient httpClient)
     {
         if (httpClient is null || config is null)
-            throw new ArgumentNullException(nameof(httpClient));
+            throw new ArgumentNullException(httpClient is null ? nameof(httpClient) : nameof(config));
 
         // Validation runs before the HttpClient is changed, so an invalid config leaves it
         // untouched.

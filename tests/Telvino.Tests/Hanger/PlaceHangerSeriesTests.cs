@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.StandIn;
+using Telvino.Update.UI.Handlers;
 using Telvino.Update.UI.Models.Hanger;
 using Telvino.Update.UI.ViewModels;
 using Telvino.Update.UI.ViewModels.Utility;
@@ -15,8 +16,10 @@ namespace Telvino.Tests.Hanger;
 /// view model's default options (2 ft spacing, 6" start offset): three parallel 10 ft conduits
 /// at 10 ft, one configured hanger family (3 ft channel, 1" channel height). The view model and
 /// the hanger item are made without their constructors, which start WPF parts; the one field
-/// initializer these steps read is set as the view model sets it.
+/// initializer these steps read is set as the view model sets it. External events are queued
+/// host-wide, so these run apart from the handler tests.
 /// </summary>
+[Collection("DataSource")]
 public class PlaceHangerSeriesTests : IDisposable
 {
     private readonly Host _host = new();
@@ -102,5 +105,51 @@ public class PlaceHangerSeriesTests : IDisposable
         Assert.Equal(new[] { 2.0, 4, 6, 8 }, hangers.Select(h => Math.Round(Point(h).X, 6)));
         // A quarter inch of clearance, then the added tier's channel height.
         Assert.All(hangers, h => Assert.Equal(10 - 1 / 48d - 1 / 12d, Point(h).Z, 6));
+    }
+
+    [Fact]
+    public void Editing_replaces_the_placed_hangers_by_the_edited_family_and_a_failed_replacement_changes_nothing()
+    {
+        HangerItem Saved(string family, string type)
+        {
+            var document = new Document(_host.Application, family, true);
+            using (var t = new Transaction(document, "Type"))
+            {
+                t.Start();
+                document.FamilyManager.RenameCurrentType(type);
+                t.Commit();
+            }
+            var item = (HangerItem)RuntimeHelpers.GetUninitializedObject(typeof(HangerItem));
+            (item.Name, item.FileName) = (family, Path.Combine(_folder, family + ".rfa"));
+            document.SaveAs(item.FileName);
+            document.Close(false);
+            return item;
+        }
+        var old = Saved("Hanger A", "Hanger A");
+        _viewModel.Hangers = new() { Saved("Hanger B", "Hanger B"), Saved("Hanger C", "LD-18") };
+        var project = _host.NewProject("Project");
+        FamilyInstance placed;
+        using (var t = new Transaction(project, "Place"))
+        {
+            t.Start();
+            project.LoadFamily(old.FileName, out var family);
+            var symbol = (FamilySymbol)project.GetElement(family.GetFamilySymbolIds().Single());
+            symbol.Activate();
+            placed = project.Create.NewFamilyInstance(XYZ.Zero, symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            t.Commit();
+        }
+        AddinDataProperties.SetUp(_host.UIApplication);
+        string[] Families() => new FilteredElementCollector(project).OfClass(typeof(Family)).Select(f => f.Name).Order().ToArray();
+
+        // The edited family's type is not named after it: nothing is replaced, nothing renamed.
+        Call("ReplaceHangersInProject", "Hanger A", "Hanger C");
+        _host.Idle();
+        Assert.Equal(new[] { "Hanger A" }, Families());
+        Assert.Equal("Hanger A", placed.Symbol.FamilyName);
+
+        Call("ReplaceHangersInProject", "Hanger A", "Hanger B");
+        _host.Idle();
+        Assert.Equal(new[] { "Hanger B" }, Families());
+        Assert.Equal("Hanger B", placed.Symbol.FamilyName);
     }
 }

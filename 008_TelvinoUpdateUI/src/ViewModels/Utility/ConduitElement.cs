@@ -48,7 +48,8 @@ namespace Telvino.Update.UI.ViewModels.Utility
             {
                 // The curve is reversed when needed so its first endpoint matches Start and it
                 // runs in walking order.
-                Curve = revitCurve.GetEndPoint(0).IsAlmostEqualTo(startPoint) ? revitCurve : revitCurve.CreateReversed();
+                // Without a start the curve is kept as it is.
+                Curve = startPoint == null || revitCurve.GetEndPoint(0).IsAlmostEqualTo(startPoint) ? revitCurve : revitCurve.CreateReversed();
                 Middle = GeometryHelper.GetMiddle(revitCurve);
             }
             else
@@ -72,7 +73,9 @@ namespace Telvino.Update.UI.ViewModels.Utility
                 start = GetConduitSegmentFreeEnd(conduit, validElementsIds);
                 if (start == null)
                 {
+                    // The walk stops at this conduit, which has no start, end or neighbours.
                     Autodesk.Revit.UI.TaskDialog.Show("", "Unable to define start and end of conduit.");
+                    return;
                 }
             }
             else

@@ -51,38 +51,36 @@ namespace Telvino.Update.UI.ViewModels.Utility
                        Conduit[] conduitSections = conduitPart.BuildConduitSections();
                        FamilyInstance[] familyInstances = conduitPart.FamilyInstances;
 
+                       // A failed union or reconnection ends the whole placement, so the
+                       // transaction is not committed and the original conduit stays.
                        foreach (Conduit conduit in conduitSections)
                        {
-                           try
+                           Connector? startConnector = conduit.GetEndConnector(1);
+                           // Joins each section's end connector to the next section's start
+                           // connector; the last section has no successor, so it gets no
+                           // union.
+                           Connector? endConnector = conduitSections.ElementAtOrDefault(index + 1)?.GetEndConnector(0);
+
+                           if (startConnector is not null && endConnector is not null)
                            {
-                               Connector? startConnector = conduit.GetEndConnector(1);
-                               // Joins each section's end connector to the next section's start
-                               // connector; the last section has no successor, so it gets no
-                               // union.
-                               Connector? endConnector = conduitSections.ElementAtOrDefault(index + 1)?.GetEndConnector(0);
-
-                               if (startConnector is not null && endConnector is not null)
+                               FamilyInstance newElbow0 = document.Create.NewUnionFitting(startConnector, endConnector);
+                               // The union takes the family's first symbol only when one
+                               // exists; otherwise it keeps the default union type.
+                               if (elementTypeId != null && elementTypeId != ElementId.InvalidElementId)
                                {
-                                   FamilyInstance newElbow0 = document.Create.NewUnionFitting(startConnector, endConnector);
-                                   // The union takes the family's first symbol only when one
-                                   // exists; otherwise it keeps the default union type.
-                                   if (elementTypeId != null && elementTypeId != ElementId.InvalidElementId)
-                                   {
-                                       newElbow0.ChangeTypeId(elementTypeId);
-                                   }
-                               }
-
-                               foreach (FamilyInstance fi in familyInstances)
-                               {
-                                   // Reconnects fittings that were attached to the original
-                                   // conduit onto whichever new section they can reach.
-                                   if (fi.CanBeConnected(conduit, out Connector? cp1, out Connector? cp2))
-                                   {
-                                       cp1.ConnectTo(cp2);
-                                   }
+                                   newElbow0.ChangeTypeId(elementTypeId);
                                }
                            }
-                           catch { }
+
+                           foreach (FamilyInstance fi in familyInstances)
+                           {
+                               // Reconnects fittings that were attached to the original
+                               // conduit onto whichever new section they can reach.
+                               if (fi.CanBeConnected(conduit, out Connector? cp1, out Connector? cp2))
+                               {
+                                   cp1.ConnectTo(cp2);
+                               }
+                           }
 
                            index++;
                        }
@@ -238,9 +236,10 @@ namespace Telvino.Update.UI.ViewModels.Utility
             {
                 List<XYZ>? normals = [.. kv.Value.Select(conduit => conduit.Normal())];
 
-                // Ties between equally common normals go to whichever was grouped first.
+                // Normals are grouped by direction, each under the first normal almost equal to
+                // it. Ties between equally common normals go to whichever was grouped first.
                 XYZ mainNormal = normals
-                    .GroupBy(i => i)
+                    .GroupBy(i => normals.First(n => n.IsAlmostEqualTo(i)))
                     .OrderByDescending(grp => grp.Count())
                     .Select(grp => grp.Key)
                     .First();
