@@ -15,7 +15,8 @@ namespace Telvino.Tests.Handlers;
 
 /// <summary>
 /// The handlers as Revit runs them: the add-in raises the external event, the host idles.
-/// Other-category swaps and failures end in a WinForms message box and are followed in code.
+/// Other-category swaps and failures end in a WinForms message box, which cannot open here: the
+/// swaps are followed in code, and a failure's box throws out to the idling host.
 /// The family storage folder is shared with the DataSource tests, so these run apart from them.
 /// </summary>
 [Collection("DataSource")]
