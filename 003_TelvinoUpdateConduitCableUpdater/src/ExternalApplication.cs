@@ -213,7 +213,7 @@ namespace Telvino.Update.ConduitCableUpdater
             return "Conduit Updater";
         }
 
-        //Sets Part Number and Trade Size on added and changed conduit, and on the conduit of a changed type, from the trade data of its type
+        //Sets Part Number and Trade Size on added and changed conduit, and on the conduits of a changed type, from the trade data of its type
         public void Execute(UpdaterData data)
         {
             try
