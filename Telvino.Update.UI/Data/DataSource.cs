@@ -654,7 +654,7 @@ namespace Telvino.Update.UI.Data
                 string strContent = streamReader.ReadToEnd();
 
                 // A JSON null body gives a null list, which then throws in the loop below.
-                List<string> references = (List<string>)JsonConvert.DeserializeObject<List<string>>(strContent);
+                List<string> references = JsonConvert.DeserializeObject<List<string>>(strContent);
 
                 // PNG links are treated as previews, not documents. For each other link, the
                 // preview is the PNG whose file name matches its base name, ignoring case, or null
