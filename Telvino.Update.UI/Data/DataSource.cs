@@ -125,8 +125,7 @@ namespace Telvino.Update.UI.Data
                 if (!GetTemplates(Authorization.VersionNumber, Authorization.Region, 
                                   out ICollection<TemplateItem> response, _token))
                 {
-                    ICollection<TemplateItem> templates = new List<TemplateItem>();
-                    return templates;
+                    return new List<TemplateItem>();
                 }
                 else
                     return response;
