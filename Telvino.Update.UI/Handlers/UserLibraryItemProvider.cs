@@ -50,7 +50,7 @@ namespace Telvino.Update.UI.Handlers
             // could be rendered; the upload is still attempted with that value.
             var previewImagePath = await ExtractDataFromFamily(familyFileDestinationPath, name);
 
-            var item = new UserLibraryItem()
+            return new UserLibraryItem()
             {
                 Id = null,
                 Name = name,
@@ -61,8 +61,6 @@ namespace Telvino.Update.UI.Handlers
                 PreviewImageLink = await _imageSender.SendFileAndGetLink(previewImagePath),
                 IsFavorite = false
             };
-
-            return item;
         }
 
         /// <summary>
@@ -79,7 +77,7 @@ namespace Telvino.Update.UI.Handlers
 
             var previewImagePath = await ExtractDataFromFamily(family, familyFileDestinationPath, name);
 
-            var item = new UserLibraryItem()
+            return new UserLibraryItem()
             {
                 Id = null,
                 Name = name,
@@ -90,8 +88,6 @@ namespace Telvino.Update.UI.Handlers
                 PreviewImageLink = await _imageSender.SendFileAndGetLink(previewImagePath),
                 IsFavorite = false
             };
-
-            return item;
         }
 
         /// <summary>
