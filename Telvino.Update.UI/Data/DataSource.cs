@@ -214,7 +214,7 @@ namespace Telvino.Update.UI.Data
 
         private static IEnumerable<LibraryItem> GetLibraryItemsFromServer()
         {
-            IEnumerable<LibraryItem> regions = new List<LibraryItem>();
+            IEnumerable<LibraryItem> libraryItems = new List<LibraryItem>();
 
             try
             {
@@ -242,7 +242,7 @@ namespace Telvino.Update.UI.Data
                         var res = serializer.Deserialize<ICollection<LibraryItem>>(jsonReader);
 
                         if (res != null)
-                            regions = res;
+                            libraryItems = res;
                     }
                 }
                 else
@@ -261,12 +261,12 @@ namespace Telvino.Update.UI.Data
                     Logger.LogException(ex);
                 }
             }
-            return regions;
+            return libraryItems;
         }
 
         private static IEnumerable<LibraryItem> GetLocalLibraryItems()
         {
-            IEnumerable<LibraryItem> regions = new List<LibraryItem>();
+            IEnumerable<LibraryItem> libraryItems = new List<LibraryItem>();
 
             // A missing file is not an error. It yields an empty list, as a first run would have.
             if (File.Exists(UIResources.RegionFamilyStorageConfigPath(Authorization.Region)))
@@ -280,7 +280,7 @@ namespace Telvino.Update.UI.Data
                         var res = serializer.Deserialize<ICollection<LibraryItem>>(jsonReader);
 
                         if (res != null)
-                            regions = res;
+                            libraryItems = res;
                     }
                 }
                 catch (Exception ex)
@@ -289,12 +289,12 @@ namespace Telvino.Update.UI.Data
                     Logger.LogException(ex);
                 }
             }
-            return regions;
+            return libraryItems;
         }
 
         private static List<UserLibraryItem> GetLocalUserLibraryItems()
         {
-            List<UserLibraryItem> regions = new List<UserLibraryItem>();
+            List<UserLibraryItem> userLibraryItems = new List<UserLibraryItem>();
 
             if (File.Exists(UIResources.RegionFamilyStorageConfigPath(Authorization.UserLibraryAfixUsedAsRegion)))
             {
@@ -310,7 +310,7 @@ namespace Telvino.Update.UI.Data
                         var res = serializer.Deserialize<ICollection<UserLibraryItem>>(jsonReader);
 
                         if (res != null)
-                            regions = res.ToList();
+                            userLibraryItems = res.ToList();
                     }
                 }
                 catch (Exception ex)
@@ -319,7 +319,7 @@ namespace Telvino.Update.UI.Data
                     Logger.LogException(ex);
                 }
             }
-            return regions;
+            return userLibraryItems;
         }
 
         public static void SetFavoriteFamilies(List<FamilyItem> favoriteFamilies)
