@@ -115,9 +115,7 @@ namespace Telvino.Update.UI.Models
             // Drops the file name so only its folders remain.
             uriFragments.RemoveAt(uriFragments.Count - 1);
 
-            string relativeUri = String.Join("/", uriFragments.ToArray());
-
-            return relativeUri;
+            return String.Join("/", uriFragments.ToArray());
         }
     }
 }
