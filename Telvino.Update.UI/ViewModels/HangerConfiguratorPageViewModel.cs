@@ -31,7 +31,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using static Telvino.Update.SharedResources.Icons;
-using DuctCategory = Autodesk.Revit.DB.Category;
 using Parameter = Autodesk.Revit.DB.Parameter;
 using ConduitRun = Telvino.Update.UI.ViewModels.Utility.ConduitRun;
 
@@ -990,8 +989,8 @@ namespace Telvino.Update.UI.ViewModels
 			foreach (var selectedElement in elements)
 			{
 				var elementCategory = selectedElement.Category;
-				if (elementCategory.Id == DuctCategory.GetCategory(selectedElement.Document, BuiltInCategory.OST_PipeCurves).Id ||
-					elementCategory.Id == DuctCategory.GetCategory(selectedElement.Document, BuiltInCategory.OST_Conduit).Id)
+				if (elementCategory.Id == Category.GetCategory(selectedElement.Document, BuiltInCategory.OST_PipeCurves).Id ||
+					elementCategory.Id == Category.GetCategory(selectedElement.Document, BuiltInCategory.OST_Conduit).Id)
 				{
 					numberOfEdgePipes++;
 				}
@@ -1002,7 +1001,7 @@ namespace Telvino.Update.UI.ViewModels
 		private Dictionary<string, string> GetParamsFromElement(Element element)
 		{
 			var elementCategory = element.Category;
-			if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
+			if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
 			{
 				// From imperial to imperial
 				var pipeElement = element as Pipe;
@@ -1019,7 +1018,7 @@ namespace Telvino.Update.UI.ViewModels
 
 				return pipeAndInsulationMap;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
 			{
 				// From imperial to imperial
 				var conduitElement = element as Conduit;
@@ -1028,7 +1027,7 @@ namespace Telvino.Update.UI.ViewModels
 					{ "pipeDiameter", UnitConversion.FeetToInchString(conduitElement.Diameter) }
 				};
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
 			{
 				var ductElement = element as Duct;
 				return new Dictionary<string, string>
@@ -1037,7 +1036,7 @@ namespace Telvino.Update.UI.ViewModels
 					{ "ductHeight", UnitConversion.FeetToInchString(ductElement.Height) }
 				};
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
 			{
 				var cableTray = element as CableTray;
 				var cableTrayType = "cchannel";
@@ -1065,7 +1064,7 @@ namespace Telvino.Update.UI.ViewModels
 		private double GetChannelLengthFromElement(Element element)
         {
 			var elementCategory = element.Category;
-			if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
+			if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
 			{
 				var pipeElement = element as Pipe;
 				var insulationParam = pipeElement.get_Parameter(BuiltInParameter.RBS_REFERENCE_INSULATION_THICKNESS);
@@ -1079,17 +1078,17 @@ namespace Telvino.Update.UI.ViewModels
 
 				return overallWidth;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
 			{
 				var conduitElement = element as Conduit;
 				return conduitElement.Diameter * 12;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
 			{
 				var ductElement = element as Duct;
 				return ductElement.Width * 12;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
 			{
 				var cableTray = element as CableTray;
 				var cableTrayType = "cchannel";
@@ -1110,16 +1109,16 @@ namespace Telvino.Update.UI.ViewModels
 		private string GetHangerTypeFromElement(Element element)
 		{
 			var elementCategory = element.Category;
-			if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id ||
-				elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
+			if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id ||
+				elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
 			{
 				return "PIPE_AND_CONDUIT";
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
 			{
 				return "DUCT";
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
 			{
 				return "CABLE_TRAY";
 			}
@@ -2228,7 +2227,7 @@ namespace Telvino.Update.UI.ViewModels
 		private double GetElementHeight(Element element)
         {
 			var elementCategory = element.Category;
-			if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
+			if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
 			{
 				// From imperial to imperial
 				var pipeElement = element as Pipe;
@@ -2242,7 +2241,7 @@ namespace Telvino.Update.UI.ViewModels
 
 				return outerDiameter;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
 			{
 				var conduitElement = element as Conduit;
 
@@ -2260,12 +2259,12 @@ namespace Telvino.Update.UI.ViewModels
 
 				return height;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
 			{
 				var ductElement = element as Duct;
 				return ductElement.Height;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
 			{
 				var cableTray = element as CableTray;
 				return cableTray.Height;
