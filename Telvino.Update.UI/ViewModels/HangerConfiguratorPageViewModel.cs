@@ -416,7 +416,7 @@ namespace Telvino.Update.UI.ViewModels
 			try
 			{
 				HangerBrowser rfaBrowser;
-				var revitAssemblyFullName = AddinDataProperties.GetAddinDataProperties().uiapp.Application.VersionNumber;
+				var revitVersion = AddinDataProperties.GetAddinDataProperties().uiapp.Application.VersionNumber;
 				var elements = AddinDataProperties.GetAddinDataProperties().uiapp.ActiveUIDocument.Selection.GetElementIds();
 				List<ElementId> allElementIds = elements.ToList();
 				var unitSystem = Authorization.CurrentUnitSystem;
@@ -449,7 +449,7 @@ namespace Telvino.Update.UI.ViewModels
 				// An existing family was selected => only edit
 				if (hangerEditing.IsActive && SelectedItem != null)
 				{
-					rfaBrowser = GetHangerBrowserForConfiguratorItem(exEvent, revitAssemblyFullName, SelectedItem);
+					rfaBrowser = GetHangerBrowserForConfiguratorItem(exEvent, revitVersion, SelectedItem);
 					// Close hanger configurator window
 					optionsWindow.Close();
 				}
@@ -464,7 +464,7 @@ namespace Telvino.Update.UI.ViewModels
 					// Every browser opened from a selection is flagged as selection based.
 					parameters.Add("selectionBased", "true");
 
-					rfaBrowser = new HangerBrowser(exEvent, revitAssemblyFullName, "CUSTOM_TRAPEZE", unitSystem, parameters);
+					rfaBrowser = new HangerBrowser(exEvent, revitVersion, "CUSTOM_TRAPEZE", unitSystem, parameters);
 				}
 				else if(hasMultipleSelectedTiers && !hasCorrectCountOfSelectedElements)
                 {
@@ -499,7 +499,7 @@ namespace Telvino.Update.UI.ViewModels
                     {
 						// 500 mm is 19.69 in, which rounds to 20 in. This value only survives for
 						// categories that do not overwrite it in the switch below.
-						var defaultSpanInmm = Math.Round(500 * mmToInchFactor);
+						var defaultSpanInInch = Math.Round(500 * mmToInchFactor);
 						switch (elementCategory)
                         {
 							case "DUCT":
@@ -507,7 +507,7 @@ namespace Telvino.Update.UI.ViewModels
                                 {
 									ductWidth = "0";
                                 }
-								defaultSpanInmm = double.Parse(ductWidth, CultureInfo.InvariantCulture);
+								defaultSpanInInch = double.Parse(ductWidth, CultureInfo.InvariantCulture);
 								break;
 
 							case "CABLE_TRAY":
@@ -516,16 +516,16 @@ namespace Telvino.Update.UI.ViewModels
 									trayWidth = "0";
 
                                 }
-								defaultSpanInmm = double.Parse(trayWidth, CultureInfo.InvariantCulture);
+								defaultSpanInInch = double.Parse(trayWidth, CultureInfo.InvariantCulture);
 
 								// Cable trays get 120 mm, about 4.72 in, added to the tray width.
-								defaultSpanInmm += 120 * mmToInchFactor;
+								defaultSpanInInch += 120 * mmToInchFactor;
 								break;
 
 							case "PIPE_AND_CONDUIT":
 								var firstAndLastPipes = GetPipesRowWidth(allElementIds, out Curve middlePipesCurve);
 								// 2 * 20 mm (margin at each side). Maximum pipe diameter would not be recognized, so channel could be too short
-								defaultSpanInmm = firstAndLastPipes + (40 * mmToInchFactor);
+								defaultSpanInInch = firstAndLastPipes + (40 * mmToInchFactor);
 								break;
 						}
 
@@ -534,17 +534,17 @@ namespace Telvino.Update.UI.ViewModels
 						// In metric, the category-specific defaults are replaced by the channel
 						// span alone, and the type becomes CUSTOM_TRAPEZE.
 						defaultParameters = new Dictionary<string, string>();
-						defaultParameters.Add("channelSpan", UnitConversion.DoubleRoundToString(defaultSpanInmm));
+						defaultParameters.Add("channelSpan", UnitConversion.DoubleRoundToString(defaultSpanInInch));
 					}
 
 					defaultParameters.Add("selectionBased", "true");
 
-					rfaBrowser = new HangerBrowser(exEvent, revitAssemblyFullName, elementCategory, unitSystem, defaultParameters);
+					rfaBrowser = new HangerBrowser(exEvent, revitVersion, elementCategory, unitSystem, defaultParameters);
 				}
 				else
 				{
 					// Open hanger browser window
-					rfaBrowser = new HangerBrowser(exEvent, revitAssemblyFullName, "CUSTOM_TRAPEZE", unitSystem, null);
+					rfaBrowser = new HangerBrowser(exEvent, revitVersion, "CUSTOM_TRAPEZE", unitSystem, null);
 				}
 
 				// Listen to hanger browser close
@@ -1379,7 +1379,7 @@ namespace Telvino.Update.UI.ViewModels
 			}
 
 
-			var heightStringToParse = "Unknown";
+			var hangerType = "Unknown";
 
 			// Start from first beginning and end
 			middleCurve = GeometryHelper.ExtendCurve(middleCurve, -1, 0);
@@ -1403,15 +1403,15 @@ namespace Telvino.Update.UI.ViewModels
 
 			var distancePerfamilyInFeet = _hangerOptionsViewModel.GetValues()[0];
 
-			var lengthMinusHeightOffset = middleCurve.Length - startOffset;
+			var lengthMinusStartOffset = middleCurve.Length - startOffset;
 			// Number of full spacings that fit after the start offset. Example: a 10.5 ft run, 0.5
 			// ft offset and 2 ft spacing gives floor(10 / 2) = 5 hangers, with nothing left over
 			// for an extra one.
-			var countOfHangersPerRun = (int)Math.Floor(lengthMinusHeightOffset / distancePerfamilyInFeet);
+			var countOfHangersPerRun = (int)Math.Floor(lengthMinusStartOffset / distancePerfamilyInFeet);
 			var lengthOfHangersPerRun = countOfHangersPerRun * distancePerfamilyInFeet;
 
 			// If the remaining run is at least 1 ft, we add a hanger
-			if(lengthMinusHeightOffset - lengthOfHangersPerRun >= 1)
+			if(lengthMinusStartOffset - lengthOfHangersPerRun >= 1)
             {
 				countOfHangersPerRun++;
             }
@@ -1449,7 +1449,7 @@ namespace Telvino.Update.UI.ViewModels
 
 					if (familySymbol.LookupParameter("Hanger Type") != null)
 					{
-						heightStringToParse = familySymbol.LookupParameter("Hanger Type").AsString();
+						hangerType = familySymbol.LookupParameter("Hanger Type").AsString();
 
 					}
 
@@ -1532,7 +1532,7 @@ namespace Telvino.Update.UI.ViewModels
 						// Move distance from first member
 
 						// New formula for imperial due to added height for horizontal pipe - for multiple tiers as well
-						if (heightStringToParse != "Custom Trapeze")
+						if (hangerType != "Custom Trapeze")
 						{
 							heightOffset += (elementHeight / 2) + addedHeight;
 						}
@@ -1541,7 +1541,7 @@ namespace Telvino.Update.UI.ViewModels
 						ElementTransformUtils.MoveElement(doc, famInst.Id, locationMoveMembers);
 
 						// And for second tier for fiberglass
-						if (heightStringToParse == "Custom Trapeze")
+						if (hangerType == "Custom Trapeze")
 						{
 							heightOffset += (addedHeight);
 							locationMoveMembers = new XYZ(0, 0, -addedHeight);
