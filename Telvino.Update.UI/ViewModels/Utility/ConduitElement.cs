@@ -129,17 +129,17 @@ namespace Telvino.Update.UI.ViewModels.Utility
                 {
                     // Takes the first element on the fitting's connectors that is not this
                     // conduit, treating it as the conduit across the fitting.
-                    var conduitElementConnector = fittingFI.MEPModel.ConnectorManager.Connectors.Cast<Connector>().SelectMany(con => con.AllRefs.Cast<Connector>())
+                    var conduitAcrossFitting = fittingFI.MEPModel.ConnectorManager.Connectors.Cast<Connector>().SelectMany(con => con.AllRefs.Cast<Connector>())
                         .Select(con => con?.Owner).FirstOrDefault(elem => elem?.Id.Value != conduit.Id.Value);
-                    if (conduitElementConnector == null || validElementsIds?.Contains(conduitElementConnector.Id.Value) != false)
+                    if (conduitAcrossFitting == null || validElementsIds?.Contains(conduitAcrossFitting.Id.Value) != false)
                     {
                         if (isNext)
                         {
-                            NextConduit = conduitElementConnector;
+                            NextConduit = conduitAcrossFitting;
                         }
                         else
                         {
-                            PreviousConduit = conduitElementConnector;
+                            PreviousConduit = conduitAcrossFitting;
                         }
                     }
                 }
