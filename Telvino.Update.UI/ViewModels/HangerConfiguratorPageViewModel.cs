@@ -31,7 +31,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using static Telvino.Update.SharedResources.Icons;
-using DuctCategory = Autodesk.Revit.DB.Category;
 using Parameter = Autodesk.Revit.DB.Parameter;
 using ConduitRun = Telvino.Update.UI.ViewModels.Utility.ConduitRun;
 
@@ -417,7 +416,7 @@ namespace Telvino.Update.UI.ViewModels
 			try
 			{
 				HangerBrowser rfaBrowser;
-				var revitAssemblyFullName = AddinDataProperties.GetAddinDataProperties().uiapp.Application.VersionNumber;
+				var revitVersion = AddinDataProperties.GetAddinDataProperties().uiapp.Application.VersionNumber;
 				var elements = AddinDataProperties.GetAddinDataProperties().uiapp.ActiveUIDocument.Selection.GetElementIds();
 				List<ElementId> allElementIds = elements.ToList();
 				var unitSystem = Authorization.CurrentUnitSystem;
@@ -450,7 +449,7 @@ namespace Telvino.Update.UI.ViewModels
 				// An existing family was selected => only edit
 				if (hangerEditing.IsActive && SelectedItem != null)
 				{
-					rfaBrowser = GetHangerBrowserForConfiguratorItem(exEvent, revitAssemblyFullName, SelectedItem);
+					rfaBrowser = GetHangerBrowserForConfiguratorItem(exEvent, revitVersion, SelectedItem);
 					// Close hanger configurator window
 					optionsWindow.Close();
 				}
@@ -465,7 +464,7 @@ namespace Telvino.Update.UI.ViewModels
 					// Every browser opened from a selection is flagged as selection based.
 					parameters.Add("selectionBased", "true");
 
-					rfaBrowser = new HangerBrowser(exEvent, revitAssemblyFullName, "CUSTOM_TRAPEZE", unitSystem, parameters);
+					rfaBrowser = new HangerBrowser(exEvent, revitVersion, "CUSTOM_TRAPEZE", unitSystem, parameters);
 				}
 				else if(hasMultipleSelectedTiers && !hasCorrectCountOfSelectedElements)
                 {
@@ -500,7 +499,7 @@ namespace Telvino.Update.UI.ViewModels
                     {
 						// 500 mm is 19.69 in, which rounds to 20 in. This value only survives for
 						// categories that do not overwrite it in the switch below.
-						var defaultSpanInmm = Math.Round(500 * mmToInchFactor);
+						var defaultSpanInInch = Math.Round(500 * mmToInchFactor);
 						switch (elementCategory)
                         {
 							case "DUCT":
@@ -508,7 +507,7 @@ namespace Telvino.Update.UI.ViewModels
                                 {
 									ductWidth = "0";
                                 }
-								defaultSpanInmm = double.Parse(ductWidth, CultureInfo.InvariantCulture);
+								defaultSpanInInch = double.Parse(ductWidth, CultureInfo.InvariantCulture);
 								break;
 
 							case "CABLE_TRAY":
@@ -517,16 +516,16 @@ namespace Telvino.Update.UI.ViewModels
 									trayWidth = "0";
 
                                 }
-								defaultSpanInmm = double.Parse(trayWidth, CultureInfo.InvariantCulture);
+								defaultSpanInInch = double.Parse(trayWidth, CultureInfo.InvariantCulture);
 
 								// Cable trays get 120 mm, about 4.72 in, added to the tray width.
-								defaultSpanInmm += 120 * mmToInchFactor;
+								defaultSpanInInch += 120 * mmToInchFactor;
 								break;
 
 							case "PIPE_AND_CONDUIT":
 								var firstAndLastPipes = GetPipesRowWidth(allElementIds, out Curve middlePipesCurve);
 								// 2 * 20 mm (margin at each side). Maximum pipe diameter would not be recognized, so channel could be too short
-								defaultSpanInmm = firstAndLastPipes + (40 * mmToInchFactor);
+								defaultSpanInInch = firstAndLastPipes + (40 * mmToInchFactor);
 								break;
 						}
 
@@ -535,17 +534,17 @@ namespace Telvino.Update.UI.ViewModels
 						// In metric, the category-specific defaults are replaced by the channel
 						// span alone, and the type becomes CUSTOM_TRAPEZE.
 						defaultParameters = new Dictionary<string, string>();
-						defaultParameters.Add("channelSpan", UnitConversion.DoubleRoundToString(defaultSpanInmm));
+						defaultParameters.Add("channelSpan", UnitConversion.DoubleRoundToString(defaultSpanInInch));
 					}
 
 					defaultParameters.Add("selectionBased", "true");
 
-					rfaBrowser = new HangerBrowser(exEvent, revitAssemblyFullName, elementCategory, unitSystem, defaultParameters);
+					rfaBrowser = new HangerBrowser(exEvent, revitVersion, elementCategory, unitSystem, defaultParameters);
 				}
 				else
 				{
 					// Open hanger browser window
-					rfaBrowser = new HangerBrowser(exEvent, revitAssemblyFullName, "CUSTOM_TRAPEZE", unitSystem, null);
+					rfaBrowser = new HangerBrowser(exEvent, revitVersion, "CUSTOM_TRAPEZE", unitSystem, null);
 				}
 
 				// Listen to hanger browser close
@@ -990,8 +989,8 @@ namespace Telvino.Update.UI.ViewModels
 			foreach (var selectedElement in elements)
 			{
 				var elementCategory = selectedElement.Category;
-				if (elementCategory.Id == DuctCategory.GetCategory(selectedElement.Document, BuiltInCategory.OST_PipeCurves).Id ||
-					elementCategory.Id == DuctCategory.GetCategory(selectedElement.Document, BuiltInCategory.OST_Conduit).Id)
+				if (elementCategory.Id == Category.GetCategory(selectedElement.Document, BuiltInCategory.OST_PipeCurves).Id ||
+					elementCategory.Id == Category.GetCategory(selectedElement.Document, BuiltInCategory.OST_Conduit).Id)
 				{
 					numberOfEdgePipes++;
 				}
@@ -1002,7 +1001,7 @@ namespace Telvino.Update.UI.ViewModels
 		private Dictionary<string, string> GetParamsFromElement(Element element)
 		{
 			var elementCategory = element.Category;
-			if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
+			if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
 			{
 				// From imperial to imperial
 				var pipeElement = element as Pipe;
@@ -1019,7 +1018,7 @@ namespace Telvino.Update.UI.ViewModels
 
 				return pipeAndInsulationMap;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
 			{
 				// From imperial to imperial
 				var conduitElement = element as Conduit;
@@ -1028,7 +1027,7 @@ namespace Telvino.Update.UI.ViewModels
 					{ "pipeDiameter", UnitConversion.FeetToInchString(conduitElement.Diameter) }
 				};
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
 			{
 				var ductElement = element as Duct;
 				return new Dictionary<string, string>
@@ -1037,7 +1036,7 @@ namespace Telvino.Update.UI.ViewModels
 					{ "ductHeight", UnitConversion.FeetToInchString(ductElement.Height) }
 				};
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
 			{
 				var cableTray = element as CableTray;
 				var cableTrayType = "cchannel";
@@ -1065,7 +1064,7 @@ namespace Telvino.Update.UI.ViewModels
 		private double GetChannelLengthFromElement(Element element)
         {
 			var elementCategory = element.Category;
-			if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
+			if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
 			{
 				var pipeElement = element as Pipe;
 				var insulationParam = pipeElement.get_Parameter(BuiltInParameter.RBS_REFERENCE_INSULATION_THICKNESS);
@@ -1079,17 +1078,17 @@ namespace Telvino.Update.UI.ViewModels
 
 				return overallWidth;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
 			{
 				var conduitElement = element as Conduit;
 				return conduitElement.Diameter * 12;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
 			{
 				var ductElement = element as Duct;
 				return ductElement.Width * 12;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
 			{
 				var cableTray = element as CableTray;
 				var cableTrayType = "cchannel";
@@ -1110,16 +1109,16 @@ namespace Telvino.Update.UI.ViewModels
 		private string GetHangerTypeFromElement(Element element)
 		{
 			var elementCategory = element.Category;
-			if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id ||
-				elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
+			if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id ||
+				elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
 			{
 				return "PIPE_AND_CONDUIT";
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
 			{
 				return "DUCT";
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
 			{
 				return "CABLE_TRAY";
 			}
@@ -1380,7 +1379,7 @@ namespace Telvino.Update.UI.ViewModels
 			}
 
 
-			var heightStringToParse = "Unknown";
+			var hangerType = "Unknown";
 
 			// Start from first beginning and end
 			middleCurve = GeometryHelper.ExtendCurve(middleCurve, -1, 0);
@@ -1404,15 +1403,15 @@ namespace Telvino.Update.UI.ViewModels
 
 			var distancePerfamilyInFeet = _hangerOptionsViewModel.GetValues()[0];
 
-			var lengthMinusHeightOffset = middleCurve.Length - startOffset;
+			var lengthMinusStartOffset = middleCurve.Length - startOffset;
 			// Number of full spacings that fit after the start offset. Example: a 10.5 ft run, 0.5
 			// ft offset and 2 ft spacing gives floor(10 / 2) = 5 hangers, with nothing left over
 			// for an extra one.
-			var countOfHangersPerRun = (int)Math.Floor(lengthMinusHeightOffset / distancePerfamilyInFeet);
+			var countOfHangersPerRun = (int)Math.Floor(lengthMinusStartOffset / distancePerfamilyInFeet);
 			var lengthOfHangersPerRun = countOfHangersPerRun * distancePerfamilyInFeet;
 
 			// If the remaining run is at least 1 ft, we add a hanger
-			if(lengthMinusHeightOffset - lengthOfHangersPerRun >= 1)
+			if(lengthMinusStartOffset - lengthOfHangersPerRun >= 1)
             {
 				countOfHangersPerRun++;
             }
@@ -1450,7 +1449,7 @@ namespace Telvino.Update.UI.ViewModels
 
 					if (familySymbol.LookupParameter("Hanger Type") != null)
 					{
-						heightStringToParse = familySymbol.LookupParameter("Hanger Type").AsString();
+						hangerType = familySymbol.LookupParameter("Hanger Type").AsString();
 
 					}
 
@@ -1533,7 +1532,7 @@ namespace Telvino.Update.UI.ViewModels
 						// Move distance from first member
 
 						// New formula for imperial due to added height for horizontal pipe - for multiple tiers as well
-						if (heightStringToParse != "Custom Trapeze")
+						if (hangerType != "Custom Trapeze")
 						{
 							heightOffset += (elementHeight / 2) + addedHeight;
 						}
@@ -1542,7 +1541,7 @@ namespace Telvino.Update.UI.ViewModels
 						ElementTransformUtils.MoveElement(doc, famInst.Id, locationMoveMembers);
 
 						// And for second tier for fiberglass
-						if (heightStringToParse == "Custom Trapeze")
+						if (hangerType == "Custom Trapeze")
 						{
 							heightOffset += (addedHeight);
 							locationMoveMembers = new XYZ(0, 0, -addedHeight);
@@ -2228,7 +2227,7 @@ namespace Telvino.Update.UI.ViewModels
 		private double GetElementHeight(Element element)
         {
 			var elementCategory = element.Category;
-			if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
+			if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_PipeCurves).Id)
 			{
 				// From imperial to imperial
 				var pipeElement = element as Pipe;
@@ -2242,7 +2241,7 @@ namespace Telvino.Update.UI.ViewModels
 
 				return outerDiameter;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_Conduit).Id)
 			{
 				var conduitElement = element as Conduit;
 
@@ -2260,12 +2259,12 @@ namespace Telvino.Update.UI.ViewModels
 
 				return height;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_DuctCurves).Id)
 			{
 				var ductElement = element as Duct;
 				return ductElement.Height;
 			}
-			else if (elementCategory.Id == DuctCategory.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
+			else if (elementCategory.Id == Category.GetCategory(element.Document, BuiltInCategory.OST_CableTray).Id)
 			{
 				var cableTray = element as CableTray;
 				return cableTray.Height;
