@@ -466,9 +466,7 @@ namespace Telvino.Update.ConduitCableUpdater
         private static ExternalDefinition CreateSharedParameter(this DefinitionGroup group, ExternalDefinitionCreationOptions options)
         {
             // The new definition's owner group is the group it is created in.
-            var definition = group.Definitions.Create(options) as ExternalDefinition;
-
-            return definition;
+            return group.Definitions.Create(options) as ExternalDefinition;
         }
 
         private static DefinitionGroup CreateDefinitionGroup(this DefinitionFile file, string name)
