@@ -202,9 +202,9 @@ public static class Logger
             {
                 // Skip all events that do not come from the plugin
                 dynamic e                = sentryEvent;
-                dynamic? exceptionPt1Obj = e.Exception;
-                dynamic? stackTracePt2Obj= exceptionPt1Obj?.StackTrace;
-                if ( stackTracePt2Obj?.Contains( "Telvino" ) != true )
+                dynamic? exception       = e.Exception;
+                dynamic? stackTrace      = exception?.StackTrace;
+                if ( stackTrace?.Contains( "Telvino" ) != true )
                     return null;
 
                 // Set user information
