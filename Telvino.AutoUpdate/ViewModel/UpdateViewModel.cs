@@ -120,13 +120,13 @@ namespace Telvino.AutoUpdate.ViewModel
                 string downloadedInstallerPath = Path.Combine(Path.GetTempPath(), Path.GetFileName(_downloadURL));
                 Task startDownload = new(() => UpdateInstallerFileDownload(downloadedInstallerPath));
                 startDownload.Start();
-                startDownload.ContinueWith((SetUI) =>
+                startDownload.ContinueWith((download) =>
                 {
                     LoadingSpinnerVisibility = Visibility.Collapsed;
                     OkButtonVisibility = Visibility.Visible;
-                    if (SetUI.IsFaulted)
-                        Logger.LogException(SetUI.Exception.InnerException);
-                    if (!SetUI.IsFaulted && File.Exists(downloadedInstallerPath))
+                    if (download.IsFaulted)
+                        Logger.LogException(download.Exception.InnerException);
+                    if (!download.IsFaulted && File.Exists(downloadedInstallerPath))
                     {
                         AppDomain.CurrentDomain.ProcessExit += new EventHandler((sender, eventArgs) =>
                         {
