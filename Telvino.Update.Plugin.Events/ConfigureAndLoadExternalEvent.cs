@@ -36,10 +36,10 @@ namespace Telvino.Update.Plugin.Events
                 }
                 // SaveAs with one backup leaves a copy named like "Name.0001.rfa" beside
                 // "Name.rfa"; that copy is removed here.
-                var path2 = Path.GetDirectoryName(args.FilePath) + "\\" + Path.GetFileNameWithoutExtension(args.FilePath) + ".0001.rfa";
-                if (File.Exists(path2))
+                var backupPath = Path.GetDirectoryName(args.FilePath) + "\\" + Path.GetFileNameWithoutExtension(args.FilePath) + ".0001.rfa";
+                if (File.Exists(backupPath))
                 {
-                    File.Delete(path2);
+                    File.Delete(backupPath);
                 }
             }
             catch (System.Exception e)
