@@ -333,8 +333,7 @@ namespace Telvino.Update.Plugin.Events
                 return null;
             }
 
-            var anchorTypeId = family.GetFamilySymbolIds().Select((id) => familyDoc.GetElement(id)).FirstOrDefault((t) => t.Name.Equals(anchorTypeName))?.Id;
-            return anchorTypeId;
+            return family.GetFamilySymbolIds().Select((id) => familyDoc.GetElement(id)).FirstOrDefault((t) => t.Name.Equals(anchorTypeName))?.Id;
         }
 
         private static ElementId GetClampTypeId(Document familyDoc, double gapDiameter)
@@ -406,8 +405,7 @@ namespace Telvino.Update.Plugin.Events
                 return null;
             }
 
-            var clampType = family.GetFamilySymbolIds().Select((id) => familyDoc.GetElement(id)).FirstOrDefault((t) => t.Name.Equals(clampTypeName))?.Id;
-            return clampType;
+            return family.GetFamilySymbolIds().Select((id) => familyDoc.GetElement(id)).FirstOrDefault((t) => t.Name.Equals(clampTypeName))?.Id;
         }
 
         private static void Set3rdRodOmittedChannels(Document familyDoc, List<Param> parameters, Dictionary<string, int> anchors)
@@ -626,8 +624,7 @@ namespace Telvino.Update.Plugin.Events
             // The support type name is the nominal length as text followed by an inch mark, so 12
             // must match a type named 12". The number is written in the invariant culture, as it
             // was read.
-            var supportTypeId = family.GetFamilySymbolIds().Select((id) => familyDoc.GetElement(id)).FirstOrDefault((t) => t.Name.Equals(nominalLength.ToString(CultureInfo.InvariantCulture)+"\""))?.Id;
-            return supportTypeId;
+            return family.GetFamilySymbolIds().Select((id) => familyDoc.GetElement(id)).FirstOrDefault((t) => t.Name.Equals(nominalLength.ToString(CultureInfo.InvariantCulture)+"\""))?.Id;
         }
 
         private static ElementId GetFittingTypeId(Document familyDoc, string fitting, double rodDiameter)
@@ -679,8 +676,7 @@ namespace Telvino.Update.Plugin.Events
             {
                 return null;
             }
-            var fittingTypeId = family.GetFamilySymbolIds().Select((id) => familyDoc.GetElement(id)).FirstOrDefault((t) => t.Name.Equals(typeName))?.Id;
-            return fittingTypeId;
+            return family.GetFamilySymbolIds().Select((id) => familyDoc.GetElement(id)).FirstOrDefault((t) => t.Name.Equals(typeName))?.Id;
         }
 
         private static void SetChannelTypeParameter(Document familyDoc, Param param)
