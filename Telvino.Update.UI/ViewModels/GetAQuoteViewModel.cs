@@ -222,7 +222,7 @@ namespace Telvino.Update.UI.ViewModels
             {
                 var serializer = new JsonSerializer();
                 // Enum values in the items are written as their names, not their numbers.
-                serializer.Converters.Add((JsonConverter) new StringEnumConverter());
+                serializer.Converters.Add(new StringEnumConverter());
                 var data = new JObject
                 {
                     ["Name"] = Name,
