@@ -302,7 +302,7 @@ namespace Telvino.Update.UI.ViewModels
             {
                 BOMExportFamilyItem item = familyItems[i];
                 var obj = prod.CreateObject(attributes, types);
-                foreach (System.Reflection.PropertyInfo pi in ((object)obj).GetType().GetProperties())
+                foreach (System.Reflection.PropertyInfo pi in obj.GetType().GetProperties())
                 {
                     try
                     {
