@@ -294,14 +294,14 @@ namespace Telvino.Update.UI.ViewModels
             // The table columns are properties of a class generated at run time: Name, Count, then
             // the sorted parameter names. Every property is a string, so counts are turned into
             // text before they are set.
-            BOMExportFamilyClassBuilder prod = new BOMExportFamilyClassBuilder("BOMExportFamily");
+            BOMExportFamilyClassBuilder classBuilder = new BOMExportFamilyClassBuilder("BOMExportFamily");
             var attributes = new string[] { "Name", "Count" }.Concat(parameterNames).ToArray();
             var types = Enumerable.Repeat(typeof(string), attributes.Length).ToArray();
             SelectedFamilies.Clear();
             for (int i = 0; i < familyItems.Count(); i++)
             {
                 BOMExportFamilyItem item = familyItems[i];
-                var obj = prod.CreateObject(attributes, types);
+                var obj = classBuilder.CreateObject(attributes, types);
                 foreach (System.Reflection.PropertyInfo pi in obj.GetType().GetProperties())
                 {
                     try
